@@ -1,0 +1,17 @@
+using FluentValidation;
+using Dormevan.Ui.ViewModels;
+
+namespace Dormevan.Ui.Validators;
+
+public class CommonSettingsValidator : AbstractValidator<SettingsViewModel.CommonSettingsViewModel>
+{
+    public CommonSettingsValidator()
+    {
+        // On value types NotEmpty also fails for the default value, e.g. zero.
+        RuleFor(x => x.FailedArchiveReReadInterval).NotEmpty().WithMessage("Интервал перечитывания при ошибке не указан");
+        RuleFor(x => x.MinArchiveDataReadInterval).NotEmpty().WithMessage("Интервал чтения не указан");
+        // The message is attached only to GreaterThan; NotEmpty reports its default text.
+        RuleFor(x => x.FailedArchiveReReadCountInterval).NotEmpty().GreaterThan(0).WithMessage("Интервал чтения не указан");
+
+    }
+}
