@@ -242,23 +242,23 @@ namespace Dormevan.IO.Lapb
 						catch (Exception)
 						{
 						}
-						try
+					}
+					try
+					{
+						// Timers are disposed on the message thread so they cannot race with
+						// LAPB timer handling; this runs also when the link is already down.
+						messageThread.CleanUpQueueAndSendMessage(() =>
 						{
-							// Timers are disposed on the message thread so they cannot race with
-							// LAPB timer handling.
-							messageThread.CleanUpQueueAndSendMessage(() =>
+							foreach (var timer in timers.Values)
 							{
-								foreach (var timer in timers.Values)
-								{
-									timer.Dispose();
-								}
-								timers.Clear();
-							});
-						}
-						catch (Exception ex)
-						{
-							ex.WriteException();
-						}
+								timer.Dispose();
+							}
+							timers.Clear();
+						});
+					}
+					catch (Exception ex)
+					{
+						ex.WriteException();
 					}
 					lapb = null;
 				}

@@ -5,7 +5,7 @@ using TorteBex.Library;
 namespace Dormevan.LPort.OpcServer
 {
     [ToLibrary("TorteBex.Library")]
-    static class ConfigHlp
+    public static class ConfigHlp
     {
         /// <summary>
         /// Never overwrites an existing config. A copy failure, such as a missing example, is only

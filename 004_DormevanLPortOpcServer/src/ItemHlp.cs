@@ -14,7 +14,7 @@ namespace Dormevan.LPort.OpcServer
 		/// <summary>
 		/// Парсит объект
 		/// </summary>
-        public static object ParseValue(string valueString, string valueType)
+        public static object ParseValue(this string valueString, string valueType)
         {
             try
             {
@@ -54,7 +54,7 @@ namespace Dormevan.LPort.OpcServer
 		/// <summary>
 		/// Возвращает тип данных
 		/// </summary>
-        public static Type GetValueType(string valueTypeString)
+        public static Type GetValueType(this string valueTypeString)
         {
             switch (valueTypeString)
             {

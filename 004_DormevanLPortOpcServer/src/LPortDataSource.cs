@@ -9,19 +9,16 @@ using System.Text;
 using System.Threading;
 using TorteBex.Library;
 using Dormevan.AtModem;
-using Dormevan.Diagnostics;
-using Dormevan.IO.Lapb.Core;
 using Dormevan.LPort.Channels;
 using Dormevan.LPort.OpcServer.Diagnostics;
 using Dormevan.LPort.OpcServer.Interface;
 using Dormevan.LPort.OpcServer.Util;
 using Dormevan.LPort.Protocol;
 using Dormevan.LPort.Remote;
+using Dormevan.LPort.Trf;
 using Dormevan.ModemManagement;
 using Dormevan.ModemManagement.Interface;
 using Dormevan.Opc;
-using Dormevan.Time;
-using Dormevan.Time.Util;
 
 namespace Dormevan.LPort.OpcServer
 {
@@ -37,7 +34,7 @@ namespace Dormevan.LPort.OpcServer
 		Timer configuratorSyncTimer;
 		private object configuratorSyncLocker = new object();
 		public readonly LPortDriverProvider DriverProvider;
-		readonly ConnectionSettings connectionSettings;
+		readonly Interface.ConnectionSettings connectionSettings;
 		readonly ModemManagerConnectionSettings modemManagerSettings;
 		internal UdpChannelManagerProvider sosUdpChannelManagerProvider;
 		internal UdpChannelManagerProvider udpChannelManagerProvider;
@@ -195,9 +192,6 @@ namespace Dormevan.LPort.OpcServer
 			queuesByNames = queues.ToDictionary(q => q.QueueName);
 		}
 
-		/// <summary>
-		/// Devices mapped to "Old" have no queue of that name, so they land in the Null queue.
-		/// </summary>
 		Queue GetQueueForDevice(LPortDeviceState device)
 		{
 			string queueName = GetQueueNameForDevice(device);
@@ -221,13 +215,12 @@ namespace Dormevan.LPort.OpcServer
 				case "at-lapb-trf":
 				case "at-lapb-http-trf":
 				case "at-lapb-https-trf":
-					return "AT";
 				case "gsm":
 				case "gsm-http-trf":
 				case "gsm-lapb-http-trf":
 				case "gsm-lapb-trf":
 				case "gsm-lapb-lapb-trf":
-					return "Old";
+					return "AT";
 				default:
 					return "Direct";
 			}
@@ -1585,7 +1578,7 @@ namespace Dormevan.LPort.OpcServer
 			if (typeof(T) == typeof(HistoryItem))
 			{
 				LPortLocalHistoryItemNode localHistoryItemNode = handle as LPortLocalHistoryItemNode;
-				if (localHistoryItemNode != null) return (T) localHistoryItemNode.item;
+				if (localHistoryItemNode != null) return (T)(object) localHistoryItemNode.item;
 			}
 			return default(T);
 		}
@@ -1832,7 +1825,7 @@ namespace Dormevan.LPort.OpcServer
 				LPortServerSettings serverSettings = configurator.ServerSettings;
 				// Time adjustment applies only on the main server, and only when the time source
 				// is not the server's own time.
-				return serverSettings.IsMainServer && serverSettings.MainServerSettings.TimeSource != OpcTimeSource.ServerTime;
+				return serverSettings.IsMainServer && serverSettings.MainServerSettings.TimeSource != TimeSource.ServerTime;
 			}
 		}
 

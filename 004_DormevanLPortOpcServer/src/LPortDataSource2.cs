@@ -658,10 +658,10 @@ namespace Dormevan.LPort.OpcServer
 
     class LPortLocalHistoryItemNode : BaseNode
     {
-        internal readonly Util.HistoryItem item;
+        internal readonly HistoryItem item;
         BaseNode parentNode;
 
-        public LPortLocalHistoryItemNode(Util.HistoryItem item, BaseNode parentNode)
+        public LPortLocalHistoryItemNode(HistoryItem item, BaseNode parentNode)
         {
             this.item = item;
             this.parentNode = parentNode;

@@ -24,7 +24,7 @@ namespace Dormevan.LPort.OpcServer
         }
 
         // обработка запроса - через прямую передачу объектов (без сериализации и десериализации)
-        public Response GetResponse(Request request)
+        public Response GetResponse(Protocol.Request request)
         {
             // A channel with direct support skips XML, so tracing applies only to the serialized
             // path.

@@ -382,9 +382,8 @@ namespace Dormevan.LPort.OpcServer
                                     using (var lapb = DisposeWrapper.Wrap(new LapbConnectionStream(lapbPort, new ThreadSafeStreamHolder(
                                         CreateStreamWrapper(syncStream.Value, serialPortName, channelLog.Value, Level.Channel)), true, LapbSettings.Default, lapbLogSource, string.Format("{0}#{1}", gsmAddress, lapbPort))))
                                     {
-                                        // transportLog.Value may be null when logging is off.
-                                        // Trace is then called on null, and the wrappers clean up.
-                                        transportLog.Value.Trace(string.Format("LAPB: Установлено соединение с портом {0}", lapbPort));
+                                        // transportLog.Value is null when logging is off.
+                                        transportLog.Value?.Trace(string.Format("LAPB: Установлено соединение с портом {0}", lapbPort));
 
                                         var logicalStream = CreateStreamWrapper(lapb.Value, string.Format("LAPB({0})", lapbPort), transportLog.Value, Level.Logical);
                                         // Release order decides dispose order: LAPB first, then
@@ -509,7 +508,7 @@ namespace Dormevan.LPort.OpcServer
                                 using (var lapb = DisposeWrapper.Wrap(new LapbConnectionStream(lapbAddress, new ThreadSafeStreamHolder(
                                     CreateStreamWrapper(udpStreamHolder2.Value, string.Format("UDP({0}:{1}){2}", host, port, isSos ? " SOS" : ""), channelLog.Value, Level.Channel)), useBitStuffing, LapbSettings.Default, lapbLogSource, connectionId)))
                                 {
-                                    transportLog.Value.Trace(string.Format("LAPB: Установлено соединение с портом {0}", lapbAddress));
+                                    transportLog.Value?.Trace(string.Format("LAPB: Установлено соединение с портом {0}", lapbAddress));
 
                                     var logicalStream = CreateStreamWrapper(lapb.Value, string.Format("LAPB({0})", connectionId), transportLog.Value, Level.Logical);
                                     // Dispose order: LAPB first, the UDP stream after it, and the

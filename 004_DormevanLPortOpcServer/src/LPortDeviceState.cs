@@ -584,7 +584,7 @@ namespace Dormevan.LPort.OpcServer
 						 TraceHlp2.Write("Отправляем SOS-журнал по итему {0} ({1}), число записей {2}", advising.Item.Name, advising.Item.Id, values.Length);
 						 // DateTime.MaxValue is passed as the time bound, so every record given is
 						 // delivered.
-						 advising.OnData(DateTime.MaxValue, values, false);
+						 advising.OnData(DateTime.MaxValue, values, false, null);
 						 advising.InstaSubscription = true;
 					 }
 				 }
@@ -839,8 +839,8 @@ namespace Dormevan.LPort.OpcServer
 				 // or shift falls back to the defaults.
 				 if (interval != null)
 				 {
-					 var updateAnchorTime = this.GetPropertyValue<DateTime?>(updateAnchorTimeProperty);
-					 var updateShift = this.GetPropertyValue<TimeSpan?>(updateShiftProperty);
+					 var updateAnchorTime = updateAnchorTimeProperty != null ? this.GetPropertyValue<DateTime?>(updateAnchorTimeProperty) : null;
+					 var updateShift = updateShiftProperty != null ? this.GetPropertyValue<TimeSpan?>(updateShiftProperty) : null;
 					 return new ItemUpdateParameters()
 					 {
 						 UpdateInterval = interval.Value,

@@ -5,17 +5,12 @@ namespace Dormevan.LPort.OpcServer {
 	using System.IO;
 	using System.Linq;
 	using Dormevan.AtModem;
-	using Dormevan.IO.Lapb.Messaging.Logging;
-	using Dormevan.IO.Messaging.Logging;
-	using Dormevan.LPort.Client;
 	using Dormevan.LPort.OpcServer;
 	using Dormevan.LPort.OpcServer.Interface;
 	using Dormevan.LPort.Protocol;
-	using Dormevan.LPort.Trf.Base;
 	using Dormevan.ModemManagement.Interface;
 	using Dormevan.Opc;
 	using Dormevan.Opc.Diagnostics;
-	using Dormevan.Xml;
 	using TorteBex.Library;
 
 	public class LPortServerConfigurator : ILPortOpcServerConfigurator

@@ -117,9 +117,10 @@ public class OpcServerStarter
             }
             try
             {
-                // Runs whether or not the link was created. Any failure here aborts startup before
-                // logging is enabled.
-                CopyAll(new DirectoryInfo(Path.Combine(ApplicationHlp.RealDir(), "wwwroot")), new DirectoryInfo(Path.Combine(imgDir, "wwwroot")));
+                // Copies only where no link could be made: through a link each file would be
+                // copied onto itself. Any failure here aborts startup before logging is enabled.
+                if (new DirectoryInfo(Path.Combine(imgDir, "wwwroot")).LinkTarget == null)
+                    CopyAll(new DirectoryInfo(Path.Combine(ApplicationHlp.RealDir(), "wwwroot")), new DirectoryInfo(Path.Combine(imgDir, "wwwroot")));
             }
             catch (Exception)
             {
@@ -200,7 +201,7 @@ public class OpcServerStarter
         }
     }
 
-    static void OnStop()
+    public static void OnStop()
     {
         lifetimeLogger.OnStop();
 

@@ -18,10 +18,10 @@ using System.Net.Sockets;
 using System.Text;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Dormevan.LPort.OpcServer.Schedule;
 using Dormevan.ModemManagement.Interface;
 
 using ConfigReadRequest = Dormevan.LPort.OpcServer.ConfigReadRequest;
+using ModemUsageKind = Dormevan.LPort.OpcServer.Interface.ModemUsageKind;
 
 namespace Dormevan.LPort.OpcServer
 {
@@ -1221,7 +1221,7 @@ namespace Dormevan.LPort.OpcServer
 							var modemSettings = atChannel.ModemSettings;
 							atChannel.SerialPort.BaudRate = modemSettings.BaudRate;
 							atChannel.SerialPort.Open();
-							using (var modem = new Modem(atChannel.SerialPort, modemSettings, LPortDeviceChannelBuilder.GetChannelLogSource(log), modemStatusCallback))
+							using (var modem = new Dormevan.AtModem.Modem(atChannel.SerialPort, modemSettings, LPortDeviceChannelBuilder.GetChannelLogSource(log), modemStatusCallback))
 							{
 								while (!threadState.IsMustCancel)
 								{

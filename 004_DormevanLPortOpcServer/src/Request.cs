@@ -3,7 +3,6 @@ using Dormevan.LPort.Protocol;
 using Dormevan.LPort.Remote;
 using TorteBex.Library;
 using Dormevan.Opc;
-using TorteBex.Library.Diagnostics;
 
 namespace Dormevan.LPort.OpcServer
 {

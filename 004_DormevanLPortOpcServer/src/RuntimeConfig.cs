@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using TorteBex.Library;
-using Dormevan.Opc.Ua.Common.Library;
 using Dormevan.LPort.Protocol;
-using SystemHlp = TorteBex.Library.SystemHlp;
 
 namespace Dormevan.LPort.OpcServer
 {
@@ -74,12 +72,31 @@ namespace Dormevan.LPort.OpcServer
         }
 
         /// <summary>
-        /// Looked up by item reference, so only items present in the extracted map return a value;
-        /// anything else yields null.
+        /// Looked up by the source item the RuntimeItem was copied from, so only items present in
+        /// the extracted map return a value; anything else yields null.
         /// </summary>
         public string FindPropertyValue(IItem property)
         {
-            return propertyValues.FindObject((RuntimeItem)property);
+            var item = (RuntimeItem)property;
+            return item != null ? propertyValues.FindObject(item.Source) : null;
+        }
+
+        /// <summary>
+        /// Takes over the property values of a config of the same structure, pairing items by
+        /// position in the tree walk; false when the item counts differ.
+        /// </summary>
+        public bool TryUpdatePropertyValues(IRuntimeConfig newConfig)
+        {
+            var items = GetItemChildren(null).EnumerateTree(item => GetItemChildren(item)).ToArray();
+            var newItems = newConfig.GetItemChildren(null).EnumerateTree(item => newConfig.GetItemChildren(item)).ToArray();
+            if (items.Length != newItems.Length)
+                return false;
+            var values = new Dictionary<Item, string>(propertyValues);
+            for (int i = 0; i < items.Length; i++)
+                if (items[i].Kind == ItemKind.property)
+                    values[((RuntimeItem)items[i]).Source] = newConfig.FindPropertyValue(newItems[i]);
+            propertyValues = values;
+            return true;
         }
 
         /// <summary>
@@ -115,8 +132,11 @@ namespace Dormevan.LPort.OpcServer
     /// </summary>
     class RuntimeItem : Item, IItem
     {
+        internal readonly Item Source;
+
         public RuntimeItem(Item item)
         {
+            Source = item;
             Name = item.Name;
             Id = item.Id;
             Kind = item.Kind;

@@ -8,7 +8,7 @@ namespace Dormevan.LPort.OpcServer
         // =========================
         // Обходит дерево в ширину
         // =========================
-        public static IEnumerable<T> EnumerateTree<T>(IEnumerable<T> roots, Getter<IEnumerable<T>, T> childrenGetter)
+        public static IEnumerable<T> EnumerateTree<T>(this IEnumerable<T> roots, Getter<IEnumerable<T>, T> childrenGetter)
         {
             // Each node is yielded before its children get queued, so the order is level by level.
             // A cycle in the graph would loop forever.

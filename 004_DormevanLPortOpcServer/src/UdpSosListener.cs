@@ -1,6 +1,5 @@
 using System;
 using TorteBex.Library;
-using SystemHlp = TorteBex.Library.SystemHlp;
 using System.Net;
 using System.Threading;
 using Dormevan.IO.Lapb;

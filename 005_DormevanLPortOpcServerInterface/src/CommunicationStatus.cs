@@ -9,6 +9,15 @@ namespace Dormevan.LPort.OpcServer.Interface
 		Idle,
 		Queued,
 		Connecting,
-		Communicating
+		Communicating,
+		// Names 004 and 010 use for the same values.
+		Scheduled = Queued,
+		Request = Queued,
+		Ok = Queued,
+		Disconnected = Idle,
+		Disabled = Idle,
+		Connect = Connecting,
+		Exchange = Communicating,
+		DataExchange = Communicating
 	}
 }

@@ -10,6 +10,11 @@ namespace Dormevan.LPort.OpcServer.Interface
 		SignatureCheckFailed,
 		DongleCheckFailed,
 		Expired,
-		DeviceLimitExceeded
+		DeviceLimitExceeded,
+		// Написания, которыми пользуется код сервера (004); первое имя значения остаётся основным при сериализации.
+		Ok = OK,
+		Success = OK,
+		Incorrect = SignatureCheckFailed,
+		NoDevices = DeviceLimitExceeded
 	}
 }

@@ -11,6 +11,19 @@ namespace Dormevan.LPort.OpcServer.Interface
 		None = 0,
 		Polling = 1,
 		Listening = 2,
-		PollingOrListening = 3
+		PollingOrListening = 3,
+		// Names other parts and older Modems.config files use for the same values.
+		Data = Polling,
+		Regular = Polling,
+		Poll = Polling,
+		Инициатор = Polling,
+		Sos = Listening,
+		Call = Listening,
+		Answer = Listening,
+		Приёмник = Listening,
+		Universal = PollingOrListening,
+		Универсальный = PollingOrListening,
+		НеОпределен = None,
+		Masterless = None
 	}
 }

@@ -4,6 +4,7 @@ using System.Text;
 using TorteBex.Library;
 using Dormevan.IO.Lapb;
 using System.IO;
+using Dormevan.LPort.Channels;
 
 namespace Dormevan.LPort.Trf
 {

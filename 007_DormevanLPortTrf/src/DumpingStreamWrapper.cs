@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Dormevan.LPort.Channels;
 
 namespace Dormevan.LPort.Trf
 {

@@ -9,5 +9,6 @@ namespace Dormevan.LPort.Trf
 		Statistics,
 		/// <summary>Журналы</summary>
 		Journal,
+		Stat = Statistics,
 	}
 }

@@ -7,7 +7,7 @@ namespace Dormevan.LPort.Trf
   /// <summary>
   /// ТРФ-канал связи с конфигурационным пакетом доп данных.
   /// </summary>
-  public class LPortChannelTrf : ILPort, ILPortDirect
+  public class LPortChannelTrf : ILPort, ILPortDirect, IDisposable
   {
     private IDisposable channel;
     LPortTrfBridge lportTrfBridge;

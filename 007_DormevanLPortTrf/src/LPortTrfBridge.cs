@@ -362,6 +362,7 @@ namespace Dormevan.LPort.Trf
                         if (!response.TimeStamp.HasValue) response.TimeStamp = LPortTrfParser.ParseResponseTimeStamp(responseData);
                         if (partialException != null) break;
                     }
+                    if (partialException != null) break;
                 }
             }
             catch (Exception ex)

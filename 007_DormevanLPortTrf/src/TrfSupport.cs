@@ -1,5 +1,4 @@
 using TorteBex.Library;
-using Opc.Ua;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

@@ -10,7 +10,6 @@ using Serilog;
 using Serilog.Events;
 
 using Dormevan.LPort.Protocol;
-using Dormevan.Opc.Ua;
 
 namespace Dormevan.LPort.Trf;
 
@@ -112,7 +111,7 @@ public static class UAClient2
         response.ConfigResponse =
             new Dormevan.LPort.Protocol.Config
             {
-                Items = UaClientHlp.BrowseTree( session, 
+                Items = BrowseTree( session, 
                     ObjectIds.ObjectsFolder),
             };
 
@@ -398,7 +397,7 @@ public static class UAClient2
 
             response.HdaResponse = new global::Dormevan.LPort.Protocol.HdaResponse
             {
-                Records = recs.ToArray(),
+                Records = (response.HdaResponse?.Records ?? []).Concat(recs).ToArray(),
             };
         }
         

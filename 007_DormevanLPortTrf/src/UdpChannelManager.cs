@@ -36,7 +36,7 @@ public class UdpChannelManager
 
     public UdpStream Connect(string host, int port)
     {
-        return new UdpStream(Resolve(host, port), this, isAcceptedStream: false);
+        return new UdpStream(Resolve(host, port), this, isSos: false);
     }
 
     public UdpStream Accept(TimeSpan timeout, Func<IPEndPoint, byte[], bool> filter)
@@ -46,7 +46,7 @@ public class UdpChannelManager
         if (!this.WaitForSos(out remoteEndPoint, timeout, filter))
             return null;
 
-        return new UdpStream(remoteEndPoint, this, isAcceptedStream: true);
+        return new UdpStream(remoteEndPoint, this, isSos: true);
     }
 
     private static IPEndPoint Resolve(string host, int port)

@@ -1,6 +1,5 @@
 using System.Linq;
 using TorteBex.Library;
-using Dormevan.Common.Hlp;
 
 namespace Dormevan.Opc
 {

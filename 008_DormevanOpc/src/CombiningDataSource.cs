@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TorteBex.Library;
 using System.Collections;
-using SoftTech.Diagnostics;
 
 namespace Dormevan.Opc
 {

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using TorteBex.Library;
-using Dormevan.Common.Hlp;
+using IEnumConnections = System.Runtime.InteropServices.ComTypes.IEnumConnections;
 
 namespace Dormevan.Opc
 {

@@ -1,12 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Dormevan.Common.Hlp;
-using TorteBex.Library;
 
 namespace Dormevan.Opc
 {
-	using MTUtils=TorteBex.Library.MTUtils;
   class DaGroup : ConnectionPointContainer
   {
     /// <summary>

@@ -3,11 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Dormevan.Common.Hlp;
 using TorteBex.Library;
 using TorteBex.Library.Collections;
-using MTUtils = TorteBex.Library.MTUtils;
-using CollectionsHlp = TorteBex.Library.Collections.CollectionsHlp;
 
 /// <summary>
 /// Holds one client group: its settings, its items keyed by server handle, and the polling and

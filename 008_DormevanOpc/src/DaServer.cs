@@ -1,6 +1,3 @@
-using TorteBex.Library;
-using SoftTech.Diagnostics;
-
 namespace Dormevan.Opc
 {
 	/// <summary>

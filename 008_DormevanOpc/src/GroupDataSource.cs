@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TorteBex.Library;
-using SoftTech;
 using System.Collections;
 
 namespace Dormevan.Opc

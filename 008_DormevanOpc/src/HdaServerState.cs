@@ -200,6 +200,7 @@ namespace Dormevan.Opc {
 		}
 
 		Dictionary<HdaItemAdvising, DateTime> answerWaitingQueue = new Dictionary<HdaItemAdvising, DateTime>();
+		Dictionary<HdaItemAdvising, DateTime> lastReadTimes = new Dictionary<HdaItemAdvising, DateTime>();
 		static readonly TimeSpan AdviseReCheck = TimeSpan.FromSeconds(1);
 		static readonly DateTime WorldEndTime = new DateTime(2100, 1, 1);
 
@@ -207,11 +208,11 @@ namespace Dormevan.Opc {
 			lock (answerWaitingQueue) {
 				if (answerWaitingQueue.FindValue(advising) != null)
 					return;
-				var timeSinceLastCheck = DateTime.UtcNow - answerWaitingQueue.FindValue(advising);
+				var timeSinceLastCheck = DateTime.UtcNow - (lastReadTimes.FindValue(advising) ?? DateTime.MinValue);
 				if (timeSinceLastCheck > AdviseReCheck) {
 					// Marks the read as pending. The entry is removed when the callback arrives or
 					// the call throws.
-					answerWaitingQueue[advising] = DateTime.UtcNow;
+					lastReadTimes[advising] = answerWaitingQueue[advising] = DateTime.UtcNow;
 					try {
 						dataSource.AsyncReadHistory(
 							advising.ItemHandle
@@ -287,6 +288,7 @@ namespace Dormevan.Opc {
 				if (ares != null) {
 					sendQueue.Remove(ares);
 					answerWaitingQueue.Remove(ares);
+					lastReadTimes.Remove(ares);
 				}
 			}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using IEnumConnections = System.Runtime.InteropServices.ComTypes.IEnumConnections;
 
 namespace Dormevan.Opc;
 
@@ -106,6 +107,12 @@ public enum OpcProperty
     LoInstrumentRange = 105,
     ContactCloseLabel = 106,
     ContactOpenLabel = 107,
+    // Имена по спецификации OPC DA (так их читают OpcProperties и 009)
+    DATA_TYPE = CanonicalDataType,
+    EU_TYPE = 7,
+    EU_INFO = 8,
+    EU_UNITS = Unit,
+    DESCRIPTION = Description,
 }
 
 /// <summary>
@@ -137,7 +144,31 @@ public enum OpcQuality : short
     GoodLow = Good | 0x1, // 0xC1
     GoodHigh = Good | 0x2, // 0xC2
     GoodConstant = Good | 0x3, // 0xC3
-    LocalOverride = 0xD8
+    LocalOverride = 0xD8,
+    // Имена, под которыми качество читают 004 и 009 (OPC DA), значения те же
+    BadConfigurationError = ConfigError,
+    BadOutOfService = OutOfService,
+    MASTER_QUALITY = 0xFC,
+    GOOD = Good,
+    BAD = Bad,
+    UNCERTAIN = Uncertain,
+    LOCAL_OVERRIDE = LocalOverride,
+    SUB_NORMAL = SubNormal,
+    SENSOR_CAL = SensorCal,
+    EGU_EXCEEDED = EguExceeded,
+    LAST_USABLE = LastUsable,
+    CONFIG_ERROR = ConfigError,
+    NOT_CONNECTED = NotConnected,
+    COMM_FAILURE = CommFailure,
+    DEVICE_FAILURE = DeviceFailure,
+    SENSOR_FAILURE = SensorFailure,
+    LAST_KNOWN = LastKnown,
+    OUT_OF_SERVICE = OutOfService,
+    WAITING_FOR_INITIAL_DATA = 0x20,
+    LIMIT_MASK = 0x3,
+    LIMIT_LOW = 0x1,
+    LIMIT_HIGH = 0x2,
+    LIMIT_CONST = 0x3,
 }
 
 #region Реализация COM-объектов

@@ -38,7 +38,10 @@ namespace Dormevan.AtModem
     [ReflectionHlp.EnumDisplayName("Перезапускается")]
     Restarting,
     [ReflectionHlp.EnumDisplayName("Ошибка")]
-    Error
+    Error,
+    // Other names read in Modem.cs for the same states.
+    Connected = Communicating,
+    CommandMode = Idle
   }
 
   [ReflectionHlp.EnumDisplayName("Ошибка модема")]

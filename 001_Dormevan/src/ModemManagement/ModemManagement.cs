@@ -105,16 +105,23 @@ namespace Dormevan.ModemManagement
 			else 
 			    return s;
 		}
+		private bool IsSamePort(ModemInfo modem, ServerInfo server, string portName)
+		{
+			return modem.ServerInfo.Host == server.Host && modem.ServerInfo.Port == server.Port && PortNameToLinux(modem.PortName) == PortNameToLinux(portName);
+		}
 		public void SetModems(IEnumerable<IModemInfo> modems)
 		{
 			TraceHlp2.AddMessage("ModemManager: SetModems({0})", modems.Count());
-			// The query is lazy; the foreach below runs it again, creating fresh ModemInfo objects
-			// distinct from those stored in this.modems.
+			// The id is built from the port name as it is saved, so it stays the same after a reload.
+			// Consumer, settings, diagnostics and capture carry over from the pool's entry for the
+			// same port.
+			var oldModems = this.modems;
 			var newModems = modems.Select(persistModem =>
 				{
+					var oldModem = oldModems.FirstOrDefault(m => IsSamePort(m, persistModem.ServerInfo, persistModem.PortName));
 					var modemInfo = new ModemInfo
 					{
-						ModemId = ModemInfoHlp.GetModemId(persistModem.ServerInfo.Host, persistModem.ServerInfo.Port, persistModem.PortName),
+						ModemId = ModemInfoHlp.GetModemId(persistModem.ServerInfo.Host, persistModem.ServerInfo.Port, PortNameToLinux(persistModem.PortName)),
 						ServerInfo = new ServerInfo
 						{
 							Host = persistModem.ServerInfo.Host,
@@ -125,12 +132,16 @@ namespace Dormevan.ModemManagement
 						InitString = persistModem.InitString,
 						UsageKind = persistModem.UsageKind,
 						SelfPhoneNumber = persistModem.SelfPhoneNumber,
-						ConsumerInfo = new ConsumerInfo()
+						ConsumerInfo = oldModem?.ConsumerInfo ?? new ConsumerInfo(),
+						Settings = oldModem?.Settings,
+						Diagnostics = oldModem?.Diagnostics ?? new ModemDiagnosticsInfo(),
+						IsCaptured = oldModem?.IsCaptured ?? false
 					};
 					return modemInfo;
-				});
+				}).ToArray();
 
-			this.modems = newModems.ToArray();
+			lock (locker)
+				this.modems = newModems;
 
 			// Modems are grouped by host and port so that each server appears once in the saved
 			// configuration; the existing Consumers list is kept.
@@ -151,7 +162,7 @@ namespace Dormevan.ModemManagement
 			{
 				var server = new Server { Host = kv.Key.Item1, Port = kv.Key.Item2 };
 				server.Modems = kv.Value.Select(m => new Modem { Port = m.PortName, SimId = m.SimId, Phone = m.SelfPhoneNumber, 
-					InitString = m.InitString, Kind = m.UsageKind }).ToArray();
+					InitString = m.InitString, Kind = m.UsageKind, Consumer = m.ConsumerInfo.Name, Settings = m.Settings }).ToArray();
 
 				servers.Add(server);
 			}
@@ -182,6 +193,7 @@ namespace Dormevan.ModemManagement
 				UsageKind = info.UsageKind,
 				SelfPhoneNumber = info.SelfPhoneNumber,
 				ConsumerInfo = info.ConsumerInfo,
+				Settings = info.Settings,
 				IsCaptured = info.IsCaptured,
 				IsCaptureRequested = info.IsCaptureRequested,
 				Diagnostics = info.Diagnostics
@@ -280,9 +292,12 @@ namespace Dormevan.ModemManagement
 			lock (locker)
 			{
 				modem.IsCaptured = false;
-				// Pulse wakes a single waiter; it re-checks the pool itself and goes back to
+				// SetModems may have put a new entry for this port in the pool meanwhile.
+				foreach (var m in modems.Where(x => IsSamePort(x, modem.ServerInfo, modem.PortName)))
+					m.IsCaptured = false;
+				// PulseAll wakes every waiter; each re-checks the pool itself and goes back to
 				// waiting if the freed modem does not match its consumer or kind.
-				Monitor.Pulse(locker);
+				Monitor.PulseAll(locker);
 			}
 			TraceHlp2.Write("Отпущен модем {0}, hash={1} (managerHash={2})", modem.DisplayString(), modem.GetHashCode(), GetHashCode());
 		}

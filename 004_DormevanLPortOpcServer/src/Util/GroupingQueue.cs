@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using TorteBex.Library;
 using Dormevan.Opc.Util;
 using System.IO;
-using SystemHlp = TorteBex.Library.SystemHlp;
 using System.Linq;
 using System;
 using System.Threading;

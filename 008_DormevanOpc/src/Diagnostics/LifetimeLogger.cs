@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Xml;
 using TorteBex.Library;
-using SoftTech.Diagnostics;
 using SoftTech.Diagnostics.Logging;
 
 namespace Dormevan.Opc.Diagnostics;

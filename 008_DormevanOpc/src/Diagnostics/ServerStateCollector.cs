@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using SoftTech.Diagnostics;
 
 namespace Dormevan.Opc.Diagnostics;
 

@@ -23,7 +23,7 @@ namespace Dormevan.Ui.Pages;
 /// </summary>
 [Authorize]
 [Route("/")]
-public partial class OpcStatePage : IDisposable
+public partial class ViewsOfPorts : IDisposable
 {
     /// <summary>
     /// Изменчивый список информации о com-портах

@@ -15,9 +15,9 @@ namespace Dormevan.SerialPortService.Interface
     //Сам COM-порт, которым мы управляем.
     private readonly SerialPort port;
     /// <summary>
-    /// Stays null when the two-argument constructor is used; this class never writes to it itself.
+    /// An empty record when the two-argument constructor is used; this class never writes to it itself.
     /// </summary>
-    public ModemDiagnosticsInfo Diagnostics { get; set; }
+    public ModemDiagnosticsInfo Diagnostics { get; set; } = new ModemDiagnosticsInfo();
 
     /// <summary>
     /// Инициализирует объект класса <see cref="ExtendedSerialPort"/>.
@@ -31,7 +31,7 @@ namespace Dormevan.SerialPortService.Interface
 
     public ExtendedSerialPort(string portName, int baudRate, ModemDiagnosticsInfo diagnostics) : this(portName, baudRate)
     {
-      Diagnostics = diagnostics;
+      Diagnostics = diagnostics ?? Diagnostics;
     }
 
     public void Dispose()

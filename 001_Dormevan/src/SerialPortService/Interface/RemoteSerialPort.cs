@@ -106,7 +106,7 @@ namespace Dormevan.SerialPortService.Interface
 
     public RemoteSerialPort(string host, int port, string portName, int baudRate, ModemDiagnosticsInfo diagnostics)
     {
-      Diagnostics = diagnostics;
+      Diagnostics = diagnostics = diagnostics ?? new ModemDiagnosticsInfo();
       client = new UnetClient(host, port);
       serverHost = host;
       serverPort = port;
@@ -120,7 +120,6 @@ namespace Dormevan.SerialPortService.Interface
     public void Dispose()
     {
       TraceHlp2.AddMessage("Disposing");
-      // Diagnostics must be non-null here and in Open and Close, or these lines throw.
       Diagnostics.ModemDeviceInfo = $"{DateTime.Now.ToString("T")}: Отключен";
       client.Dispose();
     }

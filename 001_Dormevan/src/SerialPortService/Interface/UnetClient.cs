@@ -198,13 +198,15 @@ namespace Dormevan.SerialPortService.Interface
             throw new Exception("Remote serial unexpectedly disconnected");
           }
         }
-        catch (IOException)
+        catch (IOException e)
         {
           // Timeouts are retried up to four times, and only while ReadTimeout is 5000 ms or less;
-          // with a longer timeout the first one is rethrown.
+          // with a longer timeout the first one is rethrown, a timeout as TimeoutException.
           if (i >= 3 || ReadTimeout > 5000) //при таймаутах повторяем чтение несколько раз,
             //чтобы из-за плохой сети совсем все не уронить
           {
+            if (e.InnerException is SocketException se && se.SocketErrorCode == SocketError.TimedOut)
+              throw new TimeoutException(e.Message, e);
             throw;
           }
         }

@@ -6,7 +6,7 @@ namespace TorteBex.Library
     /// Методы расширения для работы с .Net-коллекциями.
     /// </summary>
 	[ToLibrary("TorteBex.Library.3")]
-	static internal class CollectionHlp3
+	public static partial class CollectionHlp3
     {
         /// <summary>
         /// Преобразует null в Dictionary.Empty

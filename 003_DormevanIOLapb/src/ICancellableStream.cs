@@ -1,0 +1,9 @@
+namespace Dormevan.IO.Lapb
+{
+	/// <summary>
+	/// Marks a stream whose BeginRead returns an ICancellableAsyncResult.
+	/// </summary>
+	public interface ICancellableStream
+	{
+	}
+}
