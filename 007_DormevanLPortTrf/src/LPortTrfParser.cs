@@ -5,8 +5,8 @@
  *   0 u32 DeviceId | 4 u16 ConfigId | 6 u32 TimeStamp | 10 u8 CommandId | 11 u8 флаги | 12 u16 длина данных | 14 данные
  *   флаги: 1 - последний пакет ответа (IsLast), 2 - SOS (послан прибором сам), 4 - ошибка (данные - текст ошибки).
  *   Ответ - пакеты с той же командой до пакета с флагом 1; данные большого ответа делятся на пакеты где угодно и склеиваются.
- *   Запрос с ненулевыми DeviceId/ConfigId прибор с другими идентификаторами молча игнорирует; ответ повторяет идентификаторы
- *   прибора (на SET_DEVICEID - уже новый ConfigId). GETCFG_* и GETCFG_DATAORDER посылаются с нулевыми идентификаторами.
+ *   Прибор молча игнорирует запрос, ненулевой DeviceId или ConfigId которого не равен его собственному; ответ несет
+ *   идентификаторы прибора (на SET_DEVICEID - уже новый ConfigId). GETCFG_* посылаются с нулевыми идентификаторами.
  *   SOS: данные как у READ_DATA (текущие значения) или READ_JOURNAL (журналы) с флагом 2.
  *
  * Данные запросов:
@@ -23,6 +23,7 @@
  *     если есть данные HDA: u32 период статистики в секундах, u8 агрегаты (1 Total, 2 Float, 4 Mean, 8 StdDev, 16 Max,
  *       32 MaxTime, 64 Min, 128 MinTime), u8 k + k событий [u8 флаги (1 TotalTime, 2 Counter, 4 LocalTime), u8 уровень],
  *     u16 n + n байт значений свойств в порядке свойств шаблона (по их типам, как TrfReader.Read).
+ *     Какие HDA-агрегаты есть у элемента, следует из этих полей (TItemsExc.Item); журнал элемента 1 - системный.
  *   GETCFG_DATAORDER: u16 id элементов - порядок текущих значений в READ_DATA.
  *   READ_DATA: значения элементов с текущим значением в порядке GETCFG_DATAORDER, каждое по своему типу (TrfReader.Read).
  *   READ_STATISTIC: [u16 itemId, u16 n, n байт записей StatisticRecord]; READ_JOURNAL: [u16 itemId, u16 n, записи JournalRecord].
@@ -143,15 +144,10 @@ namespace Dormevan.LPort.Trf
 			return result.Length > 0 ? result.ToArray() : null;
 		}
 
-		public static byte[] ReadPacket(Stream stream, out Exception error, out bool isSos)
-		{
-			isSos = false;
-			return ReadPacket(stream, out error, ref isSos);
-		}
-
 		public static byte[] ReadPacket(Stream stream, out bool isSos)
 		{
-			var result = ReadPacket(stream, out Exception error, out isSos);
+			isSos = false;
+			var result = ReadPacket(stream, out Exception error, ref isSos);
 			if (error != null)
 				throw error;
 			return result;
@@ -365,9 +361,18 @@ namespace Dormevan.LPort.Trf
 					continue;
 				}
 				foreach (var aggregate in AggregateSupport.AggregateDescriptions.Select(d => d.Id).Where(a => AggregateSupport.IsJournalAggregate(a) && item.IsJournalAggregateCalculate(a)))
-					foreach (var record in journal.Records)
-						records.Add(new HdaRecord(LPortTrfConfigTreeGenerator.MakeHdaItemId(item.Id, aggregate), record.Time,
-							LPortTrfValueConverter.ConvertHdaItemValue(item, aggregate, record.GetAggregateValue(aggregate, item, deviceConfig))));
+				{
+					// агрегат, который не вычислить (например, нет свойств-пределов), не мешает остальным
+					try
+					{
+						records.AddRange(journal.Records.Select(record => new HdaRecord(LPortTrfConfigTreeGenerator.MakeHdaItemId(item.Id, aggregate), record.Time,
+							LPortTrfValueConverter.ConvertHdaItemValue(item, aggregate, record.GetAggregateValue(aggregate, item, deviceConfig)))).ToList());
+					}
+					catch (Exception ex)
+					{
+						TraceHlp2.WriteException(new Exception($"Не удалось разобрать журнал {LPortTrfConfigTreeGenerator.MakeHdaItemId(item.Id, aggregate)}", ex));
+					}
+				}
 			}
 			return records.ToArray();
 		}

@@ -168,7 +168,7 @@ namespace Dormevan.LPort.Trf
 					item.Template = templates.Find(item.TemplateId)
 						?? throw new Exception($"Элемент {item.Id} '{item.Name}' ссылается на неизвестный шаблон {item.TemplateId}");
 					using var propertyReader = new BinaryReader(new MemoryStream(propertyBytes));
-					item.PropertyValues = item.Template.Properties.Select(p => ReadPropertyValue(propertyReader, p)).ToArray();
+					item.PropertyValues = item.Template.Properties.Select(p => Item.ReadPropertyValue(propertyReader, p)).ToArray();
 				}
 				items[i] = item;
 			}

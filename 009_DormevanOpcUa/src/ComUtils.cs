@@ -80,7 +80,7 @@ namespace Dormevan.Opc.Ua {
     public static StatusCode GetHdaQualityCode(OpcQuality quality) {
       // Only the low 16 bits, which carry the DA quality, are kept. For example, 0x000400C0
       // becomes 0x00C0 (GOOD).
-      return GetQualityCode((OpcQuality)(short)(quality & (OpcQuality)0xFFFF));
+      return GetQualityCode((OpcQuality)(short)(quality & unchecked((OpcQuality)0xFFFF)));
     }
 
     // Returns the UA DataType id that corresponds to the VT type.

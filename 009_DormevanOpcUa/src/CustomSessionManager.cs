@@ -1,7 +1,7 @@
 namespace Dormevan.Opc.Ua;
 
-using Opc.Ua;
-using Opc.Ua.Server;
+using global::Opc.Ua;
+using global::Opc.Ua.Server;
 
 using TorteBex.Library;
 using System.Security.Authentication.ExtendedProtection;

@@ -9,6 +9,7 @@ using Opc.Ua.Security.Certificates;
 using System.Net.Sockets;
 using System.Linq;
 using Opc.Ua.Server;
+using Dormevan.LPort.OpcServer;
 
 namespace Dormevan.Opc.Ua;
 

@@ -226,7 +226,7 @@ namespace Dormevan.IO.Lapb.Internal
 				log.log("LAPB(%s): RX frame for address %d\n", token, skb.addr);
 				return ResultCode.LAPB_BADTOKEN;
 			}
-			log.log("LAPB(%s): S%d RX %s(%d) S%d R%d\n", token, (int)parms.state, frame.type, (int)frame.pf, frame.ns, frame.nr);
+			log.log("LAPB(%s): S%d RX %02x %d bytes\n", token, (int)parms.state, frame.control[0], skb.getLen());
 			if (frame.type == FrameType.LAPB_XID)
 			{
 				upper.onXid(handle, skb.head, skb.getData(), skb.getLen());

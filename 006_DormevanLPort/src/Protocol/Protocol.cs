@@ -234,7 +234,11 @@ namespace Dormevan.LPort.Protocol
 
 		[XmlAttribute("kind")]
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public string Kind_ForXml { get { return Kind.ToString().Replace('_', '-'); } set { Kind = (ItemKind)Enum.Parse(typeof(ItemKind), value.Replace('-', '_')); } }
+		public string Kind_ForXml { get { return KindXmlNames[(int)Kind]; } set { Kind = (ItemKind)Enum.Parse(typeof(ItemKind), value.Replace('-', '_')); } }
+
+		// у значений перечислений несколько имен: в XML пишутся эти
+		private static readonly string[] KindXmlNames = { "none", "da", "hda", "hda-raw", "property" };
+		private static readonly string[] OperationXmlNames = { "da", "hda", "write_da", "write_hda" };
 
 		private bool _IsWritable;
 
@@ -252,7 +256,7 @@ namespace Dormevan.LPort.Protocol
 
 		[XmlAttribute("ops")]
 		[EditorBrowsable(EditorBrowsableState.Never)]
-		public string Operations_ForXml { get { return Operations != ItemOperation.none ? Operations.ToString() : null; } set { Operations = string.IsNullOrEmpty(value) ? ItemOperation.none : (ItemOperation)Enum.Parse(typeof(ItemOperation), value); } }
+		public string Operations_ForXml { get { return Operations != ItemOperation.none ? string.Join(", ", OperationXmlNames.Where((name, bit) => ((int)Operations & (1 << bit)) != 0)) : null; } set { Operations = string.IsNullOrEmpty(value) ? ItemOperation.none : (ItemOperation)Enum.Parse(typeof(ItemOperation), value); } }
 
 		private int? _OpcPropertyId;
 
@@ -471,13 +475,24 @@ namespace Dormevan.LPort.Protocol
 
 	#region Параметры
 
+	/// <summary>
+	/// Строчные имена пишутся в XML (Item.Kind_ForXml); прочие - те же значения под именами 004/007.
+	/// </summary>
 	public enum ItemKind
 	{
 		none,
 		da,
 		hda,
 		hda_raw,
-		property
+		property,
+		None = none,
+		Da = da,
+		VeryCur = da,
+		Hda = hda,
+		HdaSub = hda,
+		CurHistory = hda,
+		XYSeries = hda_raw,
+		Property = property,
 	}
 
 	[Flags]
@@ -488,6 +503,12 @@ namespace Dormevan.LPort.Protocol
 		hda = 1 << 1,
 		write_da = 1 << 2,
 		write_hda = 1 << 3,
+		None = none,
+		Da = da,
+		Read = da,
+		ReadItemValue = da,
+		HistoryRead = hda,
+		Write = write_da,
 	}
 
 	public static class ValueTypes

@@ -51,7 +51,7 @@ public partial class LicensePage : IDisposable
         // failure.
         if (licenses == null)
         {
-            ToastService.ShowError("Ошибка при получении модемов с сервера.", "Ошибка");
+            ToastService.ShowError("Ошибка при получении модемов с сервера.");
             return;
         }
         

@@ -164,12 +164,12 @@ public class ModemManagerPage : ComponentBase, IDisposable
         _currentSortAttributes = args;
         // The arguments are kept even when the order is None, but then refreshes fall back to the
         // unsorted list.
-        _isSorting = args.SortOrder != ModemsTableComponents.SortModemsTable.SortOrder.None;
+        _isSorting = args.SortOrder != Data.Enums.SortOrder.Not;
 
         // When fetching fails, the previous list stays on screen and only a notification is shown.
         if (modems == null)
         {
-            ToastService.ShowError("Ошибка при получении модемов с сервера.", "Ошибка");
+            ToastService.ShowError("Ошибка при получении модемов с сервера.");
             return;
         }
 
@@ -184,7 +184,7 @@ public class ModemManagerPage : ComponentBase, IDisposable
 
         if (modems == null)
         {
-            ToastService.ShowError("Ошибка при получении модемов с сервера.", "Ошибка");
+            ToastService.ShowError("Ошибка при получении модемов с сервера.");
             return;
         }
 

@@ -201,12 +201,12 @@ public partial class ViewsOfPorts : IDisposable
         _currentSortAttributes = args;
         // Remember the sort even when the request fails, so the next timer tick retries with the
         // same order.
-        _isSorting = args.SortOrder is not ComponentsSD.SortOrder.NoSort;
+        _isSorting = args.SortOrder is not Data.Enums.SortOrder.Not;
         // On a null result the current rows and metadata are kept and only an error toast is
         // shown.
         if (deviceViewModels is null)
         {
-            ToastService.ShowError("Ошибка при получении устройств с сервера.", "Ошибка");
+            ToastService.ShowError("Ошибка при получении устройств с сервера.");
             return;
         }
 
@@ -299,7 +299,7 @@ public partial class ViewsOfPorts : IDisposable
 
         if (deviceViewModels is null)
         {
-            ToastService.ShowError("Ошибка при получении устройств с сервера.", "Ошибка");
+            ToastService.ShowError("Ошибка при получении устройств с сервера.");
             return;
         }
 

@@ -22,10 +22,7 @@ public class DeviceConfigurationService : IDeviceConfigurationService
 
     public IEnumerable<DeviceConfigurationViewModel> GetDeviceConfiguration(Guid deviceId, ConfigurationParameters configParameters)
     {
-        var config = _opcServerConfigurator.GetDeviceConfig(deviceId);
-        if (config == null)
-            return Enumerable.Empty<DeviceConfigurationViewModel>();
-        return _xmlParserService.ParseXmlToDevices(config.Elements())
+        return _xmlParserService.ParseXmlToDevices(_opcServerConfigurator.GetDeviceConfig(deviceId).Elements())
             .SearchConfigurationByFilter(configParameters.FilterText)
             .FilterConfigurationByPropertiesChecked(configParameters.IsPropertiesHidden)
             .FilterConfigurationByServiceShowedChecked(configParameters.IsServiceInformationShowed);

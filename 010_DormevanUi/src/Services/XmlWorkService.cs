@@ -23,7 +23,7 @@ public class XmlWorkService
         {
             var xDocument = await GetXmlDocumentAsync(documentPath);
             // A null item yields a null entry, which XElement ignores when adding content.
-            var elements = serializedElements.Select(serEl => serEl == null ? null : serEl.SerializeObjectToXml()).ToList();
+            var elements = serializedElements.Select(serEl => serEl == null ? null : serEl.SerializeObjectToXml<T>()).ToList();
             // An empty list is refused, so the last record under the root can never be removed by
             // saving.
             if (!elements.Any())

@@ -1,9 +1,9 @@
 using FluentValidation;
-using Dormevan.Ui.ViewModels;
+using Dormevan.Ui.ViewModels.SettingsViewModel;
 
 namespace Dormevan.Ui.Validators;
 
-public class CommonSettingsValidator : AbstractValidator<SettingsViewModel.CommonSettingsViewModel>
+public class CommonSettingsValidator : AbstractValidator<CommonSettingsViewModel>
 {
     public CommonSettingsValidator()
     {

@@ -343,7 +343,7 @@ namespace Dormevan.Ui.Components.AdminPageComponents
             }
             catch (InvalidOperationException )
             {
-                ToastService.ShowError("Произошла ошибка при изменении данных пользователя", "Ошибка");
+                ToastService.ShowError("Произошла ошибка при изменении данных пользователя");
             }
         }
 
@@ -370,11 +370,11 @@ namespace Dormevan.Ui.Components.AdminPageComponents
             }
             catch (UserNameExistException )
             {
-                ToastService.ShowError("Пользователь с указанным именем существует", "");
+                ToastService.ShowError("Пользователь с указанным именем существует");
             }
             catch (InvalidOperationException)
             {
-                ToastService.ShowError("Произошла ошибка при создании пользователя", "Ошибка");
+                ToastService.ShowError("Произошла ошибка при создании пользователя");
             }
         }
 
@@ -404,7 +404,7 @@ namespace Dormevan.Ui.Components.AdminPageComponents
                 }
                 catch (InvalidOperationException)
                 {
-                    ToastService.ShowError("Произошла ошибка при удалении пользователя", "Ошибка");
+                    ToastService.ShowError("Произошла ошибка при удалении пользователя");
                 }
             }
         }

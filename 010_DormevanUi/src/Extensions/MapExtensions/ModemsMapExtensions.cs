@@ -25,11 +25,11 @@ public static class ModemsMapExtensions
     public static IModemInfo MapAddedModemToServerModem(this EditedModem modem)
     {
         var serverModem = new ModelModem(
-            Host: modem.Host,
-            Port: modem.Port,
-            Name: modem.Name,
-            InitString: modem.InitString, 
-            UsageKind: ModemKindToUsageKind(modem.UsageKind));
+            host: modem.Host,
+            port: modem.Port,
+            name: modem.Name,
+            init: modem.InitString, 
+            kind: ModemKindToUsageKind(modem.UsageKind));
 
         return serverModem;
     }
@@ -51,14 +51,14 @@ public static class ModemsMapExtensions
         return mod;
     }
     
-    public static ModemUsageKind ModemKindToUsageKind(ModemKind k)
+    public static ModemUsageKind ModemKindToUsageKind(this ModemKind k)
     {
         return k switch
         {
-            ModemKind.Опрос => ModemUsageKind.Инициатор,
-            ModemKind.Прием => ModemUsageKind.Приёмник,
-            ModemKind.Универсальный => ModemUsageKind.Универсальный,
-            _ => ModemUsageKind.НеОпределен
+            ModemKind.Опрос => ModemUsageKind.Polling,
+            ModemKind.Прием => ModemUsageKind.Listening,
+            ModemKind.Универсальный => ModemUsageKind.PollingOrListening,
+            _ => ModemUsageKind.None
         };
     }
 
@@ -66,9 +66,9 @@ public static class ModemsMapExtensions
     {
         return k switch
         {
-            ModemUsageKind.Инициатор => ModemKind.Опрос,
-            ModemUsageKind.Приёмник => ModemKind.Прием,
-            ModemUsageKind.Универсальный => ModemKind.Универсальный,
+            ModemUsageKind.Polling => ModemKind.Опрос,
+            ModemUsageKind.Listening => ModemKind.Прием,
+            ModemUsageKind.PollingOrListening => ModemKind.Универсальный,
             _ => ModemKind.Опрос
         };
     }
@@ -88,10 +88,10 @@ public static class ModemsMapExtensions
     {
         string text = modem.UsageKind switch
         {
-            ModemUsageKind.НеОпределен => string.Empty,
-            ModemUsageKind.Инициатор => "Опрос",
-            ModemUsageKind.Приёмник => "Прием",
-            ModemUsageKind.Универсальный => "Универсальный",
+            ModemUsageKind.None => string.Empty,
+            ModemUsageKind.Polling => "Опрос",
+            ModemUsageKind.Listening => "Прием",
+            ModemUsageKind.PollingOrListening => "Универсальный",
             _ => string.Empty
         };
 

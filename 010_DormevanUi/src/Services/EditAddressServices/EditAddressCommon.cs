@@ -1,6 +1,6 @@
 namespace Dormevan.Ui.Services.EditAddressServices
 {
-    using Dormevan.Ui.Data;
+    using DeviceAddressSchemes = Dormevan.Ui.Data.DeviceAddressSchemes;
 
     /// <summary>
     /// Класс <see cref="EditAddressCommon"/>, который отвечает за редакцию общих параметров адреса

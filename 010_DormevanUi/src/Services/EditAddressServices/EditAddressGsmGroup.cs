@@ -4,7 +4,7 @@ namespace Dormevan.Ui.Services.EditAddressServices
     using Dormevan.Ui.Data.Enums;
     using Dormevan.Ui.Services.Interfaces.EditAddressInterfaces;
     using Dormevan.Ui.ViewModels;
-    using Dormevan.Ui.Data;
+    using DeviceAddressSchemes = Dormevan.Ui.Data.DeviceAddressSchemes;
 
     /// <summary>
     /// Класс <see cref="EditAddressGsmGroup"/>, который отвечает за обработку GSM-групп на странице редактирования телеметрии.

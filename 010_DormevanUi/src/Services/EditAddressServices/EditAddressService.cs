@@ -1,4 +1,4 @@
-using Dormevan.Ui.Data;
+using DeviceAddressSchemes = Dormevan.Ui.Data.DeviceAddressSchemes;
 using Dormevan.Ui.Data.Enums;
 using Dormevan.Ui.Services.Interfaces.EditAddressInterfaces;
 using Dormevan.Ui.ViewModels;

@@ -33,7 +33,7 @@ namespace Dormevan.Ui.ViewModels.OpcStateViewModels
     {
         public int DeviceNumber { get; }
         public ILPortDevice PortDevice { get; }
-        public CommunicationQuality CommunicationQuality { get; }
+        public CommunicationQuality? CommunicationQuality { get; }
 
         public TableDeviceViewModel(int deviceNumber, ILPortDevice portDevice, CommunicationQuality communicationQuality)
         {

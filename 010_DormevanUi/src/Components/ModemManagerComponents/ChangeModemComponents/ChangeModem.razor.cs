@@ -59,17 +59,17 @@ public partial class ChangeModem
 
                 // Shown on both the add and the update path, and only when the service call
                 // returned without throwing.
-                ToastService.ShowSuccess("Модем добавлен", "Успех");
+                ToastService.ShowSuccess("Модем добавлен");
                 AddWindowCloseCallback.InvokeAsync();
             });
         }
         catch (InvalidOperationException)
         {
-            ToastService.ShowError("Произошла ошибка при добавлении модема на сервер. Попробуте позднее", "Ошибка");
+            ToastService.ShowError("Произошла ошибка при добавлении модема на сервер. Попробуте позднее");
         }
         catch (ArgumentNullException)
         {
-            ToastService.ShowError("Произошла ошибка при добавлении модема на сервер. Попробуте позднее", "Ошибка");
+            ToastService.ShowError("Произошла ошибка при добавлении модема на сервер. Попробуте позднее");
         }
     }
 }

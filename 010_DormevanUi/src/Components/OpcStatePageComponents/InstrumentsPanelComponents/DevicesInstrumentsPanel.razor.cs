@@ -2,7 +2,6 @@ using Blazored.Toast.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
-using Dormevan.Ui.Constants;
 using Dormevan.Ui.Data.Exceptions;
 using Dormevan.Ui.Data.Interfaces.ViewServices;
 using Dormevan.Ui.Shared.InsrumentsPanel;
@@ -252,12 +251,12 @@ public class DevicesInstrumentsPanel : ComponentBase, IDisposable
         try
         {
             PortDevicesViewService.SaveDevices();
-            ToastService.ShowSuccess("Устройства сохранены", "Успех");
+            ToastService.ShowSuccess("Устройства сохранены");
             await SaveButtonClickedCallback.InvokeAsync();
         }
         catch (DevicesNotSavedException)
         {
-            ToastService.ShowError("Произошла ошибка при сохранении устройств на сервер. \nПопробуйте позднее", "Ошибка");
+            ToastService.ShowError("Произошла ошибка при сохранении устройств на сервер. \nПопробуйте позднее");
         }
     }
 

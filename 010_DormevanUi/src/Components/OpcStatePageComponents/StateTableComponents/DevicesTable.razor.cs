@@ -230,10 +230,10 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
         /// Returns null when there is no quality data or no calls yet, so the cell stays empty;
         /// once at least one call has happened an empty error shows as "OK".
         /// </summary>
-        private string GetLastErrorText(ILPortDevice context, CommunicationQuality quality)
+        private string GetLastErrorText(ILPortDevice context, CommunicationQuality? quality)
         {
             var result = (string?)context.LastError;
-            if (quality is not null && quality.TotalCallsCount > 0)
+            if (quality is not null && quality.Value.TotalCallsCount > 0)
             {
                 if (!string.IsNullOrEmpty(result))
                 {
@@ -251,9 +251,9 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
             var status = context.Status;
             return (status switch
             {
-                CommunicationStatus.Request => (context.QueuePosition + 1).ToString(),
-                CommunicationStatus.Connect => "Соединение",
-                CommunicationStatus.DataExchange => "Передача данных",
+                CommunicationStatus.Queued => (context.QueuePosition + 1).ToString(),
+                CommunicationStatus.Connecting => "Соединение",
+                CommunicationStatus.Communicating => "Передача данных",
                 _ => string.Empty
             })!;
         }

@@ -95,7 +95,7 @@ namespace Dormevan.Ui.Components.SettingsPageComponents.CommonSettings
                 ));
                 __builder2.AddAttribute(29, "Footer", (RenderFragment)((__builder3) =>
                 {
-                    __builder3.OpenComponent<global::Dormevan.Ui.Components.SettingsPageComponents.CommonSettings.SettingsButtons>(30);
+                    __builder3.OpenComponent<global::Dormevan.Ui.Components.SettingsPageComponents.SettingsButtons>(30);
                     __builder3.AddAttribute(31, "ReverseButtonClickedCallback", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, new Action(ReverseSettings))));
                     __builder3.CloseComponent();
                 }

@@ -1,4 +1,3 @@
-using TorteBex.Library.OpcServer.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -6,9 +5,7 @@ using Dormevan.Ui.Data;
 using Dormevan.Ui.Data.Enums;
 using Dormevan.Ui.Data.EventsArgs;
 using Dormevan.Ui.Data.Interfaces.ViewServices;
-using Dormevan.Ui.Shared.ContextMenu;
 using Dormevan.Ui.StateServices;
-using Dormevan.Ui.Utilities;
 using Dormevan.Ui.ViewModels.OpcStateViewModels;
 
 namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents.DevicesTableBodyComponents;

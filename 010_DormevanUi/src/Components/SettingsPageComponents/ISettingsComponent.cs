@@ -1,0 +1,11 @@
+namespace Dormevan.Ui.Components.SettingsPageComponents;
+
+/// <summary>
+/// A settings tab: reads the settings, saves them and returns them to the saved state.
+/// </summary>
+public interface ISettingsComponent
+{
+    void GetSettings();
+    void SaveSettings();
+    void ReverseSettings();
+}
