@@ -137,6 +137,13 @@ namespace Dormevan.LPort.OpcServer
                 case "file-trf":
                     return CreateChannelFileTrf(urlString, serviceProvider);
 
+                case "http-trf":
+                case "https-trf":
+                    // Default ports 80 and 443.
+                    bool isHttps = requestUri.Scheme == "https-trf";
+                    return new LPortChannelTrf(null, new LPortTrfBridge(new HttpTrfProtocol(requestUri.Host,
+                        requestUri.IsDefaultPort ? (isHttps ? 443 : 80) : requestUri.Port, UseHttpCompression, isHttps, null), serviceProvider));
+
                 case "opc.tcp":
                     // 4840 is used when the address gives no port.
                     return new TrfOpcUaClient(requestUri.Host, requestUri.IsDefaultPort ? 4840 : requestUri.Port)

@@ -373,7 +373,7 @@ namespace Dormevan.LPort.OpcServer
 
 			// A failed capture is logged and treated as null, so the device is released without a
 			// session. Only ChannelProblemException marks the channel as bad.
-			using (var channelCaptureW = SafeCaptureChannel(channelPool).Wrap())
+			using (var channelCaptureW = DisposeWrapper.Wrap(SafeCaptureChannel(channelPool)))
 			{
 				var channelCapture = channelCaptureW.Value;
 				if (channelCapture == null)
@@ -994,7 +994,7 @@ namespace Dormevan.LPort.OpcServer
                 }
                 else
                 {
-					request.Executed(new COMException("", ResultCode.E_FAIL));
+					request.Executed(new COMException("", HResults.E_FAIL));
                 }
 				writeResultIndex++;
 			}
@@ -1398,7 +1398,7 @@ namespace Dormevan.LPort.OpcServer
 					}
 				}
 
-				tempData = LPortTrfParser.ReadPacket(lapbStream, out readException, out prevBitStuffingState);
+				tempData = LPortTrfParser.ReadPacket(lapbStream, out readException, ref prevBitStuffingState);
 			} while (readException == null);
 		}
 

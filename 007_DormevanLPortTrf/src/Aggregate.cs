@@ -64,3 +64,14 @@ namespace Dormevan.LPort.Trf
 		PulsarSystemJournal,
 	}
 }
+
+namespace Dormevan.LPort.Trf
+{
+	/// <summary>
+	/// Агрегаты журналов событий в нумерации стандартных шлюзов: журнал переходов состояний (SOS-журнал).
+	/// </summary>
+	public enum StandardAggregate
+	{
+		Gw2Event = Aggregate.JournalTransitionStates,
+	}
+}

@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Dormevan.Opc
 {
-  class DaGroup : ConnectionPointContainer
+  class DaGroup : ConnectionPointContainer, IOPCItemMgt, IOPCAsyncIO2
   {
     /// <summary>
     /// Lower bound for every group update rate; requested rates below it are raised.
@@ -19,6 +21,76 @@ namespace Dormevan.Opc
     {
       this.serverState = serverState;
       this.groupState = groupState;
+      RegisterInterface(typeof(IOPCDataCallback).GUID);
+    }
+
+    static int lastCancelId;
+
+    public void AddItems(int dwCount, OPCITEMDEF[] pItemArray, out IntPtr ppAddResults, out IntPtr ppErrors)
+    {
+      var dataSource = groupState.dataSource;
+      var errors = new int[dwCount];
+      int size = Marshal.SizeOf<OPCITEMRESULT>();
+      ppAddResults = Marshal.AllocCoTaskMem(dwCount * size);
+      for (int i = 0; i < dwCount; i++)
+      {
+        var result = new OPCITEMRESULT();
+        try
+        {
+          var def = pItemArray[i];
+          var itemHandle = dataSource.FindItem(def.szItemID);
+          if (itemHandle == null)
+            throw OpcExceptions.UnknownItemIdException(def.szItemID);
+          var browser = dataSource as IOpcBrowser;
+          result.vtCanonicalDataType = (short)(browser?.FindProperty(itemHandle, (int)OpcProperty.DATA_TYPE)?.Value ?? (short)0);
+          result.dwAccessRights = (int)(browser?.FindProperty(itemHandle, 5)?.Value ?? 0);
+          var item = new DaItem(groupState, def.hClient, def.szItemID, itemHandle, null) { RequestedDatatype = def.vtRequestedDataType };
+          result.hServer = groupState.AddServerItem(item);
+          if (dataSource.CanAdvise)
+            dataSource.Advise(itemHandle, item);
+          item.IsActive = def.bActive != 0;
+        }
+        catch (Exception e)
+        {
+          errors[i] = OpcHlp.GetHRForException(e);
+        }
+        Marshal.StructureToPtr(result, ppAddResults + i * size, false);
+      }
+      ppErrors = MarshalHlp.MarshalArray(errors);
+    }
+
+    public void Read(int dwCount, int[] phServer, int dwTransactionID, out int pdwCancelID, out IntPtr ppErrors)
+    {
+      var callback = GetCallback<IOPCDataCallback>();
+      var items = FindItems(dwCount, phServer, (item, i) => item, out ppErrors);
+      pdwCancelID = Interlocked.Increment(ref lastCancelId);
+      DaGroupState.EnqueueSequence(groupState.ReadSequence(items, values => FireDataCallback(dwTransactionID, OpKind.OnRead, callback, values)));
+    }
+
+    public void Write(int dwCount, int[] phServer, object[] pItemValues, int dwTransactionID, out int pdwCancelID, out IntPtr ppErrors)
+    {
+      var callback = GetCallback<IOPCDataCallback>();
+      var itemValues = FindItems(dwCount, phServer, (item, i) => new DaItemValue(item, pItemValues[i]), out ppErrors);
+      pdwCancelID = Interlocked.Increment(ref lastCancelId);
+      DaGroupState.EnqueueSequence(groupState.WriteSequence(dwTransactionID, itemValues, values => FireDataCallback(dwTransactionID, OpKind.OnWrite, callback, values)));
+    }
+
+    // Элементы по серверным хэндлам; неизвестный хэндл даёт OPC_E_INVALIDHANDLE в ppErrors.
+    List<T> FindItems<T>(int dwCount, int[] phServer, Func<DaItem, int, T> select, out IntPtr ppErrors)
+    {
+      var items = new List<T>();
+      var errors = new int[dwCount];
+      for (int i = 0; i < dwCount; i++)
+        try
+        {
+          items.Add(select(groupState.GetItemByServerHandle(phServer[i]), i));
+        }
+        catch (Exception e)
+        {
+          errors[i] = OpcHlp.GetHRForException(e);
+        }
+      ppErrors = MarshalHlp.MarshalArray(errors);
+      return items;
     }
 
     void TraceArgs(params object[] args)

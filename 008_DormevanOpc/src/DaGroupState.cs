@@ -24,7 +24,7 @@ public class DaGroupState
 	static AutoThread sequenceThread1 = new AutoThread("Рабочий поток 1", Run);
 	static AutoThread sequenceThread2 = new AutoThread("Рабочий поток 2", Run);
   internal DaServerState ServerState;
-  IOpcDataSource2 dataSource;
+  internal IOpcDataSource2 dataSource;
   internal DaGroup daGroup;
 	// Имя группы.
 	volatile string _Name;

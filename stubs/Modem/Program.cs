@@ -24,7 +24,8 @@ namespace Dormevan.Stubs.Modem
 
 		const string Usage = @"Modem [--port 9000] [--bind 127.0.0.1] [--phone NUMBER=HOST:PORT|busy]... [--phonebook FILE]
       [--ring-listen PORTNAME=TCPPORT]... [--csq 20]
-Phone book file (default phonebook.txt beside the program): lines NUMBER=HOST:PORT or NUMBER=busy.
+Phone book file (default phonebook.txt beside the program): lines NUMBER=HOST:PORT or NUMBER=busy;
+--phone entries win over the file's.
 --ring-listen: a TCP connection to TCPPORT rings modem PORTNAME; ATA joins it to the serial session.
 Console: ring PORTNAME HOST:PORT | hangup PORTNAME | list | quit";
 
@@ -52,7 +53,7 @@ Console: ring PORTNAME HOST:PORT | hangup PORTNAME | list | quit";
 				}
 				if (File.Exists(book))
 					foreach (var l in File.ReadAllLines(book).Select(l => l.Trim()).Where(l => l != "" && !l.StartsWith("#")))
-						AddPhone(l);
+						AddPhone(l, false);
 			}
 			catch (Exception e)
 			{
@@ -102,12 +103,14 @@ Console: ring PORTNAME HOST:PORT | hangup PORTNAME | list | quit";
 			return 0;
 		}
 
-		static void AddPhone(string entry)
+		static void AddPhone(string entry, bool replace = true)
 		{
 			var k = entry.IndexOf('=');
 			if (k <= 0)
 				throw new ArgumentException("phone book entry: " + entry);
-			PhoneBook[ModemLine.Number(entry.Substring(0, k))] = entry.Substring(k + 1).Trim();
+			var number = ModemLine.Number(entry.Substring(0, k));
+			if (replace || !PhoneBook.ContainsKey(number))
+				PhoneBook[number] = entry.Substring(k + 1).Trim();
 		}
 
 		internal static void Log(string s) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {s}");

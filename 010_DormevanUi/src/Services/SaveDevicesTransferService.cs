@@ -13,7 +13,7 @@ namespace Dormevan.Ui.Services;
 /// </summary>
 public class SaveDevicesTransferService : ISaveDevicesTransferService
 {
-    private readonly List<ILPortDevice> _portDevices;
+    private List<ILPortDevice> _portDevices;
     private StateDevices? _stateDevices;
     private readonly IPortDevicesService _portDevicesService;
     private readonly ILogger _logger;
@@ -29,9 +29,6 @@ public class SaveDevicesTransferService : ISaveDevicesTransferService
     {
         _portDevicesService = portDevicesService;
         _logger = logger;
-        // The device list is read once at construction, so later changes in the configurator are
-        // not seen by this instance.
-        _portDevices = _portDevicesService.GetAllPortDevices().ToList();
     }
 
     /// <inheritdoc />
@@ -40,6 +37,9 @@ public class SaveDevicesTransferService : ISaveDevicesTransferService
         // The private steps below read this field with the null-forgiving operator, so this
         // assignment must happen before any of them runs.
         _stateDevices = stateDevices;
+        // The device list is read anew on every save, so devices changed by other users since the
+        // page opened are written back as they are now.
+        _portDevices = _portDevicesService.GetAllPortDevices().ToList();
 
         // Devices are added before the other steps so that devices added in the same request can
         // also be deleted, started, re-read or stopped.
@@ -52,8 +52,7 @@ public class SaveDevicesTransferService : ISaveDevicesTransferService
         // Stop runs after enable, so a device listed in both ends up disabled.
         SetStopDevices();
 
-        // The accumulated list is returned and not persisted, and repeated calls keep applying
-        // changes to the same list.
+        // The list is returned and not persisted.
         return _portDevices;
     }
 

@@ -134,9 +134,8 @@ public class UsersDataManagerService : IUserDataManagerService
             {
                 throw new UserNameExistException($"Пользователь с ником {user.Name} существует");
             }
-            // New Id is the current maximum plus one, e.g. Ids 1, 2, 5 give 6. With no users MaxBy
-            // returns null and this throws NullReferenceException, which is not caught.
-            user.Id = userDtos.MaxBy(us => us.Id).Id + 1;
+            // New Id is the current maximum plus one, e.g. Ids 1, 2, 5 give 6; the first user gets 1.
+            user.Id = (userDtos.MaxBy(us => us.Id)?.Id ?? 0) + 1;
             // Hashed before saving so the file never holds the plain password.
             user.Password = _hash.HashPassword(user.Password);
             userDtos.Add(user);

@@ -12,7 +12,7 @@ namespace Dormevan.Ui.Services.EditAddressServices
         /// <inheritdoc/>
         public OrcUaViewModel GetModelDataByUrl(Uri url)
         {
-            return new OrcUaViewModel(url.Host, this.GetProtocolType(url));
+            return new OrcUaViewModel(url.Authority, this.GetProtocolType(url));
         }
 
         /// <inheritdoc/>

@@ -27,9 +27,9 @@ namespace Dormevan.Ui.Services.EditAddressServices
         {
             try
             {
-                // The speed is read from the query key "boundRate". A missing key returns -1,
-                // which stands for an unknown speed.
-                var speedQueryString = HttpUtility.ParseQueryString(url.Query)["boundRate"];
+                // The speed is read from the query key "baudRate", the one BuildSpeedRate writes. A
+                // missing key returns -1, which stands for an unknown speed.
+                var speedQueryString = HttpUtility.ParseQueryString(url.Query)["baudRate"];
                 if (speedQueryString == null)
                 {
                     return -1;

@@ -8,7 +8,7 @@ namespace Dormevan.Ui.Services.EditAddressServices
     {
         public TcpIpViewModel GetModelDataByUrl(Uri url)
         {
-            return new TcpIpViewModel(url.Host, GetProtocolType(url));
+            return new TcpIpViewModel(url.Authority, GetProtocolType(url));
         }
         private bool IsUdpHasBitstaffing(Uri url)
         {

@@ -39,9 +39,8 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.EditAddressComponents
             builder.OpenComponent<InputRadio<DeviceCommunicationType>>(2);
             builder.AddAttribute(3, "class", "form-check-input");
             builder.AddAttribute(4, "id", "addressEditorRadio");
-            // The enum value doubles as the radio group name and the label target, so each link
-            // type must map to a distinct string.
-            builder.AddAttribute(5, "Name", DeviceCommunicationType);
+            // InputRadio's Name names the parent InputRadioGroup to join; the group here has none, so
+            // none is given (an enum value there fails the parameter's string type).
             // Selection is reported through onclick rather than through a bound value, so the
             // parent learns of it even without an enclosing InputRadioGroup value.
             builder.AddAttribute(6, "onclick",

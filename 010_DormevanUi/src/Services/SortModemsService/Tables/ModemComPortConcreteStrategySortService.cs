@@ -13,8 +13,8 @@ public class ModemComPortConcreteStrategySortService : ISortModemsServiceStrateg
         return sortOrder switch
         {
             SortOrder.Not => modems.OrderBy(modem => modem.Id),
-            SortOrder.Asc => modems.OrderBy(modem => modem.ServerInfo.Port),
-            SortOrder.Desc => modems.OrderByDescending(modem => modem.ServerInfo.Port),
+            SortOrder.Asc => modems.OrderBy(modem => modem.PortName),
+            SortOrder.Desc => modems.OrderByDescending(modem => modem.PortName),
             _ => throw new ArgumentOutOfRangeException(nameof(sortOrder), sortOrder, null)
         };
     }

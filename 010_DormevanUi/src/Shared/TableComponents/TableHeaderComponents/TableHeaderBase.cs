@@ -15,7 +15,7 @@ public abstract class TableHeaderBase<TColumn, TStrategy> : ComponentBase
 
     [Parameter] public TColumn TableColumnType { get; set; }
 
-    [Parameter] public TStrategy? SortedDeviceColumnContext { get; set; }
+    [Parameter] public TStrategy SortedDeviceColumnContext { get; set; }
 
     [Parameter] public bool IsSortable { get; set; }
 
