@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Dormevan.LPort.OpcServer;
+using TorteBex.Library;
 using DeviceStandIn = Dormevan.Stubs.LPortDevice.Program;
 
 namespace Dormevan.Opc.DaExample;
@@ -17,6 +18,10 @@ public static class Program
 
 	public static int Main()
 	{
+		// Заменитель прибора начинает каждый запуск с configId 0; конфигурация прибора, сохранённая прошлым
+		// запуском сервера, к нему уже не подходит, и сервер читает её заново.
+		if (Directory.Exists(ApplicationHlp.MapPath("DeviceConfigCache")))
+			Directory.Delete(ApplicationHlp.MapPath("DeviceConfigCache"), true);
 		DeviceStandIn.Quiet = true;
 		using var device = DeviceStandIn.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), 5558)[0];
 		var (dataSource, browser) = StartBehindLicence();

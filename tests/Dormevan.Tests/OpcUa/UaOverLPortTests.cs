@@ -22,8 +22,9 @@ public class UaOverLPortTests
 		var source = new LPortDataSource2(world.Core, ':', Dormevan.LPort.OpcServer.Util.NameEncoders.NameSeparatorEscaper.ColonSeparatorEscaper);
 		var server = UaServerStarter.StartSimple(source, null, source, new OpcPassport { AppName = "Dormevan.Tests.UaLPort" }, Port);
 		// Подписки DA доходят до прибора через оповещения DaServerState, как их подключает Factory.
-		Action<DaServerState, DaItem> onItem = world.Core.OnDaItemAdded;
-		DaServerState.ItemAdded += onItem;
+		Action<DaServerState, DaItem> onItemAdded = world.Core.OnDaItemAdded, onItemState = world.Core.OnDaItemStateChanged;
+		DaServerState.ItemAdded += onItemAdded;
+		DaServerState.ItemStateChanged += onItemState;
 		try
 		{
 			world.StartPollingThread();
@@ -37,10 +38,6 @@ public class UaOverLPortTests
 			Assert.Equal(NodeClass.Variable, t1.NodeClass);
 			var t1Id = t1.NodeId.ToNodeId(session.NamespaceUris);
 
-			session.ReadValues(new[] { t1Id }, out var values, out _);
-			Assert.True(StatusCode.IsGood(values[0].StatusCode));
-			Assert.IsType<float>(values[0].Value);
-
 			var subscription = session.CreateSubscription(500);
 			session.CreateMonitoredItems(subscription, TimestampsToReturn.Both, new[] { new MonitoredItemCreateRequest
 			{
@@ -51,10 +48,15 @@ public class UaOverLPortTests
 				got.AddRange(session.Publish(subscription, 1000));
 			Assert.Equal(5u, got[0].ClientHandle);
 			Assert.IsType<float>(got[0].Value.Value);
+
+			session.ReadValues(new[] { t1Id }, out var values, out _);
+			Assert.True(StatusCode.IsGood(values[0].StatusCode));
+			Assert.IsType<float>(values[0].Value);
 		}
 		finally
 		{
-			DaServerState.ItemAdded -= onItem;
+			DaServerState.ItemAdded -= onItemAdded;
+			DaServerState.ItemStateChanged -= onItemState;
 			server?.Stop();
 		}
 	}

@@ -54,17 +54,17 @@ public class DevicesPageTests
 		{
 			header.Find("th").Click();
 			var expected = header.Instance.SortedDeviceColumnContext.SortPortDevices(ctx.Server.Devices, SortOrder.Asc).Select(d => d.Name);
-			Assert.Equal(expected, Names(page));
+			page.WaitForAssertion(() => Assert.Equal(expected, Names(page)));
 		}
 		headers[0].Find("th").Click();
 		headers[0].Find("th").Click();
-		Assert.Equal(new[] { "Г", "В", "Б", "А" }, Names(page));
+		page.WaitForAssertion(() => Assert.Equal(new[] { "Г", "В", "Б", "А" }, Names(page)));
 	}
 
 	[Fact]
 	public void Search_filters_by_name_or_address()
 	{
-		using var ctx = new UiContext();
+		using var ctx = new UiContext(updateInterval: 1);
 		ctx.Server.Devices.AddRange(new[] { Device("Котельная", 1), Device("Насосная", 2), Device("Склад", 3) });
 		var page = Page(ctx, 3);
 		var input = page.Find("#filter");
@@ -81,7 +81,7 @@ public class DevicesPageTests
 		var page = Page(ctx, 25);
 		page.FindAll("li.page-item").Single(li => li.TextContent.Contains("след.")).Click();
 		page.WaitForAssertion(() => Assert.Equal("26", page.FindAll("tbody tr")[0].QuerySelector("td").TextContent));
-		Assert.Equal(5, page.FindAll("tbody tr").Count);
+		page.WaitForAssertion(() => Assert.Equal(5, page.FindAll("tbody tr").Count));
 		page.FindAll(".dropdown-item").Single(b => b.TextContent == "50").Click();
 		page.WaitForAssertion(() => Assert.Equal(30, page.FindAll("tbody tr").Count));
 	}
@@ -92,6 +92,7 @@ public class DevicesPageTests
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("А", 1), Device("Б", 2), Device("В", 3) });
 		ctx.Server.Devices[1].QueuePosition = null;
+		ctx.Server.Devices[0].LastSuccessCall = ctx.Server.Devices[1].LastSuccessCall = DateTime.Now;
 		ctx.Server.Devices[2].LastSuccessCall = DateTime.Now.AddDays(-2);
 		var statistic = ctx.Get<IDevicesStatisticService>().GetDevicesStatistic();
 		Assert.Equal((3, 1, 2, 1, 2, 2), (statistic.Devices, statistic.Enabled, statistic.WithConfig, statistic.Subscribed, statistic.Today, statistic.InQueue));

@@ -86,20 +86,21 @@ sealed class FakeConfigurator : ILPortOpcServerConfigurator
 
 /// <summary>
 /// bunit context with the UI's services registered as the program registers them, over the fake
-/// configurator, a copy of the shipped users file and a signed-in user of the given role.
+/// configurator, a copy of the shipped users file and a signed-in user of the given role. The pages'
+/// refresh timer ticks every updateInterval seconds; a tick is dispatched between the test's own events.
 /// </summary>
 class UiContext : BunitContext
 {
 	public FakeConfigurator Server { get; } = new();
 	public string UsersFile { get; } = Path.GetTempFileName();
 
-	public UiContext(string role = "Administrator")
+	public UiContext(string role = "Administrator", int updateInterval = 30)
 	{
 		File.Copy(Path.Combine(AppContext.BaseDirectory, "usersData", "users.xml"), UsersFile, true);
 		Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
 		{
 			["UsersDataPath"] = UsersFile,
-			["ApplicationSettings:UpdateDataInterval"] = "1"
+			["ApplicationSettings:UpdateDataInterval"] = updateInterval.ToString()
 		}).Build());
 		Services.AddSingleton<Serilog.ILogger>(Serilog.Core.Logger.None);
 		Services.ConfigureServices().ConfigureStatesServices().ConfigureViewServices().ConfigureEditAddressServices().ConfigureBlazorLibraries();
@@ -107,6 +108,7 @@ class UiContext : BunitContext
 		Services.AddSingleton<ILPortOpcServerConfigurator>(Server);
 		Services.AddScoped(_ => new UserInformationStateContainer { UserName = "admin", Role = role });
 		AddAuthorization().SetAuthorized("admin").SetRoles(role);
+		JSInterop.Mode = JSRuntimeMode.Loose;
 		JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
 	}
 
