@@ -13,7 +13,7 @@ namespace Dormevan.Opc.DaExample;
 // Прибор - заменитель stubs/LPortDevice на 127.0.0.1:5558, как в DeviceList.config ("Прибор 1", tcp-trf).
 public static class Program
 {
-	public const string Device = "Прибор 1";
+	const string Device = "Прибор 1";
 	static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
 	public static int Main()
@@ -40,12 +40,12 @@ public static class Program
 		var sink = new Sink(Console.WriteLine);
 		ComClient.RunDa(dataSource, [t1, pump, flow], t1, 30.25, sink, Wait);
 		ComClient.RunHda(dataSource, maximum, "NOW-6H", sink, Wait);
-		return 0;
+		return Array.TrueForAll(["OnDataChange", "OnWriteComplete", "OnReadComplete", "HDA OnDataChange"], c => Array.Exists(sink.Received, r => r.Callback == c)) ? 0 : 1;
 	}
 
 	// Источник DA-стороны программы (Factory.DataSource2/Browser, внутренние в 004) и поток разбора очереди
 	// Direct, который Queue.RefreshProcessingThreads запускает только при действующей лицензии.
-	public static (IOpcDataSource2 DataSource2, IOpcBrowser Browser) StartBehindLicence()
+	static (IOpcDataSource2 DataSource2, IOpcBrowser Browser) StartBehindLicence()
 	{
 		var factoryType = typeof(OpcServerStarter).Assembly.GetType("Dormevan.LPort.OpcServer.Factory");
 		var factory = factoryType.GetField("Current").GetValue(null);

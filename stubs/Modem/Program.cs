@@ -61,19 +61,12 @@ Console: ring PORTNAME HOST:PORT | hangup PORTNAME | list | quit";
 				return 2;
 			}
 
-			var listener = new TcpListener(bind, port);
-			listener.Start();
-			Log($"serial-port service on {bind}:{port}; phone book: {string.Join(", ", PhoneBook.Select(p => p.Key + "=" + p.Value))}");
+			Start(bind, port);
 			foreach (var r in ringListen)
 			{
 				var kv = r.Split('=');
-				var line = GetLine(kv[0]);
-				var l2 = new TcpListener(bind, int.Parse(kv[1]));
-				l2.Start();
-				Log($"calls to {bind}:{kv[1]} ring {kv[0]}");
-				Background(() => { while (true) line.Ring(l2.AcceptTcpClient()); });
+				RingListen(kv[0], int.Parse(kv[1]));
 			}
-			Background(() => { while (true) { var c = listener.AcceptTcpClient(); Background(() => Serve(c)); } });
 
 			string cmd;
 			while ((cmd = Console.ReadLine()) != null)
@@ -101,6 +94,32 @@ Console: ring PORTNAME HOST:PORT | hangup PORTNAME | list | quit";
 			}
 			Thread.Sleep(Timeout.Infinite);
 			return 0;
+		}
+
+		/// <summary>Starts the serial-port service on bindAddress:port (0 - any free port) and returns its port.</summary>
+		public static int Start(IPAddress bindAddress, int port, params string[] phones)
+		{
+			bind = bindAddress;
+			foreach (var p in phones)
+				AddPhone(p);
+			var listener = new TcpListener(bind, port);
+			listener.Start();
+			port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			Log($"serial-port service on {bind}:{port}; phone book: {string.Join(", ", PhoneBook.Select(p => p.Key + "=" + p.Value))}");
+			Background(() => { while (true) { var c = listener.AcceptTcpClient(); Background(() => Serve(c)); } });
+			return port;
+		}
+
+		/// <summary>A TCP connection to bind:tcpPort (0 - any free port) rings modem portName; returns the port.</summary>
+		public static int RingListen(string portName, int tcpPort)
+		{
+			var line = GetLine(portName);
+			var l2 = new TcpListener(bind, tcpPort);
+			l2.Start();
+			tcpPort = ((IPEndPoint)l2.LocalEndpoint).Port;
+			Log($"calls to {bind}:{tcpPort} ring {portName}");
+			Background(() => { while (true) line.Ring(l2.AcceptTcpClient()); });
+			return tcpPort;
 		}
 
 		static void AddPhone(string entry, bool replace = true)

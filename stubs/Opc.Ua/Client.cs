@@ -97,7 +97,6 @@ public class Session : IDisposable
     internal bool Reactivate() => !closed && server.IsOpen(serverSession);
 
     public string SessionName { get; }
-    public ConfiguredEndpoint ConfiguredEndpoint => endpoint;
     public TransportChannel TransportChannel { get; private set; } = new TransportChannel();
     public NamespaceTable NamespaceUris { get; private set; }
     public bool Connected => !closed;

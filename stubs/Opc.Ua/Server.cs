@@ -564,8 +564,6 @@ public class StandardServer : IDisposable
 
     public StandardServer() { }
 
-    public ApplicationConfiguration Configuration => configuration;
-
     protected virtual MasterNodeManager CreateMasterNodeManager(IServerInternal server, ApplicationConfiguration configuration) =>
         new MasterNodeManager(server, configuration, null);
 

@@ -131,7 +131,6 @@ public class ApplicationDescription
 public class EndpointDescription { public string EndpointUrl { get; set; } public ApplicationDescription Server { get; set; } }
 public class EndpointConfiguration
 {
-    public int OperationTimeout { get; set; } = 120000;
     public static EndpointConfiguration Create(ApplicationConfiguration configuration) => new EndpointConfiguration();
 }
 public class ConfiguredEndpoint

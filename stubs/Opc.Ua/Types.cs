@@ -144,7 +144,6 @@ public struct StatusCode : IEquatable<StatusCode>
     }
     public static bool IsGood(StatusCode code) => (code.Code & 0xC0000000) == 0;
     public static bool IsBad(StatusCode code) => (code.Code & 0x80000000) != 0;
-    public static bool IsUncertain(StatusCode code) => (code.Code & 0xC0000000) == 0x40000000;
     public bool Equals(StatusCode other) => other.Code == Code;
     public override bool Equals(object obj) => obj is StatusCode s && s.Code == Code;
     public override int GetHashCode() => (int)Code;
@@ -228,7 +227,6 @@ public class ServiceResultException : Exception
     {
         StatusCode = e is ServiceResultException s ? s.StatusCode : defaultCode;
     }
-    public ServiceResult Result => new ServiceResult(StatusCode, this);
 }
 
 public struct Variant
@@ -282,7 +280,6 @@ public class NamespaceTable
 {
     private readonly List<string> uris = new List<string>();
     public NamespaceTable(params string[] initial) => uris.AddRange(initial);
-    public int Count { get { lock (uris) return uris.Count; } }
     public string GetString(uint index) { lock (uris) return index < uris.Count ? uris[(int)index] : null; }
     public int GetIndex(string uri) { lock (uris) return uris.IndexOf(uri); }
     public ushort GetIndexOrAppend(string uri)

@@ -579,7 +579,9 @@ namespace Dormevan.AtModem
 			this.traceSource.TraceInformation("{0}: DSR={1}, CTS={2}", this.serialPort.PortName, this.serialPort.DsrHolding ? 1 : 0, this.serialPort.CtsHolding ? 1 : 0);
 
 			PortHlp.SetWriteTimeout(this.serialPort, this.settings.CommandTimeout);
-			PortHlp.Traced_WriteLine(this.serialPort, "+++", this.traceSource);
+			// "+++" goes without a line end: CR LF within the guard time would void the escape.
+			this.serialPort.BaseStream.Write(new[] { (byte)'+', (byte)'+', (byte)'+' }, 0, 3);
+			this.traceSource.TraceInformation("{0} << +++", this.serialPort.PortName);
 			Thread.Sleep(TimeSpan.FromSeconds(1) + this.settings.EscapeGuardTime);
 		}
 

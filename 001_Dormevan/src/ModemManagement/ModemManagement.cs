@@ -114,7 +114,7 @@ namespace Dormevan.ModemManagement
 			TraceHlp2.AddMessage("ModemManager: SetModems({0})", modems.Count());
 			// The id is built from the port name as it is saved, so it stays the same after a reload.
 			// Consumer, settings, diagnostics and capture carry over from the pool's entry for the
-			// same port.
+			// same port; a new port goes to the first consumer named in the configuration.
 			var oldModems = this.modems;
 			var newModems = modems.Select(persistModem =>
 				{
@@ -132,7 +132,7 @@ namespace Dormevan.ModemManagement
 						InitString = persistModem.InitString,
 						UsageKind = persistModem.UsageKind,
 						SelfPhoneNumber = persistModem.SelfPhoneNumber,
-						ConsumerInfo = oldModem?.ConsumerInfo ?? new ConsumerInfo(),
+						ConsumerInfo = oldModem?.ConsumerInfo ?? new ConsumerInfo { Name = configuration.Consumers.FirstOrDefault()?.Name },
 						Settings = oldModem?.Settings,
 						Diagnostics = oldModem?.Diagnostics ?? new ModemDiagnosticsInfo(),
 						IsCaptured = oldModem?.IsCaptured ?? false

@@ -55,14 +55,18 @@ namespace Dormevan.Tests.OpcServer
 	public sealed class ServerWorld : IDisposable
 	{
 		public readonly Guid DeviceId = Guid.NewGuid();
-		public string Url => "fake://127.0.0.1/" + DeviceId;
+		public readonly string Url;
 		internal readonly LPortDataSource Core;
 		readonly string dir = Directory.CreateTempSubdirectory("lport-").FullName;
 
-		public ServerWorld()
+		public ServerWorld() : this(null, null) { }
+
+		/// <summary>Прибор по адресу url (по умолчанию fake://) и Settings.config с содержимым settingsXml.</summary>
+		internal ServerWorld(string url, string settingsXml)
 		{
+			Url = url ?? "fake://127.0.0.1/" + DeviceId;
 			var settings = Path.Combine(dir, "Settings.config");
-			File.WriteAllText(settings, "<LPortServerSettings><ConnectionSettings><EnableUdpSosListener>false</EnableUdpSosListener></ConnectionSettings></LPortServerSettings>");
+			File.WriteAllText(settings, settingsXml ?? "<LPortServerSettings><ConnectionSettings><EnableUdpSosListener>false</EnableUdpSosListener></ConnectionSettings></LPortServerSettings>");
 			var devices = Path.Combine(dir, "DeviceList.config");
 			File.WriteAllText(devices, $"<DeviceList><Device><Id>{DeviceId}</Id><Name>Fake {DeviceId}</Name><Url>{Url}</Url></Device></DeviceList>");
 			var drivers = Path.Combine(dir, "LPortDrivers.config");
@@ -74,14 +78,18 @@ namespace Dormevan.Tests.OpcServer
 
 		internal LPortDeviceState Device => Core.FindDeviceById(DeviceId);
 
-		/// <summary>Запускает поток разбора очереди Direct так же, как это делает RefreshProcessingThreads.</summary>
-		public void StartPollingThread()
+		/// <summary>
+		/// Запускает поток разбора очереди (Direct, AT, AT.SOS) так же, как это делает RefreshProcessingThreads;
+		/// возвращает его остановку (IsMustCancel).
+		/// </summary>
+		public Action StartPollingThread(string queueName = "Direct")
 		{
-			var queue = Core.GetQueuesByName()["Direct"];
+			var queue = Core.GetQueuesByName()[queueName];
 			var stateType = typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic);
 			var state = Activator.CreateInstance(stateType, queue);
 			var body = typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance);
 			new Thread(() => body.Invoke(queue, new[] { state })) { IsBackground = true }.Start();
+			return () => stateType.GetField("IsMustCancel").SetValue(state, true);
 		}
 
 		public static void WaitFor(Func<bool> condition, int seconds = 20)

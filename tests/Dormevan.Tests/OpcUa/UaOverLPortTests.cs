@@ -19,6 +19,8 @@ public class UaOverLPortTests
 	public void UaClient_BrowsesAndReadsDeviceThroughLPortQueue()
 	{
 		using var world = new ServerWorld();
+		// Чтение по подписке не чаще одного вызова прибора за период (30 с по умолчанию); для теста - 1 с.
+		world.Core.configurator.ServerSettings.CommonServerSettings.MinDaAdviseReadInterval = TimeSpan.FromSeconds(1);
 		var source = new LPortDataSource2(world.Core, ':', Dormevan.LPort.OpcServer.Util.NameEncoders.NameSeparatorEscaper.ColonSeparatorEscaper);
 		var server = UaServerStarter.StartSimple(source, null, source, new OpcPassport { AppName = "Dormevan.Tests.UaLPort" }, Port);
 		// Подписки DA доходят до прибора через оповещения DaServerState, как их подключает Factory.

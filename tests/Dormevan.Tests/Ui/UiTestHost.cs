@@ -96,6 +96,8 @@ class UiContext : BunitContext
 
 	public UiContext(string role = "Administrator", int updateInterval = 30)
 	{
+		// Password hashing (PBKDF2, 350 000 rounds) is slow when the tests run in parallel.
+		DefaultWaitTimeout = TimeSpan.FromSeconds(10);
 		File.Copy(Path.Combine(AppContext.BaseDirectory, "usersData", "users.xml"), UsersFile, true);
 		Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
 		{
