@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Threading;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 

@@ -21,10 +21,8 @@ internal class NodeManager: INodeManager
     private const string namespaceUri = "http://ua-server.example/UA/";
     private ushort namespaceIndex;
     /// <summary>
-    /// One DA group per sampling interval, shared across sessions. Always accessed under
-    /// daGroups_locker.
+    /// Guards finding or creating a session's DA group, so each rate gets one group per session.
     /// </summary>
-    private Dictionary<TimeSpan, DaGroupState> daGroups = new Dictionary<TimeSpan, DaGroupState>();
     private Monitor daGroups_locker = new Monitor();
 
     public NodeManager(IServerInternal server, IOpcBrowser browser, object rootNode, IOpcDataSource2 dataSource)
@@ -416,7 +414,9 @@ internal class NodeManager: INodeManager
             {
                 daItem = AddDaItemToGroup(serverState, clientHandle.Value, itemId, itemHandle, updateRate, monitoredItem);
             }
-            else if (daItem.Group.UpdateRate != updateRate)
+            // Compared by name: DaGroupState raises rates under a second, so its UpdateRate can
+            // differ from the interval the group was made for.
+            else if (daItem.Group.Name != GroupName(updateRate))
             {
                 RemoveDaItemFromGroup(serverState, daItem);
                 daItem = AddDaItemToGroup(serverState, clientHandle.Value, daItem.ItemId, daItem.ItemHandle, updateRate, monitoredItem);
@@ -436,26 +436,27 @@ internal class NodeManager: INodeManager
     }
 
     /// <summary>
-    /// DA groups are shared by rate: all monitored items with the same sampling interval land in
-    /// one DaGroupState, created on first use. Dictionary access happens under daGroups_locker, and
-    /// Advise runs after that lock is released.
+    /// DA groups are per session and rate: a session's monitored items with the same sampling
+    /// interval land in one DaGroupState of its DaServerState, created on first use, so they live
+    /// and die with that session. The lookup runs under daGroups_locker, and Advise runs after
+    /// that lock is released.
     /// </summary>
+    private static string GroupName(TimeSpan updateRate) => string.Format("Ua group {0}", updateRate);
+
     private DaItem AddDaItemToGroup(DaServerState serverState, uint clientHandle, string itemId, object itemHandle, TimeSpan updateRate, MonitoredItem monitoredItem)
     {
         DaItem item;
         lock (daGroups_locker)
         {
-            var group = daGroups.FindObject(updateRate);
+            // The group is named after its rate, so 1000 ms gives "Ua group 00:00:01". Its
+            // update rate is the interval in whole milliseconds.
+            var name = GroupName(updateRate);
+            var group = serverState.Groups.FirstOrDefault(g => g.Name == name);
             if (group == null)
             {
-                // The group is named after its rate, so 1000 ms gives "Ua group 00:00:01". Its
-                // update rate is the interval in whole milliseconds.
-                group = new DaGroupState(serverState, dataSource, string.Format("Ua group {0}", updateRate),
+                group = new DaGroupState(serverState, dataSource, name,
                     (int)updateRate.TotalMilliseconds, true, 0, 0L, 0f, 0);
-                // The group is registered on the DaServerState of the session that first needs
-                // this rate. Later sessions with the same rate reuse it.
                 serverState.AddGroup(group);
-                daGroups[updateRate] = group;
             }
 
             item = new DaItem(group, GetIntHandle(clientHandle), itemId, itemHandle, DaItemImpl) { AdviseHandle = monitoredItem };
@@ -472,8 +473,8 @@ internal class NodeManager: INodeManager
 
     /// <summary>
     /// Unadvise happens before removal from the group. When the last item leaves, the group is
-    /// dropped from both daGroups and the server state, so the next item at that rate creates a
-    /// fresh group.
+    /// dropped from the session's server state, so the next item at that rate creates a fresh
+    /// group.
     /// </summary>
     private void RemoveDaItemFromGroup(DaServerState serverState, DaItem item)
     {
@@ -488,7 +489,6 @@ internal class NodeManager: INodeManager
             group.RemoveServerItem(item.ServerHandle);
             if (group.Items.Length == 0)
             {
-                daGroups.Remove(group.UpdateRate);
                 serverState.RemoveGroup(group.ServerHandle);
             }
         }

@@ -16,7 +16,7 @@ public class ModelModem : IModemInfo
     /// Only code in this assembly can construct a record. The SIM id and phone number are fixed
     /// here, and the SIM id cannot be changed afterwards.
     /// </summary>
-    internal ModelModem(string host, int port, string name, String init = "AT&F", ModemUsageKind kind = ModemUsageKind.None)
+    internal ModelModem(string host, int port, string name, String init = "AT&F", ModemUsageKind kind = ModemUsageKind.Masterless)
     {
         // Each instance gets a new Guid with no setter, so identical arguments still yield
         // distinct records.

@@ -231,9 +231,11 @@ namespace Dormevan.Stubs.Modem
 		/// <summary>Runs one command line; returns the echo-less reply ("" while a dial goes on).</summary>
 		private string Execute(string line)
 		{
-			var u = line.ToUpperInvariant();
-			if (!u.StartsWith("AT"))
+			// Like a modem, drop what comes before "AT" (an escape "+++" sent after the call has ended).
+			int at = line.ToUpperInvariant().IndexOf("AT");
+			if (at < 0)
 				return "";
+			var u = (line = line.Substring(at)).ToUpperInvariant();
 			var o = new StringBuilder();
 			int i = 2;
 			while (i < u.Length)

@@ -373,14 +373,16 @@ namespace Dormevan.AtModem
 				this.SetTerminalReady();
 
 				var tick = Environment.TickCount;
-				for (; ; )
+				for (string line = null; ; )
 				{
 					var ostime = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tick);
-					if (ostime <= TimeSpan.Zero)
+					// A blank line opens "\r\nRING\r\n"; a remote port's read may outlast the timeout
+					// (UnetClient retries), so the line after it is still read.
+					if (ostime <= TimeSpan.Zero && line != "")
 						return false;
 					try
 					{
-						if (PortHlp.Traced_ReadLine(this.serialPort, ostime, this.traceSource).ToUpperInvariant() == "RING")
+						if ((line = PortHlp.Traced_ReadLine(this.serialPort, ostime > TimeSpan.Zero ? ostime : TimeSpan.FromMilliseconds(100), this.traceSource)).ToUpperInvariant() == "RING")
 							return true;
 					}
 					catch (TimeoutException)

@@ -1,8 +1,6 @@
 using System.Xml.Linq;
 using Blazored.Toast;
-#if WITH_SERVER
 using Dormevan.LPort.OpcServer;
-#endif
 using Dormevan.LPort.OpcServer.Interface;
 using Dormevan.Ui.Data;
 using Dormevan.Ui.Data.Configuration;
@@ -21,10 +19,8 @@ namespace Dormevan.Ui.Extensions
     {
         public static IServiceCollection ConfigureServices(this IServiceCollection services)
         {
-#if WITH_SERVER
             // The configurator is created once at startup, so any failure here stops host setup.
             services.AddSingleton<ILPortOpcServerConfigurator>(OpcServerStarter.GetConfigurator());
-#endif
             services.AddScoped<IPortDevicesService, PortDevicesService>();
             services.AddScoped<IDevicesStatisticService, DevicesStatisticService>();
             services.AddScoped<ISaveDevicesTransferService, SaveDevicesTransferService>();

@@ -80,7 +80,7 @@ namespace Dormevan.Tests.OpcServer
 
 		/// <summary>
 		/// Запускает поток разбора очереди (Direct, AT, AT.SOS) так же, как это делает RefreshProcessingThreads;
-		/// возвращает его остановку (IsMustCancel).
+		/// возвращает его остановку (IsMustCancel и ожидание конца потока).
 		/// </summary>
 		public Action StartPollingThread(string queueName = "Direct")
 		{
@@ -88,8 +88,9 @@ namespace Dormevan.Tests.OpcServer
 			var stateType = typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic);
 			var state = Activator.CreateInstance(stateType, queue);
 			var body = typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance);
-			new Thread(() => body.Invoke(queue, new[] { state })) { IsBackground = true }.Start();
-			return () => stateType.GetField("IsMustCancel").SetValue(state, true);
+			var thread = new Thread(() => body.Invoke(queue, new[] { state })) { IsBackground = true };
+			thread.Start();
+			return () => { stateType.GetField("IsMustCancel").SetValue(state, true); thread.Join(TimeSpan.FromSeconds(30)); };
 		}
 
 		public static void WaitFor(Func<bool> condition, int seconds = 20)

@@ -169,6 +169,31 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 		Assert.Throws<ServiceResultException>(() => Read(true));
 	}
 
+	// Группа DA своей частоты живет в состоянии своей сессии: закрытие другой сессии с той же частотой ее не трогает,
+	// удаление элемента снимает группу у владельца, частота меньше секунды не ведет к перегруппировке.
+	[Fact]
+	public void DaGroups_BelongToTheirOwnSession()
+	{
+		var other = UaServerFixture.Connect("Dormevan.Tests.Other");
+		using var session = UaServerFixture.Connect("Dormevan.Tests.Own");
+		other.CreateMonitoredItems(other.CreateSubscription(500), TimestampsToReturn.Both, new[] { Request("Dev:T", 1) });
+		var subscription = session.CreateSubscription(500);
+		var id = session.CreateMonitoredItems(subscription, TimestampsToReturn.Both, new[] { Request("Dev:S", 2) })[0].MonitoredItemId;
+		Assert.Equal("abc", PublishUntil(session, subscription, 1)[0].Value.Value);
+		other.Close();
+		for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end && DaServerState.AllServerStates.Any(s => s.ClientName == "Dormevan.Tests.Other"); Thread.Sleep(100)) { }
+		lock (fixture.Source.Values) fixture.Source.Values["Dev:S"] = "def";
+		Assert.Equal("def", PublishUntil(session, subscription, 1).Single().Value.Value);
+		lock (fixture.Source.Values) fixture.Source.Values["Dev:S"] = "abc";
+		Assert.True(StatusCode.IsGood(session.DeleteMonitoredItems(subscription, new[] { id })[0]));
+
+		var fast = Request("Dev:S", 3);
+		fast.RequestedParameters.SamplingInterval = 250;
+		id = session.CreateMonitoredItems(subscription, TimestampsToReturn.Both, new[] { fast })[0].MonitoredItemId;
+		Assert.True(StatusCode.IsGood(session.SetMonitoringMode(subscription, MonitoringMode.Reporting, new[] { id })[0]));
+		Assert.Equal(3u, PublishUntil(session, subscription, 1).Single().ClientHandle);
+	}
+
 	[Fact]
 	public void ClosingSession_StopsItsDaAndHdaStates()
 	{

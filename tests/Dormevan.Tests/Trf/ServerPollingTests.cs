@@ -21,8 +21,8 @@ public sealed class ServerPollingTests : IDisposable
 
     public ServerPollingTests()
     {
-        Program.Quiet = true;
-        host = Program.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), 0)[0];
+        Dormevan.Stubs.LPortDevice.Program.Quiet = true;
+        host = Dormevan.Stubs.LPortDevice.Program.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), 0)[0];
         File.WriteAllText(Path.Combine(dir, "Settings.config"), "<LPortServerSettings><ConnectionSettings><EnableUdpSosListener>false</EnableUdpSosListener></ConnectionSettings></LPortServerSettings>");
         File.WriteAllText(Path.Combine(dir, "DeviceList.config"), $"<DeviceList><Device><Id>{deviceId}</Id><IsEnabled>true</IsEnabled><Name>Прибор {deviceId}</Name><Url>tcp-trf://127.0.0.1:{host.TcpPort}</Url></Device></DeviceList>");
         var configurator = new LPortServerConfigurator(Path.Combine(dir, "Settings.config"));

@@ -23,8 +23,8 @@ public class TrfSessionTests
 
     static (DeviceHost Host, LPortChannelTrf Link) Open(IServiceProvider services = null)
     {
-        Program.Quiet = true;
-        var host = Program.Start(Model, 0)[0];
+        Dormevan.Stubs.LPortDevice.Program.Quiet = true;
+        var host = Dormevan.Stubs.LPortDevice.Program.Start(Model, 0)[0];
         var channel = new TcpChannel("127.0.0.1", host.TcpPort);
         return (host, new LPortChannelTrf(channel, new LPortTrfBridge(new BinaryTrfProtocol(channel), services)));
     }

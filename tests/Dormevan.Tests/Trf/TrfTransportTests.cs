@@ -15,8 +15,8 @@ public class TrfTransportTests
 {
     static DeviceHost Start(bool udp = false, bool serial = false, bool http = false)
     {
-        Program.Quiet = true;
-        return Program.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), null, udp ? 0 : null, serial ? 0 : null, http ? 0 : null)[0];
+        Dormevan.Stubs.LPortDevice.Program.Quiet = true;
+        return Dormevan.Stubs.LPortDevice.Program.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), null, udp ? 0 : null, serial ? 0 : null, http ? 0 : null)[0];
     }
 
     static void ReadsConfigAndValues(ITrfProtocol protocol)

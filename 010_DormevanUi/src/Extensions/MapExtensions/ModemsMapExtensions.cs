@@ -55,10 +55,10 @@ public static class ModemsMapExtensions
     {
         return k switch
         {
-            ModemKind.Опрос => ModemUsageKind.Polling,
-            ModemKind.Прием => ModemUsageKind.Listening,
-            ModemKind.Универсальный => ModemUsageKind.PollingOrListening,
-            _ => ModemUsageKind.None
+            ModemKind.Опрос => ModemUsageKind.Инициатор,
+            ModemKind.Прием => ModemUsageKind.Приёмник,
+            ModemKind.Универсальный => ModemUsageKind.Универсальный,
+            _ => ModemUsageKind.НеОпределен
         };
     }
 
@@ -66,9 +66,9 @@ public static class ModemsMapExtensions
     {
         return k switch
         {
-            ModemUsageKind.Polling => ModemKind.Опрос,
-            ModemUsageKind.Listening => ModemKind.Прием,
-            ModemUsageKind.PollingOrListening => ModemKind.Универсальный,
+            ModemUsageKind.Инициатор => ModemKind.Опрос,
+            ModemUsageKind.Приёмник => ModemKind.Прием,
+            ModemUsageKind.Универсальный => ModemKind.Универсальный,
             _ => ModemKind.Опрос
         };
     }
@@ -88,10 +88,10 @@ public static class ModemsMapExtensions
     {
         string text = modem.UsageKind switch
         {
-            ModemUsageKind.None => string.Empty,
-            ModemUsageKind.Polling => "Опрос",
-            ModemUsageKind.Listening => "Прием",
-            ModemUsageKind.PollingOrListening => "Универсальный",
+            ModemUsageKind.НеОпределен => string.Empty,
+            ModemUsageKind.Инициатор => "Опрос",
+            ModemUsageKind.Приёмник => "Прием",
+            ModemUsageKind.Универсальный => "Универсальный",
             _ => string.Empty
         };
 

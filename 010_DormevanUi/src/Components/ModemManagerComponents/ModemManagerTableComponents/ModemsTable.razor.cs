@@ -190,7 +190,7 @@ __builder.CloseComponent();
     private StateModemsSortService? StateModemsSortService { get; set; }
 
     /// <summary>
-    /// Polling, Listening and PollingOrListening get display labels. None and any value outside the listed cases
+    /// Poll, Answer and Universal get display labels. None and any value outside the listed cases
     /// give an empty string.
     /// </summary>
     private string BuildUsageKindText(IModemInfo modem)
@@ -198,9 +198,9 @@ __builder.CloseComponent();
         return modem.UsageKind switch
         {
             ModemUsageKind.None => string.Empty,
-            ModemUsageKind.Polling => "Опрос",
-            ModemUsageKind.Listening => "Прием звонка",
-            ModemUsageKind.PollingOrListening => "Универсальный",
+            ModemUsageKind.Poll => "Опрос",
+            ModemUsageKind.Answer => "Прием звонка",
+            ModemUsageKind.Universal => "Универсальный",
             _ => string.Empty
         };
     }

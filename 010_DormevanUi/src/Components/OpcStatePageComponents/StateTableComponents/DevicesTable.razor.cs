@@ -251,9 +251,9 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
             var status = context.Status;
             return (status switch
             {
-                CommunicationStatus.Queued => (context.QueuePosition + 1).ToString(),
-                CommunicationStatus.Connecting => "Соединение",
-                CommunicationStatus.Communicating => "Передача данных",
+                CommunicationStatus.Request => (context.QueuePosition + 1).ToString(),
+                CommunicationStatus.Connect => "Соединение",
+                CommunicationStatus.DataExchange => "Передача данных",
                 _ => string.Empty
             })!;
         }

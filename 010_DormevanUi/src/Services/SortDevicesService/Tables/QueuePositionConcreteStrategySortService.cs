@@ -10,14 +10,14 @@ namespace Dormevan.Ui.Services.SortDevicesService.Tables
     public class QueuePositionConcreteStrategySortService : ISortDevicesServiceStrategy
     {
         /// <summary>
-        /// Queued devices rank by QueuePosition, Unknown by -1 and Idle by -2. Any other status, or
-        /// a Queued device with no position, gets the fallback value. Example: Queued at 3, Unknown
-        /// and Idle sort ascending as -2, -1, 3.
+        /// Ok devices rank by QueuePosition, Unknown by -1 and Disabled by -2. Any other status, or
+        /// an Ok device with no position, gets the fallback value. Example: Ok at 3, Unknown and
+        /// Disabled sort ascending as -2, -1, 3.
         /// </summary>
         private static Tuple<int, string> QueueRank(ILPortDevice context, int dflt) =>
-                                                                                new Tuple<int, string>((context.Status == CommunicationStatus.Queued   ? context.QueuePosition :
+                                                                                new Tuple<int, string>((context.Status == CommunicationStatus.Ok       ? context.QueuePosition :
                                                                                     context.Status == CommunicationStatus.Unknown  ?       -1 :
-                                                                                    context.Status == CommunicationStatus.Idle     ?       -2 :
+                                                                                    context.Status == CommunicationStatus.Disabled ?       -2 :
                                                                                                                                           dflt) ?? dflt, 
                                                                                                            context.Name);
 

@@ -1,0 +1,118 @@
+using System.Reflection;
+using Dormevan.LPort.OpcServer;
+using Dormevan.Opc;
+using Dormevan.Opc.Ua;
+using Opc.Ua;
+using Opc.Ua.Client;
+using TorteBex.Library;
+using Xunit;
+using DeviceStandIn = Dormevan.Stubs.LPortDevice.Program;
+using Range = Opc.Ua.Range;
+using Session = Opc.Ua.Client.Session;
+
+namespace Dormevan.Tests.OpcUa;
+
+/// <summary>
+/// Сервер программы, как его собирает OpcServerStarter.OnStart: Factory.Current и UaServerStarter.StartSimple над его
+/// источником данных на порту из Settings.config; "Прибор 1" (DeviceList.config, tcp-trf://127.0.0.1:5558) - заменитель
+/// прибора. Лицензии нет, поэтому поток очереди Direct запускается здесь - это код после проверки лицензии.
+/// </summary>
+public sealed class UaFactoryFixture : IDisposable
+{
+	public const string T1 = "Прибор 1:Котельная:T1", Pump = "Прибор 1:Котельная:Насос";
+	readonly IDisposable[] devices;
+	readonly UaServer server;
+	readonly string url;
+
+	public UaFactoryFixture()
+	{
+		// Конфигурация прибора от прошлого прогона не подходит новому заменителю (он начинает с configId 0).
+		var cache = ApplicationHlp.MapPath("DeviceConfigCache");
+		foreach (var file in Directory.Exists(cache) ? Directory.GetFiles(cache, "*c8fa17b6-7251-41d0-ab79-70f83b39d7ee", SearchOption.AllDirectories) : [])
+			File.Delete(file);
+		DeviceStandIn.Quiet = true;
+		devices = DeviceStandIn.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), 5558);
+		var factory = Factory.Current;
+		Assert.False(factory.DataSource.IsLicenseValid);
+		// Чтение по подписке не чаще одного вызова прибора за период (30 с в Settings.config); для теста - 1 с.
+		factory.Configurator.ServerSettings.CommonServerSettings.MinDaAdviseReadInterval = TimeSpan.FromSeconds(1);
+		var port = factory.Configurator.ServerSettings.ConnectionSettings.Port;
+		server = UaServerStarter.StartSimple(factory.DataSourceWrapper, null, factory.DataSourceWrapper, new OpcPassport { AppName = "Dormevan.Tests.UaFactory" }, port);
+		url = $"opc.tcp://127.0.0.1:{port}";
+		var queue = factory.DataSource.GetQueuesByName()["Direct"];
+		var state = Activator.CreateInstance(typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic), queue);
+		var body = typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance);
+		new Thread(() => body.Invoke(queue, [state])) { IsBackground = true }.Start();
+		for (var end = DateTime.UtcNow.AddSeconds(30); factory.DataSourceWrapper.FindItem(T1) == null; Thread.Sleep(100))
+			Assert.True(DateTime.UtcNow < end, "конфигурация прибора не прочитана");
+	}
+
+	public Session Connect(string clientName)
+	{
+		var config = new ApplicationConfiguration { ApplicationName = clientName };
+		return Session.Create(config, new ConfiguredEndpoint(null, CoreClientUtils.SelectEndpoint(config, url, false), null), false, false, clientName, 60000, new UserIdentity(), null).Result;
+	}
+
+	public void Dispose()
+	{
+		server?.Stop();
+		foreach (var device in devices)
+			device.Dispose();
+	}
+}
+
+public class UaFactoryTests(UaFactoryFixture server) : IClassFixture<UaFactoryFixture>
+{
+	static NodeId Id(string name) => new NodeId(name, 2);
+
+	[Fact]
+	public void UaClientBrowsesReadsWritesAndSubscribesToTheDevice()
+	{
+		const string name = "Dormevan.Tests.UaFactoryClient";
+		var session = server.Connect(name);
+		var browser = new Browser(session);
+		NodeId Child(NodeId parent, string text) => browser.Browse(parent).Single(r => r.DisplayName.Text == text).NodeId.ToNodeId(session.NamespaceUris);
+		var t1 = Child(Child(Child(Child(ObjectIds.ObjectsFolder, "Root"), "Прибор 1"), "Котельная"), "T1");
+		Assert.Equal(Id(UaFactoryFixture.T1), t1);
+		Assert.Contains(browser.Browse(t1), r => r.DisplayName.Text == "Максимум");
+
+		session.ReadValues(new[] { t1, Id(UaFactoryFixture.T1 + ":uEURange"), Id(UaFactoryFixture.Pump) }, out var values, out _);
+		Assert.InRange(Convert.ToDouble(values[0].Value), 55, 65);
+		Assert.Equal((-50.0, 150.0), (Assert.IsType<Range>(values[1].Value).Low, ((Range)values[1].Value).High));
+
+		Assert.True(StatusCode.IsGood(session.Write(new[] { new WriteValue { NodeId = Id(UaFactoryFixture.Pump), Value = new DataValue { Value = 2 } } })[0]));
+		session.ReadValues(new[] { Id(UaFactoryFixture.Pump) }, out values, out _);
+		Assert.Equal(2, Convert.ToInt32(values[0].Value));
+
+		var subscription = session.CreateSubscription(500);
+		session.CreateMonitoredItems(subscription, TimestampsToReturn.Both, new[] { new MonitoredItemCreateRequest
+		{
+			ItemToMonitor = new ReadValueId { NodeId = t1 }, RequestedParameters = new MonitoringParameters { ClientHandle = 5, SamplingInterval = 1000, QueueSize = 10 },
+		} });
+		var got = new List<MonitoredItemNotification>();
+		for (var end = DateTime.UtcNow.AddSeconds(15); got.Count < 3 && DateTime.UtcNow < end;)
+			got.AddRange(session.Publish(subscription, 1000));
+		Assert.True(got.Count >= 3, got.Count.ToString());
+		foreach (var n in got) Console.WriteLine($"{n.Value.SourceTimestamp:HH:mm:ss.fff} {n.Value.ServerTimestamp:HH:mm:ss.fff} {n.Value.Value}");
+
+		session.Close();
+		for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end && DaServerState.AllServerStates.Any(s => s.ClientName == name); Thread.Sleep(100)) { }
+		Assert.DoesNotContain(DaServerState.AllServerStates, s => s.ClientName == name);
+	}
+
+	[Fact]
+	public void HistoryReadGivesArchiveRecordsAndJournal()
+	{
+		using var session = server.Connect("Dormevan.Tests.UaFactoryHistory");
+		DataValueCollection Read(string item, TimeSpan span)
+		{
+			var details = new ReadRawModifiedDetails { StartTime = DateTime.UtcNow - span, EndTime = DateTime.UtcNow };
+			session.HistoryRead(null, new ExtensionObject(details), TimestampsToReturn.Both, false,
+				new HistoryReadValueIdCollection { new HistoryReadValueId { NodeId = Id(item) } }, out var results, out _);
+			return Assert.IsType<HistoryData>(results[0].HistoryData.Body).DataValues;
+		}
+		var maxima = Read(UaFactoryFixture.T1 + ":Максимум", TimeSpan.FromHours(3));
+		var journal = Read(UaFactoryFixture.Pump + ":Журнал", TimeSpan.FromHours(1));
+		foreach (var n in maxima.Concat(journal)) Console.WriteLine($"{n.SourceTimestamp:HH:mm:ss.fff} {n.StatusCode} {n.Value}");
+	}
+}
