@@ -170,7 +170,9 @@ public class OpcServerStarter
             lifetimeLogger.OnStart();
             var factory = EnsureDataSourceCreated();
 
-            UaServerStarter.StartSimple(factory.DataSourceWrapper, null, factory.DataSourceWrapper, passport, factory.Configurator.ServerSettings.ConnectionSettings.Port);
+            // Null when OPC UA failed to start (e.g. no UaServer.ua.config and no template); the
+            // failure is traced inside, and the final message says the server runs without it.
+            var uaServer = UaServerStarter.StartSimple(factory.DataSourceWrapper, null, factory.DataSourceWrapper, passport, factory.Configurator.ServerSettings.ConnectionSettings.Port);
             // Each feature is on when its setting is missing. Anything other than exactly "true"
             // turns it off, and the comparison is case-sensitive.
             if (string.CompareOrdinal(ConfigurationManager.AppSettings["LPort.StateSaver.IsEnabled"] ?? "true", "true") == 0)
@@ -189,7 +191,7 @@ public class OpcServerStarter
 
             TraceHlp2.Write("Запущен WatchDog");
 
-            TraceHlp2.Write("Сервер запущен");
+            TraceHlp2.Write(uaServer != null ? "Сервер запущен" : "Сервер запущен без OPC UA");
         }
         catch (Exception firstErr)
         {

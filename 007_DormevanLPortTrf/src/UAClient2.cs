@@ -115,6 +115,8 @@ public static class UAClient2
                     ObjectIds.ObjectsFolder),
             };
 
+        UpdateProps( session, response.ConfigResponse.Items);
+
         TraceHlp2.AddMessage( "========== Browse done ===========");
 
         response.TimeStamp =
@@ -173,6 +175,27 @@ public static class UAClient2
         session.ReadNodes( nids, out IList<Node> nodes, out IList<ServiceResult> errs, true);
 
         TraceHlp2.AddMessage( "==== {0} nodes, {1} errors ====", nodes.Count, errs.Count);
+
+        // Nodes come back in CollectNodeIds order. A variable becomes a DA item with the value type
+        // of its DataType, and with history reads when its AccessLevel allows them.
+        var index = 0;
+        void Update( Item[] items)
+        {
+            foreach( var item in items)
+            {
+                if( nodes[index++] is VariableNode variable)
+                {
+                    item.Kind = ItemKind.Da;
+                    item.ValueType = DataTypeToValueType( variable.DataType);
+                    if( (variable.AccessLevel & AccessLevels.HistoryRead) != 0)
+                        item.Operations = ItemOperation.HistoryRead;
+                }
+
+                Update( item.Children);
+            }
+        }
+
+        Update( children);
     }
 
     static void CollectNodeIds( ref List<NodeId> nids, Item[] children)
@@ -322,7 +345,7 @@ public static class UAClient2
                         x => new global::Dormevan.LPort.Protocol.DaItemValue
                         {
                             Id = x.First.Id,
-                            Value = x.Second.Value.ToString(),
+                            Value = Convert.ToString(x.Second.Value, System.Globalization.CultureInfo.InvariantCulture),
                             ValueQuality = 192
                         })
                     .ToArray()
@@ -384,9 +407,11 @@ public static class UAClient2
                 foreach (var dataValue in unionValues)
                 {
                     // Records use the source timestamp, even though both timestamps are requested.
+                    // A bound the server has no value for comes as a Bad null and stays Bad (quality 0).
                     var hr = new global::Dormevan.LPort.Protocol.HdaRecord(itemRequest.ItemId, 
                         dataValue.SourceTimestamp,
-                        dataValue.Value.ToString())
+                        dataValue.Value == null ? null : Convert.ToString(dataValue.Value, System.Globalization.CultureInfo.InvariantCulture),
+                        StatusCode.IsBad(dataValue.StatusCode) ? 0 : null)
                     { RequestId = itemRequest.RequestId};
 
                     recs.Add(hr);

@@ -151,10 +151,10 @@ public class Session : IDisposable
         return value;
     }
 
-    /// <summary>Reads NodeClass, BrowseName and DisplayName of each node.</summary>
+    /// <summary>Reads NodeClass, BrowseName and DisplayName of each node; a Variable comes back as a VariableNode.</summary>
     public void ReadNodes(IList<NodeId> nodeIds, out IList<Node> nodeCollection, out IList<ServiceResult> errors, bool optionalAttributes = false)
     {
-        uint[] attributes = [Attributes.NodeClass, Attributes.BrowseName, Attributes.DisplayName];
+        uint[] attributes = [Attributes.NodeClass, Attributes.BrowseName, Attributes.DisplayName, Attributes.DataType, Attributes.AccessLevel];
         var request = nodeIds.SelectMany(id => attributes.Select(a => new ReadValueId { NodeId = id, AttributeId = a })).ToList();
         var values = Service(request, () => server.Read(serverSession, 0, request));
         nodeCollection = new List<Node>();
@@ -162,13 +162,13 @@ public class Session : IDisposable
         for (var i = 0; i < nodeIds.Count; i++)
         {
             var v = values.GetRange(i * attributes.Length, attributes.Length);
-            var bad = v.FirstOrDefault(x => StatusCode.IsBad(x.StatusCode));
+            var bad = v.Take(3).FirstOrDefault(x => StatusCode.IsBad(x.StatusCode));
             errors.Add(bad == null ? ServiceResult.Good : new ServiceResult(bad.StatusCode));
-            nodeCollection.Add(bad != null ? new Node { NodeId = nodeIds[i] } : new Node
-            {
-                NodeId = nodeIds[i], NodeClass = (NodeClass)Convert.ToInt32(v[0].Value), BrowseName = v[1].Value as QualifiedName,
-                DisplayName = v[2].Value as LocalizedText,
-            });
+            var nodeClass = bad == null ? (NodeClass)Convert.ToInt32(v[0].Value) : default;
+            var node = nodeClass == NodeClass.Variable ? new VariableNode { DataType = v[3].Value as NodeId, AccessLevel = Convert.ToByte(v[4].Value) } : new Node();
+            node.NodeId = nodeIds[i];
+            if (bad == null) { node.NodeClass = nodeClass; node.BrowseName = v[1].Value as QualifiedName; node.DisplayName = v[2].Value as LocalizedText; }
+            nodeCollection.Add(node);
         }
     }
 

@@ -160,3 +160,10 @@ public class Node
     public LocalizedText DisplayName { get; set; }
     public override string ToString() => DisplayName?.ToString() ?? NodeId?.ToString();
 }
+
+/// <summary>A Variable node read by the client, with its data type and access level.</summary>
+public class VariableNode : Node
+{
+    public NodeId DataType { get; set; }
+    public byte AccessLevel { get; set; }
+}

@@ -1,6 +1,8 @@
 using System.Collections;
 using Dormevan.Opc;
+using Dormevan.LPort.Protocol;
 using Dormevan.Opc.Ua;
+using Dormevan.Tests.OpcServer;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Xunit;
@@ -192,6 +194,30 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 		id = session.CreateMonitoredItems(subscription, TimestampsToReturn.Both, new[] { fast })[0].MonitoredItemId;
 		Assert.True(StatusCode.IsGood(session.SetMonitoringMode(subscription, MonitoringMode.Reporting, new[] { id })[0]));
 		Assert.Equal(3u, PublishUntil(session, subscription, 1).Single().ClientHandle);
+	}
+
+	// Прибор opc.tcp:// - этот UA-сервер: его дерево, значения и архив через TrfOpcUaClient доходят до источника данных LPort.
+	[Fact]
+	public void OpcTcpDevice_BringsTreeValuesAndHistoryOfAnotherUaServer()
+	{
+		using var world = new ServerWorld($"opc.tcp://127.0.0.1:{UaServerFixture.Port}", null);
+		world.StartPollingThread();
+		ServerWorld.WaitFor(() => world.Device?.Config != null);
+		IItem Find(IItem parent, string name) => world.Device.GetItemChildren(parent).Single(i => i.Name == name);
+		var t = Find(Find(Find(null, "Root"), "Dev"), "T");
+		Assert.Equal(("ns=2;s=Dev:T", ItemKind.Da, "double"), (t.Id, t.Kind, t.ValueType));
+		T Wait<T>(Action<TaskCompletionSource<T>> start)
+		{
+			var result = new TaskCompletionSource<T>();
+			start(result);
+			Assert.True(result.Task.Wait(TimeSpan.FromSeconds(20)));
+			return result.Task.Result;
+		}
+		Assert.Equal(42.5, Wait<OpcValue>(r => world.Core.AsyncRead(world.Device, t, (v, e) => r.SetResult(v))).Value);
+		var history = Wait<OpcValue[]>(r => world.Core.AsyncReadHistory(world.Device, t, UaTestSource.HistoryStart, UaTestSource.HistoryStart.AddHours(3), (v, e) => r.SetResult(v)));
+		// Правая граница, для которой у сервера нет значения, остается плохой.
+		Assert.Equal(new object[] { 10.0, 11.0, 12.0, null }, history.Select(v => v.Value));
+		Assert.Equal(OpcQuality.Bad, history[3].Quality);
 	}
 
 	[Fact]
