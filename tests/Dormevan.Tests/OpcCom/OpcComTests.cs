@@ -1,61 +1,24 @@
 using System.Collections.Concurrent;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using Dormevan.LPort.OpcServer;
 using Dormevan.Opc;
-using TorteBex.Library;
 using Xunit;
-using DeviceStandIn = Dormevan.Stubs.LPortDevice.Program;
+using Dormevan.Tests.OpcUa;
 
 namespace Dormevan.Tests.OpcCom;
 
-/// <summary>
-/// Сервер 004 (Factory.Current; DeviceList.config: "Прибор 1", tcp-trf://127.0.0.1:5558) с заменителем прибора.
-/// Лицензии нет, поэтому поток очереди Direct запускается здесь - это код после проверки лицензии.
-/// </summary>
-public sealed class LPortServerFixture : IDisposable
-{
-	const string DeviceId = "c8fa17b6-7251-41d0-ab79-70f83b39d7ee";
-	readonly IDisposable device;
-
-	public LPortServerFixture()
-	{
-		// Конфигурация прибора от прошлого прогона не подходит новому заменителю (он начинает с configId 0).
-		var cache = ApplicationHlp.MapPath("DeviceConfigCache");
-		foreach (var file in Directory.Exists(cache) ? Directory.GetFiles(cache, "*" + DeviceId, SearchOption.AllDirectories) : [])
-			File.Delete(file);
-		DeviceStandIn.Quiet = true;
-		device = DeviceStandIn.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), 5558)[0];
-		Assert.False(Factory.Current.DataSource.IsLicenseValid);
-		var queue = Factory.Current.DataSource.GetQueuesByName()["Direct"];
-		var state = Activator.CreateInstance(typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic), queue);
-		var body = typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance);
-		new Thread(() => body.Invoke(queue, [state])) { IsBackground = true }.Start();
-		for (var end = DateTime.UtcNow.AddSeconds(30); DataSource.FindItem(OpcComTests.Maximum) == null; Thread.Sleep(100))
-			Assert.True(DateTime.UtcNow < end, "конфигурация прибора не прочитана");
-	}
-
-	public IOpcDataSource2 DataSource => Factory.Current.DataSource2;
-
-	public void Dispose() => device.Dispose();
-}
-
-// Сервер общий (Factory.Current подписан на события всех DaServerState), поэтому эти тесты идут отдельно от других.
-[CollectionDefinition(nameof(OpcComTests), DisableParallelization = true)]
-public class OpcComCollection;
-
 /// <summary>Клиент OPC DA/HDA делает за COM его часть: вызывает методы интерфейсов серверных объектов 008 напрямую.</summary>
-[Collection(nameof(OpcComTests))]
-public class OpcComTests(LPortServerFixture server) : IClassFixture<LPortServerFixture>
+[Collection(nameof(UaFactoryFixture))]
+public class OpcComTests
 {
 	const string T1 = "Прибор 1:Котельная:T1";
-	internal const string Maximum = T1 + ":Максимум";
+	const string Maximum = T1 + ":Максимум";
 
 	[Fact]
 	public void DaGroupCallsBackWithDeviceValuesAndAsyncWriteAndRead()
 	{
 		var sink = new Sink();
-		IOPCServer da = new DaComServer(server.DataSource);
+		IOPCServer da = new DaComServer(Factory.Current.DataSource2);
 		var iid = typeof(IOPCItemMgt).GUID;
 		da.AddGroup("Группа", 1, 1000, 77, IntPtr.Zero, IntPtr.Zero, 0, out _, out int rate, ref iid, out object group);
 		Assert.Equal(1000, rate);
@@ -89,7 +52,7 @@ public class OpcComTests(LPortServerFixture server) : IClassFixture<LPortServerF
 	public void HdaAdviseRawSendsTheDeviceHistory()
 	{
 		var sink = new Sink();
-		var hda = new HdaComServer(server.DataSource);
+		var hda = new HdaComServer(Factory.Current.DataSource2);
 		var iid = typeof(IOPCHDA_DataCallback).GUID;
 		((IConnectionPointContainer)hda).FindConnectionPoint(ref iid, out IConnectionPoint point);
 		point.Advise(sink, out _);

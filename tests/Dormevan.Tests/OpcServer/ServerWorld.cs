@@ -82,9 +82,10 @@ namespace Dormevan.Tests.OpcServer
 		/// Запускает поток разбора очереди (Direct, AT, AT.SOS) так же, как это делает RefreshProcessingThreads;
 		/// возвращает его остановку (IsMustCancel и ожидание конца потока).
 		/// </summary>
-		public Action StartPollingThread(string queueName = "Direct")
+		public Action StartPollingThread(string queueName = "Direct") => StartQueueThread(Core.GetQueuesByName()[queueName]);
+
+		internal static Action StartQueueThread(Queue queue)
 		{
-			var queue = Core.GetQueuesByName()[queueName];
 			var stateType = typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic);
 			var state = Activator.CreateInstance(stateType, queue);
 			var body = typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -1,8 +1,8 @@
-using System.Reflection;
 using Dormevan.LPort.OpcServer;
 using Dormevan.LPort.Protocol;
 using Dormevan.Opc;
 using Dormevan.Opc.Ua;
+using Dormevan.Tests.OpcServer;
 using Opc.Ua;
 using Opc.Ua.Client;
 using TorteBex.Library;
@@ -46,10 +46,7 @@ public sealed class UaFactoryFixture : IDisposable
 		var port = factory.Configurator.ServerSettings.ConnectionSettings.Port;
 		server = UaServerStarter.StartSimple(factory.DataSourceWrapper, null, factory.DataSourceWrapper, new OpcPassport { AppName = "Dormevan.Tests.UaFactory" }, port);
 		url = $"opc.tcp://127.0.0.1:{port}";
-		var queue = factory.DataSource.GetQueuesByName()["Direct"];
-		var thread = Activator.CreateInstance(typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic), queue);
-		var body = typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance);
-		new Thread(() => body.Invoke(queue, [thread])) { IsBackground = true }.Start();
+		ServerWorld.StartQueueThread(factory.DataSource.GetQueuesByName()["Direct"]);
 		for (var end = DateTime.UtcNow.AddSeconds(30); factory.DataSourceWrapper.FindItem(T1) == null; Thread.Sleep(100))
 			Assert.True(DateTime.UtcNow < end, "конфигурация прибора не прочитана");
 	}
@@ -67,11 +64,12 @@ public sealed class UaFactoryFixture : IDisposable
 	}
 }
 
-[CollectionDefinition(nameof(UaFactoryTests), DisableParallelization = true)]
-public class UaFactoryCollection;
+// Один сервер Factory.Current и один заменитель прибора на 5558 для всех тестов, что идут через них.
+[CollectionDefinition(nameof(UaFactoryFixture), DisableParallelization = true)]
+public class UaFactoryCollection : ICollectionFixture<UaFactoryFixture>;
 
-[Collection(nameof(UaFactoryTests))]
-public class UaFactoryTests(UaFactoryFixture server) : IClassFixture<UaFactoryFixture>
+[Collection(nameof(UaFactoryFixture))]
+public class UaFactoryTests(UaFactoryFixture server)
 {
 	static NodeId Id(string name) => new NodeId(name, 2);
 

@@ -1,8 +1,8 @@
-using System.Reflection;
 using Dormevan.LPort.OpcServer;
 using Dormevan.LPort.Protocol;
 using Dormevan.Opc;
 using Dormevan.Stubs.LPortDevice;
+using Dormevan.Tests.OpcServer;
 using TorteBex.Library;
 using Xunit;
 
@@ -50,9 +50,7 @@ public sealed class ServerPollingTests : IDisposable
         Assert.Null(Device.Config);
         Assert.Equal(0, host.Device.ConfigId);
 
-        var queue = core.GetQueuesByName()["Direct"];
-        var state = Activator.CreateInstance(typeof(Queue).GetNestedType("QueueProcessingThreadState", BindingFlags.NonPublic), queue);
-        new Thread(() => typeof(Queue).GetMethod("QueueProcessingThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(queue, new[] { state })) { IsBackground = true }.Start();
+        ServerWorld.StartQueueThread(core.GetQueuesByName()["Direct"]);
         for (var end = DateTime.UtcNow.AddSeconds(30); Device.Config == null; Thread.Sleep(50))
             Assert.True(DateTime.UtcNow < end);
         Assert.Equal(new[] { Device }, core.FindDevices(777, host.Device.ConfigId));
