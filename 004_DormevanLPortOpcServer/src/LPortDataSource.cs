@@ -192,6 +192,9 @@ namespace Dormevan.LPort.OpcServer
 			queuesByNames = queues.ToDictionary(q => q.QueueName);
 		}
 
+		/// <summary>
+		/// Devices mapped to "Old" have no queue of that name, so they land in the Null queue.
+		/// </summary>
 		Queue GetQueueForDevice(LPortDeviceState device)
 		{
 			string queueName = GetQueueNameForDevice(device);
@@ -215,12 +218,13 @@ namespace Dormevan.LPort.OpcServer
 				case "at-lapb-trf":
 				case "at-lapb-http-trf":
 				case "at-lapb-https-trf":
+					return "AT";
 				case "gsm":
 				case "gsm-http-trf":
 				case "gsm-lapb-http-trf":
 				case "gsm-lapb-trf":
 				case "gsm-lapb-lapb-trf":
-					return "AT";
+					return "Old";
 				default:
 					return "Direct";
 			}

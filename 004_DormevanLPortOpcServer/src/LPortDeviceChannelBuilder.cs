@@ -172,7 +172,7 @@ namespace Dormevan.LPort.OpcServer
 
         /// <summary>
         /// True for every scheme that talks to the device through a binary TRF protocol, including
-        /// http and gsm schemes that CreateLPortChannel itself rejects. Returns false for
+        /// the gsm, gsm-(lapb-)http and at-lapb-http(s) schemes that CreateLPortChannel itself rejects. Returns false for
         /// unparsable or relative strings instead of throwing.
         /// </summary>
         public static bool IsBinaryConfgNeeded(string urlString)

@@ -176,17 +176,17 @@ public static class UAClient2
 
         TraceHlp2.AddMessage( "==== {0} nodes, {1} errors ====", nodes.Count, errs.Count);
 
-        // Nodes come back in CollectNodeIds order. A variable becomes a DA item with the value type
-        // of its DataType, and with history reads when its AccessLevel allows them.
+        // Nodes come back in CollectNodeIds order. A variable of a supported DataType becomes a DA item
+        // with that value type, and with history reads when its AccessLevel allows them.
         var index = 0;
         void Update( Item[] items)
         {
             foreach( var item in items)
             {
-                if( nodes[index++] is VariableNode variable)
+                if( nodes[index++] is VariableNode variable && DataTypeToValueType( variable.DataType) is string valueType)
                 {
                     item.Kind = ItemKind.Da;
-                    item.ValueType = DataTypeToValueType( variable.DataType);
+                    item.ValueType = valueType;
                     if( (variable.AccessLevel & AccessLevels.HistoryRead) != 0)
                         item.Operations = ItemOperation.HistoryRead;
                 }

@@ -16,7 +16,7 @@ namespace Dormevan.Tests.Modems;
 /// <summary>
 /// GSM modems and SOS calls through 004's queues, with the device and modem stand-ins as peers. Without a licence the
 /// server polls and listens on nothing; the tests start the queue threads themselves (the code after the licence check).
-/// The modem server is at 127.0.0.2: 001 takes 127.0.0.1 for the machine's own serial ports.
+/// The modem server is at 127.0.0.2: 005's ServerInfo.IsLocalHost takes 127.0.0.1 for the machine's own serial ports.
 /// </summary>
 public sealed class ModemAndSosTests : IDisposable
 {
@@ -104,6 +104,15 @@ public sealed class ModemAndSosTests : IDisposable
 		Assert.True(read.Task.Wait(TimeSpan.FromSeconds(60)));
 		AssertT1(read.Task.Result);
 		ServerWorld.WaitFor(() => !world.Core.GetModemInfos().Single().IsCaptured, 30);
+	}
+
+	/// <summary>The old gsm-* addresses go to the "Old" queue, which does not exist: such devices are not polled.</summary>
+	[Fact]
+	public void OldGsmAddressGoesToNoQueue()
+	{
+		var world = World("gsm-lapb-trf://100", ModemSettings);
+		Assert.Equal("Old", world.Core.GetQueueNameForDevice(world.Device));
+		Assert.DoesNotContain("Old", world.Core.GetQueuesByName().Keys);
 	}
 
 	[Fact]

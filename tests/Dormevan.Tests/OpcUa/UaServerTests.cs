@@ -3,6 +3,8 @@ using Dormevan.Opc;
 using Dormevan.LPort.Protocol;
 using Dormevan.Opc.Ua;
 using Dormevan.Tests.OpcServer;
+using Dormevan.LPort.OpcServer;
+using Dormevan.LPort.OpcServer.Util.NameEncoders;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Xunit;
@@ -51,10 +53,10 @@ public sealed class UaServerFixture : IDisposable
 	public UaServerFixture() => Server = UaServerStarter.StartSimple(Source, null, Source, new OpcPassport { AppName = "Dormevan.Tests.Ua" }, Port);
 	public void Dispose() => Server?.Stop();
 
-	public static Session Connect(string clientName = "Dormevan.Tests.Client")
+	public static Session Connect(string clientName = "Dormevan.Tests.Client", int port = Port)
 	{
 		var config = new ApplicationConfiguration { ApplicationName = clientName };
-		var endpoint = CoreClientUtils.SelectEndpoint(config, $"opc.tcp://127.0.0.1:{Port}", false);
+		var endpoint = CoreClientUtils.SelectEndpoint(config, $"opc.tcp://127.0.0.1:{port}", false);
 		return Session.Create(config, new ConfiguredEndpoint(null, endpoint, null), false, false, "test", 60000, new UserIdentity(), null).Result;
 	}
 }
@@ -196,7 +198,8 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 		Assert.Equal(3u, PublishUntil(session, subscription, 1).Single().ClientHandle);
 	}
 
-	// Прибор opc.tcp:// - этот UA-сервер: его дерево, значения и архив через TrfOpcUaClient доходят до источника данных LPort.
+	// Прибор opc.tcp:// - этот UA-сервер: его дерево, значения и архив через TrfOpcUaClient доходят до источника данных LPort,
+	// а дерево прибора видно клиенту UA сервера над этим источником (переменные неподдерживаемых типов - не элементы).
 	[Fact]
 	public void OpcTcpDevice_BringsTreeValuesAndHistoryOfAnotherUaServer()
 	{
@@ -218,6 +221,21 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 		// Правая граница, для которой у сервера нет значения, остается плохой.
 		Assert.Equal(new object[] { 10.0, 11.0, 12.0, null }, history.Select(v => v.Value));
 		Assert.Equal(OpcQuality.Bad, history[3].Quality);
+
+		var source = new LPortDataSource2(world.Core, ':', NameSeparatorEscaper.ColonSeparatorEscaper);
+		var server = UaServerStarter.StartSimple(source, null, source, new OpcPassport { AppName = "Dormevan.Tests.UaOpcTcp" }, UaServerFixture.Port + 1);
+		try
+		{
+			using var session = UaServerFixture.Connect("Dormevan.Tests.OpcTcpBrowse", UaServerFixture.Port + 1);
+			var browser = new Browser(session);
+			NodeId Child(NodeId parent, string text) => browser.Browse(parent).Single(r => r.DisplayName.Text == text).NodeId.ToNodeId(session.NamespaceUris);
+			var node = Child(Child(Child(Child(Child(ObjectIds.ObjectsFolder, "Root"), "Fake " + world.DeviceId), "Root"), "Dev"), "T");
+			Assert.Contains(browser.Browse(node), r => r.DisplayName.Text == "EngineeringUnits" && r.NodeClass == NodeClass.Object);
+		}
+		finally
+		{
+			server.Stop();
+		}
 	}
 
 	[Fact]

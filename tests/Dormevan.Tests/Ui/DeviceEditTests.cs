@@ -13,7 +13,7 @@ public class DeviceEditTests
 		page.FindAll("tbody tr").Single(r => r.TextContent.Contains(name)).Click();
 
 	[Theory]
-	[InlineData(0, "#PhoneInput", "+79001234567", "#GsmProtocolSelect", "TRF", "at-lapb-trf://+79001234567:2")]
+	[InlineData(0, "#PhoneInput", "89001234567", "#GsmProtocolSelect", "TRF", "at-lapb-trf://89001234567:2")]
 	[InlineData(1, "#IPInput", "127.0.0.1:6001", "#TcpIpProtocolSelect", "TCP", "tcp-trf://127.0.0.1:6001/2")]
 	[InlineData(2, "#PortInput", "COM3", "#SerialPortSelect", "9600", "serial-lapb-trf://COM3/2?baudRate=9600")]
 	[InlineData(3, "#OrcUaInput", "127.0.0.1:4840", "#OrcUaProtocolSelect", "TCP", "opc.tcp://127.0.0.1:4840/2")]
@@ -42,7 +42,8 @@ public class DeviceEditTests
 		UiContext.Button(page, "Добавить").Click();
 		page.WaitForElement(".modal-body input.form-control").Change("Новый");
 		page.FindAll("input[type=radio]")[0].Click();
-		page.Find("#PhoneInput").Change("12345");
+		// Номер с "+" не может стоять в адресе прибора.
+		page.Find("#PhoneInput").Change("+79161234567");
 		page.Find(".modal form").Submit();
 		page.WaitForAssertion(() => Assert.Contains("Введен неверный формат номера", page.Find(".modal").TextContent));
 	}
