@@ -11,7 +11,7 @@ namespace Dormevan.LPort.OpcServer.Interface
 		DongleCheckFailed,
 		Expired,
 		DeviceLimitExceeded,
-		// Написания, которыми пользуется код сервера (004); первое имя значения остаётся основным при сериализации.
+		// The spellings the server's code (004) uses; a value's first name stays the one serialized.
 		Ok = OK,
 		Success = OK,
 		Incorrect = SignatureCheckFailed,

@@ -8,7 +8,7 @@ namespace Dormevan.LPort.OpcServer.Interface
 		Отключен,
 		Локальный,
 		NTP_Сервер,
-		// Написание сервера (004): время сервера, подстройка часов приборов отключена.
+		// The server's (004) spelling: server time, device clock adjustment off.
 		ServerTime = Отключен
 	}
 }

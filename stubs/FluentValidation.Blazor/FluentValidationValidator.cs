@@ -1,6 +1,6 @@
 // Stand-in for the vNext.BlazorComponents.FluentValidation package (not served): its FluentValidationValidator
 // component, written over the served FluentValidation. Put inside an EditForm, it validates the form's model
-// with the IValidator<T> registered in DI (else one found in the model's assembly) and shows the messages
+// with the IValidator<T> registered in DI and shows the messages
 // on the fields they name, nested paths such as "DeviceAddressModel.PhoneNumber" included.
 using System;
 using System.Collections;
@@ -17,8 +17,6 @@ namespace vNext.BlazorComponents.FluentValidation
 		[CascadingParameter] private EditContext EditContext { get; set; }
 
 		[Inject] private IServiceProvider ServiceProvider { get; set; }
-
-		[Parameter] public IValidator Validator { get; set; }
 
 		private EditContext _attached;
 		private ValidationMessageStore _messages;
@@ -55,21 +53,11 @@ namespace vNext.BlazorComponents.FluentValidation
 		private (FieldIdentifier Field, string Message)[] Validate()
 		{
 			var model = _attached.Model;
-			var validator = Validator ?? FindValidator(model.GetType());
+			var validator = ServiceProvider.GetService(typeof(IValidator<>).MakeGenericType(model.GetType())) as IValidator;
 			if (validator == null)
 				return Array.Empty<(FieldIdentifier, string)>();
 			ValidationResult result = validator.Validate(new ValidationContext<object>(model));
 			return result.Errors.Select(err => (ToField(model, err.PropertyName), err.ErrorMessage)).ToArray();
-		}
-
-		private IValidator FindValidator(Type modelType)
-		{
-			var validatorType = typeof(IValidator<>).MakeGenericType(modelType);
-			if (ServiceProvider.GetService(validatorType) is IValidator fromServices)
-				return fromServices;
-			var found = AssemblyScanner.FindValidatorsInAssembly(modelType.Assembly)
-				.FirstOrDefault(r => r.InterfaceType == validatorType);
-			return found == null ? null : (IValidator)Activator.CreateInstance(found.ValidatorType);
 		}
 
 		/// <summary>

@@ -1,12 +1,11 @@
 // Stand-in for a GSM modem behind the serial-port service: one modem on one port name.
-// Command mode answers the AT commands of 001's Modem/AtConnection (&F, E, V, Q, H, A, O, Z, I,
-// S-registers, &D/&S/&C/&K/&W, +CMEE, +CREG, +CSQ, +CIMI, +CGMI/+CGMM/+CGMR, +CPIN, +COPS, +CFUN,
-// +CEER, +CBST). ATD<number> opens a TCP connection to the phone book's address and passes data
-// raw both ways; "+++" between guard times (S12) returns to command mode; the peer closing gives
+// Command mode answers the AT commands that 001's Modem sends (&F, E, V, H, A, I, &D/&S, +CMEE,
+// +CREG?, +CSQ, +CIMI, +CGMI/+CGMM/+CGMR, +CPIN?, +COPS, +CFUN, +CEER, +CBST), with verbose result
+// codes. ATD<number> opens a TCP connection to the phone book's address and passes data
+// raw both ways; "+++" between 1 s guard times returns to command mode; the peer closing gives
 // NO CARRIER. An incoming call (Ring) sends RING every 3 s until ATA. Closing the port drops DTR:
 // the call ends; a break (control 0x10) restarts the modem.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Sockets;
@@ -24,10 +23,9 @@ namespace Dormevan.Stubs.Modem
 		private readonly string imsi;
 		private readonly StringBuilder cmd = new StringBuilder();
 		private Session session;
-		private bool echo, verbose, quiet, dataMode, dialing;
-		private int cmee, creg, gen;
-		private string cbst, ceer = "+CEER: 0,0,0";
-		private Dictionary<int, int> sregs;
+		private bool echo, dataMode, dialing;
+		private int cmee, gen;
+		private string ceer = "+CEER: 0,0,0";
 		private TcpClient call, ringing;
 		private long lastDte;
 		private byte[] pendingEscape;
@@ -41,11 +39,8 @@ namespace Dormevan.Stubs.Modem
 
 		private void Reset()
 		{
-			echo = verbose = true;
-			quiet = false;
-			cmee = creg = 0;
-			cbst = "7,0,1";
-			sregs = new Dictionary<int, int> { { 0, 0 }, { 2, 43 }, { 3, 13 }, { 4, 10 }, { 5, 8 }, { 7, 60 }, { 12, 50 } };
+			echo = true;
+			cmee = 0;
 		}
 
 		public override string ToString()
@@ -65,18 +60,7 @@ namespace Dormevan.Stubs.Modem
 		private string Result(string r)
 		{
 			Log(">> " + r);
-			if (quiet)
-				return "";
-			if (verbose)
-				return "\r\n" + r + "\r\n";
-			var codes = new Dictionary<string, int> { { "OK", 0 }, { "RING", 2 }, { "NO CARRIER", 3 }, { "ERROR", 4 }, { "BUSY", 7 } };
-			return r.StartsWith("CONNECT") ? "1\r" : codes.TryGetValue(r, out var code) ? code + "\r" : r + "\r\n";
-		}
-
-		private string Info(string text)
-		{
-			Log(">> " + text);
-			return verbose ? "\r\n" + text + "\r\n" : text + "\r\n";
+			return "\r\n" + r + "\r\n";
 		}
 
 		private string Error() => cmee == 2 ? Result("+CME ERROR: operation not supported") : cmee == 1 ? Result("+CME ERROR: 4") : Result("ERROR");
@@ -164,7 +148,7 @@ namespace Dormevan.Stubs.Modem
 				{
 					if (echo)
 						output.Append(c);
-					if (c == (char)sregs[3])
+					if (c == '\r')
 					{
 						var line = cmd.ToString().Trim();
 						cmd.Clear();
@@ -176,7 +160,7 @@ namespace Dormevan.Stubs.Modem
 						if (dataMode || dialing)
 							break;
 					}
-					else if (c == (char)sregs[5])
+					else if (c == '\b')
 					{
 						if (cmd.Length > 0)
 							cmd.Length--;
@@ -190,7 +174,7 @@ namespace Dormevan.Stubs.Modem
 
 		private void DataFromDte(byte[] data)
 		{
-			long now = clock.ElapsedMilliseconds, guard = sregs[12] * 20L;
+			long now = clock.ElapsedMilliseconds, guard = 1000;
 			if (pendingEscape != null)
 				Forward(pendingEscape);
 			pendingEscape = null;
@@ -265,33 +249,15 @@ namespace Dormevan.Stubs.Modem
 				switch (c)
 				{
 					case 'E': echo = n != 0; break;
-					case 'V': verbose = n != 0; break;
-					case 'Q': quiet = n != 0; break;
 					case 'H':
 						StopRinging();
 						if (call != null)
 							EndCall();
 						break;
 					case 'A': return o + Answer();
-					case 'O': return o + (call == null ? Result("NO CARRIER") : Online());
-					case 'Z': Restart(); break;
 					case 'f': Reset(); break;
-					case 'I': o.Append(Info("Dormevan GSM modem stand-in")); break;
-					case 'S':
-						if (i < u.Length && u[i] == '?')
-						{
-							i++;
-							o.Append(Info(sregs.TryGetValue(n, out var sv) ? sv.ToString("D3") : "000"));
-							break;
-						}
-						if (i >= u.Length || u[i] != '=')
-							return o + Error();
-						int v = 0;
-						for (i++; i < u.Length && char.IsDigit(u[i]); i++)
-							v = v * 10 + (u[i] - '0');
-						sregs[n] = v;
-						break;
-					case 'X': case 'L': case 'M': case 'd': case 's': case 'c': case 'k': case 'w': break;
+					case 'I': o.Append(Result("Dormevan GSM modem stand-in")); break;
+					case 'V': case 'd': case 's': break;
 					default: return o + Error();
 				}
 			}
@@ -305,8 +271,6 @@ namespace Dormevan.Stubs.Modem
 			string nm = k < 0 ? ext : ext.Substring(0, k);
 			bool query = k >= 0 && ext[k] == '?';
 			string arg = k >= 0 && !query ? ext.Substring(k + 1) : null;
-			if (arg == "?")
-				return ""; // test command
 			int[] args = null;
 			if (arg != null)
 			{
@@ -319,32 +283,18 @@ namespace Dormevan.Stubs.Modem
 			switch (nm)
 			{
 				case "+CMEE":
-					if (query)
-						return Info("+CMEE: " + cmee);
 					cmee = args?[0] ?? 0;
 					return "";
-				case "+CREG":
-					if (query)
-						return Info($"+CREG: {creg},1");
-					creg = args?[0] ?? 0;
-					return "";
-				case "+CSQ": return Info($"+CSQ: {Program.Csq},99");
-				case "+CIMI": return Info(imsi);
-				case "+CGMI": return Info("Dormevan");
-				case "+CGMM": return Info("GSM modem stand-in");
-				case "+CGMR": return Info("1.0");
-				case "+CPIN": return query ? Info("+CPIN: READY") : "";
-				case "+COPS": return query ? Info("+COPS: 0,0,\"STAND-IN\"") : "";
-				case "+CEER": return Info(ceer);
-				case "+CBST":
-					if (query)
-						return Info("+CBST: " + cbst);
-					if (arg != null)
-						cbst = arg;
-					return "";
+				case "+CREG": return query ? Result("+CREG: 0,1") : null;
+				case "+CSQ": return Result("+CSQ: 20,99");
+				case "+CIMI": return Result(imsi);
+				case "+CGMI": return Result("Dormevan");
+				case "+CGMM": return Result("GSM modem stand-in");
+				case "+CGMR": return Result("1.0");
+				case "+CPIN": return query ? Result("+CPIN: READY") : null;
+				case "+COPS": case "+CBST": return "";
+				case "+CEER": return Result(ceer);
 				case "+CFUN":
-					if (query)
-						return Info("+CFUN: 1");
 					if (args != null && args.Length > 1 && args[1] == 1)
 					{
 						Log("restart");

@@ -18,12 +18,11 @@ namespace Dormevan.Stubs.Modem
 	public static class Program
 	{
 		internal static readonly Dictionary<string, string> PhoneBook = new Dictionary<string, string>();
-		internal static int Csq = 20;
 		static readonly Dictionary<string, ModemLine> lines = new Dictionary<string, ModemLine>();
 		static IPAddress bind = IPAddress.Loopback;
 
 		const string Usage = @"Modem [--port 9000] [--bind 127.0.0.1] [--phone NUMBER=HOST:PORT|busy]... [--phonebook FILE]
-      [--ring-listen PORTNAME=TCPPORT]... [--csq 20]
+      [--ring-listen PORTNAME=TCPPORT]...
 Phone book file (default phonebook.txt beside the program): lines NUMBER=HOST:PORT or NUMBER=busy;
 --phone entries win over the file's.
 --ring-listen: a TCP connection to TCPPORT rings modem PORTNAME; ATA joins it to the serial session.
@@ -46,7 +45,6 @@ Console: ring PORTNAME HOST:PORT | hangup PORTNAME | list | quit";
 						case "--phone": AddPhone(v); break;
 						case "--phonebook": book = v; break;
 						case "--ring-listen": ringListen.Add(v); break;
-						case "--csq": Csq = int.Parse(v); break;
 						default: throw new ArgumentException(args[i]);
 					}
 					i++;

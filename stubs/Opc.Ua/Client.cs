@@ -205,8 +205,6 @@ public class Session : IDisposable
     public IList<MonitoredItemNotification> Publish(uint subscriptionId, int timeout) =>
         Service(subscriptionId, () => server.Publish(serverSession, subscriptionId, timeout));
 
-    public void DeleteSubscription(uint subscriptionId) => Service(subscriptionId, () => { server.DeleteSubscription(serverSession, subscriptionId); return 0; });
-
     public StatusCode Close()
     {
         if (closed) return StatusCodes.Good;

@@ -27,12 +27,12 @@ public static class Attributes
 
 public static class AccessLevels
 {
-    public const byte None = 0, CurrentRead = 1, CurrentWrite = 2, HistoryRead = 4, HistoryWrite = 8;
+    public const byte None = 0, CurrentRead = 1, CurrentWrite = 2, HistoryRead = 4;
 }
 
 public static class ValueRanks
 {
-    public const int ScalarOrOneDimension = -3, Any = -2, Scalar = -1, OneOrMoreDimensions = 0, OneDimension = 1;
+    public const int Scalar = -1, OneOrMoreDimensions = 0, OneDimension = 1;
 }
 
 public static class BrowseNames

@@ -745,9 +745,6 @@ public class StandardServer : IDisposable
         if (ids.Length > 0 && master != null) DeleteItems(context, s, ids);
     }
 
-    internal void DeleteSubscription(Session session, uint subscriptionId) =>
-        Call(session, c => { DeleteSubscription(c, GetSubscription(session, subscriptionId)); return 0; });
-
     internal List<MonitoredItemNotification> Publish(Session session, uint subscriptionId, int timeout) =>
         Call(session, c => GetSubscription(session, subscriptionId).Publish(c, timeout));
 }

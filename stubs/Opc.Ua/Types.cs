@@ -167,14 +167,11 @@ public static class StatusCodes
     public const uint Bad = 0x80000000;
     public const uint BadUnexpectedError = 0x80010000;
     public const uint BadInternalError = 0x80020000;
-    public const uint BadCommunicationError = 0x80050000;
-    public const uint BadTimeout = 0x800A0000;
     public const uint BadServerHalted = 0x800E0000;
     public const uint BadCertificateUntrusted = 0x801A0000;
     public const uint BadSessionIdInvalid = 0x80250000;
     public const uint BadSessionClosed = 0x80260000;
     public const uint BadSubscriptionIdInvalid = 0x80280000;
-    public const uint BadNoCommunication = 0x80310000;
     public const uint BadNodeIdInvalid = 0x80330000;
     public const uint BadNodeIdUnknown = 0x80340000;
     public const uint BadAttributeIdInvalid = 0x80350000;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using TorteBex.Library;
 using Wintellect.PowerCollections;
+using Nito.Collections;
 
 namespace Dormevan.Opc.Util
 {

@@ -18,13 +18,7 @@ public static class AuthUsersInitializer
         var authenticationSettings = new XDocument(
             new XDeclaration("1.0", "utf-8", "yes"),
             new XElement("AuthenticationSettings",
-                new XElement("UsersRoot",
-                    // The first administrator (admin/admin), so that someone can log in and add users.
-                    new XElement("User",
-                        new XElement("Id", 1),
-                        new XElement("Name", "admin"),
-                        new XElement("Password", new Hash().HashPassword("admin")),
-                        new XElement("Role", UserRole.AdministratorRoleName))),
+                new XElement("UsersRoot"),
                 new XElement("RolesRoot")
             )
         );

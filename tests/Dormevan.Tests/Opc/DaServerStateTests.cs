@@ -14,7 +14,7 @@ public class DaServerStateTests
 	}
 
 	[Fact]
-	public void UaSession_AddsGroupAndItem_PollsSource_RaisesEvents()
+	public void UaSessionAddsGroupAndItemPollsSourceRaisesEvents()
 	{
 		var alive = true;
 		var seen = new List<string>();
@@ -57,7 +57,7 @@ public class DaServerStateTests
 	}
 
 	[Fact]
-	public void DuplicateGroupName_And_UnknownItemHandle_GiveOpcErrors()
+	public void DuplicateGroupNameAndUnknownItemHandleGiveOpcErrors()
 	{
 		var alive = true;
 		try
@@ -75,7 +75,7 @@ public class DaServerStateTests
 	}
 
 	[Fact]
-	public void Deadband_FiltersSmallChange()
+	public void DeadbandFiltersSmallChange()
 	{
 		var alive = true;
 		try

@@ -6,7 +6,7 @@ namespace Dormevan.Tests.Opc;
 public class DiagnosticsTests
 {
 	[Fact]
-	public void WatchDog_RunsCheckers_EvenWhenOneThrows()
+	public void WatchDogRunsCheckersEvenWhenOneThrows()
 	{
 		int runs = 0;
 		var dog = new WatchDog();

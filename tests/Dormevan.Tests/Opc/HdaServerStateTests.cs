@@ -24,7 +24,7 @@ public class HdaServerStateTests
 	}
 
 	[Fact]
-	public void NotAdviseAwareSession_PollsHistory_AndCancelStopsIt()
+	public void NotAdviseAwareSessionPollsHistoryAndCancelStopsIt()
 	{
 		var alive = true;
 		try
@@ -44,7 +44,7 @@ public class HdaServerStateTests
 	}
 
 	[Fact]
-	public void AdviseAwareSession_DoesNotPoll()
+	public void AdviseAwareSessionDoesNotPoll()
 	{
 		var alive = true;
 		try

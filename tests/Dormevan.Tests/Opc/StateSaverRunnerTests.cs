@@ -10,7 +10,7 @@ namespace Dormevan.Tests.Opc;
 public class StateSaverRunnerTests
 {
 	[Fact]
-	public void Runner_WritesRegisteredItemsToZip_AndBackup()
+	public void RunnerWritesRegisteredItemsToZipAndBackup()
 	{
 		var dir = Path.Combine(Path.GetTempPath(), "opc-state-" + Guid.NewGuid().ToString("N"));
 		var file = Path.Combine(dir, "current.lport_state.zip");

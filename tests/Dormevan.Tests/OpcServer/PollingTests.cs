@@ -30,14 +30,6 @@ namespace Dormevan.Tests.OpcServer
 		IItem T1 => world.Device.GetItemChildren(null).Single(i => i.Name == "T1");
 
 		[Fact]
-		public void DeviceIsFoundByTheDevidAndConfidOfItsReadConfig()
-		{
-			Assert.IsType<RuntimeConfig>(world.Device.Config);
-			Assert.Equal(new[] { world.Device }, world.Core.FindDevices(777, 3));
-			Assert.Empty(world.Core.FindDevices(777, 4));
-		}
-
-		[Fact]
 		public void UpdateIntervalWithoutAnchorOrShiftTakesDefaults()
 		{
 			var parameters = world.Device.GetItemUpdateParameters(T1);

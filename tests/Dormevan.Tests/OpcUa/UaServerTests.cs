@@ -82,7 +82,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void Browse_ShowsRootBranchItemsAndProperties()
+	public void BrowseShowsRootBranchItemsAndProperties()
 	{
 		using var session = UaServerFixture.Connect();
 		var root = Assert.Single(new Browser(session).Browse(ObjectIds.ObjectsFolder));
@@ -99,7 +99,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void Read_ItemValueWithLimitBits_BranchAndUnknownNodesFail()
+	public void ReadItemValueWithLimitBitsBranchAndUnknownNodesFail()
 	{
 		using var session = UaServerFixture.Connect();
 		session.ReadValues(new[] { Id("Dev:S"), Id("Dev"), Id("Dev:T:999"), Id("Dev:T:uEngineeringUnits") }, out var values, out _);
@@ -113,7 +113,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void Write_ItemGoesToSource_BranchIsNotWritable()
+	public void WriteItemGoesToSourceBranchIsNotWritable()
 	{
 		using var session = UaServerFixture.Connect();
 		var results = session.Write(new[]
@@ -128,7 +128,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void DaMonitoredItem_DeliversDataChange()
+	public void DaMonitoredItemDeliversDataChange()
 	{
 		using var session = UaServerFixture.Connect();
 		var subscription = session.CreateSubscription(500);
@@ -141,7 +141,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void AggregateFilter_MakesHistorySubscription_FedByAdvise()
+	public void AggregateFilterMakesHistorySubscriptionFedByAdvise()
 	{
 		using var session = UaServerFixture.Connect("Dormevan.Tests.Hda");
 		var subscription = session.CreateSubscription(500);
@@ -158,7 +158,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void HistoryRead_RawReturnsSourceValues_ReadModifiedFailsWholeCall()
+	public void HistoryReadRawReturnsSourceValuesReadModifiedFailsWholeCall()
 	{
 		using var session = UaServerFixture.Connect();
 		HistoryReadResultCollection Read(bool modified)
@@ -176,7 +176,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	// Группа DA своей частоты живет в состоянии своей сессии: закрытие другой сессии с той же частотой ее не трогает,
 	// удаление элемента снимает группу у владельца, частота меньше секунды не ведет к перегруппировке.
 	[Fact]
-	public void DaGroups_BelongToTheirOwnSession()
+	public void DaGroupsBelongToTheirOwnSession()
 	{
 		var other = UaServerFixture.Connect("Dormevan.Tests.Other");
 		using var session = UaServerFixture.Connect("Dormevan.Tests.Own");
@@ -201,7 +201,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	// Прибор opc.tcp:// - этот UA-сервер: его дерево, значения и архив через TrfOpcUaClient доходят до источника данных LPort,
 	// а дерево прибора видно клиенту UA сервера над этим источником (переменные неподдерживаемых типов - не элементы).
 	[Fact]
-	public void OpcTcpDevice_BringsTreeValuesAndHistoryOfAnotherUaServer()
+	public void OpcTcpDeviceBringsTreeValuesAndHistoryOfAnotherUaServer()
 	{
 		using var world = new ServerWorld($"opc.tcp://127.0.0.1:{UaServerFixture.Port}", null);
 		world.StartPollingThread();
@@ -239,7 +239,7 @@ public class UaServerTests : IClassFixture<UaServerFixture>
 	}
 
 	[Fact]
-	public void ClosingSession_StopsItsDaAndHdaStates()
+	public void ClosingSessionStopsItsDaAndHdaStates()
 	{
 		const string name = "Dormevan.Tests.Closing";
 		bool Alive() => DaServerState.AllServerStates.Any(s => s.ClientName == name) || HdaServerState.AllServerStates.Any(s => s.ClientName == name);

@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Dormevan.IO.Lapb;
 using Dormevan.LPort.Protocol;
 using Dormevan.LPort.Trf;
@@ -8,15 +7,15 @@ using Xunit;
 namespace Dormevan.Tests.Trf;
 
 /// <summary>
-/// The TRF session over the other links of the device stand-in: LAPB over UDP, a bit-stuffed LAPB serial line (what a
-/// modem call carries) and HTTP.
+/// The TRF session over the other links of the device stand-in: LAPB over UDP and HTTP (the bit-stuffed LAPB line of a
+/// modem call is in the modem tests).
 /// </summary>
 public class TrfTransportTests
 {
-    static DeviceHost Start(bool udp = false, bool serial = false, bool http = false)
+    static DeviceHost Start(bool udp = false, bool http = false)
     {
         Dormevan.Stubs.LPortDevice.Program.Quiet = true;
-        return Dormevan.Stubs.LPortDevice.Program.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), null, udp ? 0 : null, serial ? 0 : null, http ? 0 : null)[0];
+        return Dormevan.Stubs.LPortDevice.Program.Start(Path.Combine(AppContext.BaseDirectory, "devices.xml"), null, udp ? 0 : null, null, http ? 0 : null)[0];
     }
 
     static void ReadsConfigAndValues(ITrfProtocol protocol)
@@ -35,17 +34,6 @@ public class TrfTransportTests
         var udp = new UdpChannelManager(0).Connect("127.0.0.1", host.UdpPort);
         var lapb = new LapbConnectionStream(0, new ThreadSafeStreamHolder(udp), false, LapbSettings.Default);
         using var channel = new LapbBinaryChannel(udp, lapb);
-        ReadsConfigAndValues(new BinaryTrfProtocol(channel));
-        lapb.Dispose();
-    }
-
-    [Fact]
-    public void SessionOverBitStuffedLapbLine()
-    {
-        var host = Start(serial: true);
-        var line = new SerialLineStream(new TcpClient("127.0.0.1", host.SerialPort).GetStream());
-        var lapb = new LapbConnectionStream(0, new ThreadSafeStreamHolder(line), true, LapbSettings.Default);
-        using var channel = new LapbBinaryChannel(line, lapb);
         ReadsConfigAndValues(new BinaryTrfProtocol(channel));
         lapb.Dispose();
     }

@@ -18,7 +18,7 @@ namespace Dormevan.Tests.Ui;
 public class ConfigurationAndAccountTests
 {
 	[Fact]
-	public void Configuration_page_shows_item_tree_with_filters()
+	public void ConfigurationPageShowsItemTreeWithFilters()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Config = XElement.Parse(
@@ -53,7 +53,7 @@ public class ConfigurationAndAccountTests
 	}
 
 	[Fact]
-	public async Task Login_signs_in_the_administrator()
+	public async Task LoginSignsInTheAdministrator()
 	{
 		using var ctx = new UiContext();
 		var (model, http) = Login(ctx, "admin", "admin");
@@ -65,7 +65,7 @@ public class ConfigurationAndAccountTests
 	[Theory]
 	[InlineData("admin", "wrong", "Неверное имя пользователя или пароль")]
 	[InlineData("admin", "", "Пароль не указан")]
-	public async Task Login_refuses_with_a_message(string user, string password, string message)
+	public async Task LoginRefusesWithAMessage(string user, string password, string message)
 	{
 		using var ctx = new UiContext();
 		var (model, http) = Login(ctx, user, password);
@@ -75,7 +75,7 @@ public class ConfigurationAndAccountTests
 	}
 
 	[Fact]
-	public async Task Logout_removes_the_cookie()
+	public async Task LogoutRemovesTheCookie()
 	{
 		using var ctx = new UiContext();
 		var (_, http) = Login(ctx, "admin", "admin");
@@ -83,16 +83,5 @@ public class ConfigurationAndAccountTests
 		var result = Assert.IsType<RedirectResult>(await logout.OnGetAsync());
 		Assert.Equal(RoutePath.Login, result.Url);
 		Assert.Contains(".AspNetCore.Cookies=; expires=Thu, 01 Jan 1970", http.Response.Headers.SetCookie.ToString());
-	}
-
-	[Fact]
-	public async Task Users_file_initializer_writes_an_administrator()
-	{
-		using var ctx = new UiContext();
-		File.Delete(ctx.UsersFile);
-		AuthUsersInitializer.CreateStorageStructure(ctx.UsersFile);
-		var (model, _) = Login(ctx, "admin", "admin");
-		Assert.IsType<LocalRedirectResult>(await model.OnPostAsync());
-		Assert.Equal(3, XDocument.Load(ctx.UsersFile).Root.Element("RolesRoot").Elements().Count());
 	}
 }

@@ -17,7 +17,7 @@ public class DeviceEditTests
 	[InlineData(1, "#IPInput", "127.0.0.1:6001", "#TcpIpProtocolSelect", "TCP", "tcp-trf://127.0.0.1:6001/2")]
 	[InlineData(2, "#PortInput", "COM3", "#SerialPortSelect", "9600", "serial-lapb-trf://COM3/2?baudRate=9600")]
 	[InlineData(3, "#OrcUaInput", "127.0.0.1:4840", "#OrcUaProtocolSelect", "TCP", "opc.tcp://127.0.0.1:4840/2")]
-	public void Adds_device_with_each_address_editor_and_saves_it(int kind, string input, string address, string select, string option, string url)
+	public void AddsDeviceWithEachAddressEditorAndSavesIt(int kind, string input, string address, string select, string option, string url)
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.Add(Device("Котельная", 1));
@@ -35,7 +35,7 @@ public class DeviceEditTests
 	}
 
 	[Fact]
-	public void Add_refuses_an_invalid_address()
+	public void AddRefusesAnInvalidAddress()
 	{
 		using var ctx = new UiContext();
 		var page = ctx.Render<ViewsOfPorts>();
@@ -49,7 +49,7 @@ public class DeviceEditTests
 	}
 
 	[Fact]
-	public void Edits_device_and_keeps_its_port()
+	public void EditsDeviceAndKeepsItsPort()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.Add(Device("Котельная", 1));
@@ -65,7 +65,7 @@ public class DeviceEditTests
 	}
 
 	[Fact]
-	public void Deletes_device()
+	public void DeletesDevice()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("Котельная", 1), Device("Насосная", 2) });
@@ -77,7 +77,7 @@ public class DeviceEditTests
 	}
 
 	[Fact]
-	public void Enables_and_stops_polling()
+	public void EnablesAndStopsPolling()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("Выключен", 1), Device("Включен", 2) });
@@ -91,7 +91,7 @@ public class DeviceEditTests
 	}
 
 	[Fact]
-	public void Save_keeps_devices_added_by_others_after_the_page_opened()
+	public void SaveKeepsDevicesAddedByOthersAfterThePageOpened()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("Котельная", 1), Device("Насосная", 2) });

@@ -30,7 +30,7 @@ public class DevicesPageTests
 		page.FindAll("tbody tr").Select(r => r.QuerySelectorAll("td")[1].TextContent.Trim()).ToArray();
 
 	[Fact]
-	public void Lists_devices_with_their_state()
+	public void ListsDevicesWithTheirState()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("Котельная", 1), Device("Насосная", 2) });
@@ -43,7 +43,7 @@ public class DevicesPageTests
 	}
 
 	[Fact]
-	public void Sorts_by_each_column()
+	public void SortsByEachColumn()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("В", 3), Device("А", 1), Device("Г", 4), Device("Б", 2) });
@@ -62,7 +62,7 @@ public class DevicesPageTests
 	}
 
 	[Fact]
-	public void Search_filters_by_name_or_address()
+	public void SearchFiltersByNameOrAddress()
 	{
 		using var ctx = new UiContext(updateInterval: 1);
 		ctx.Server.Devices.AddRange(new[] { Device("Котельная", 1), Device("Насосная", 2), Device("Склад", 3) });
@@ -74,7 +74,7 @@ public class DevicesPageTests
 	}
 
 	[Fact]
-	public void Pages_and_rows_per_page()
+	public void PagesAndRowsPerPage()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(Enumerable.Range(1, 30).Select(i => Device("Прибор " + i, i)));
@@ -87,7 +87,7 @@ public class DevicesPageTests
 	}
 
 	[Fact]
-	public void Statistics_count_devices()
+	public void StatisticsCountDevices()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Devices.AddRange(new[] { Device("А", 1), Device("Б", 2), Device("В", 3) });

@@ -19,7 +19,7 @@ public class ModemTests
 		page.FindAll("tbody tr").Select(r => r.QuerySelectorAll("td")[2].TextContent.Trim()).ToArray();
 
 	[Fact]
-	public void Lists_and_adds_a_modem()
+	public void ListsAndAddsAModem()
 	{
 		using var ctx = new UiContext();
 		var page = Page(ctx, "COM3");
@@ -38,7 +38,7 @@ public class ModemTests
 	}
 
 	[Fact]
-	public void Edits_a_modem()
+	public void EditsAModem()
 	{
 		using var ctx = new UiContext();
 		var page = Page(ctx, "COM3");
@@ -51,7 +51,7 @@ public class ModemTests
 	}
 
 	[Fact]
-	public void Deletes_selected_modems()
+	public void DeletesSelectedModems()
 	{
 		using var ctx = new UiContext();
 		var page = Page(ctx, "COM3", "COM4");
@@ -61,7 +61,7 @@ public class ModemTests
 	}
 
 	[Fact]
-	public void Com_port_column_sorts_by_port_name()
+	public void ComPortColumnSortsByPortName()
 	{
 		using var ctx = new UiContext();
 		var page = Page(ctx, "COM2", "COM1", "COM3");

@@ -17,7 +17,7 @@ namespace Dormevan.Tests.Ui;
 public class SettingsLicenseUsersTests
 {
 	[Fact]
-	public void Settings_page_saves_common_settings()
+	public void SettingsPageSavesCommonSettings()
 	{
 		using var ctx = new UiContext();
 		var page = ctx.Render<SettingsPage>();
@@ -28,7 +28,7 @@ public class SettingsLicenseUsersTests
 	}
 
 	[Fact]
-	public void Settings_page_saves_main_settings()
+	public void SettingsPageSavesMainSettings()
 	{
 		using var ctx = new UiContext();
 		var page = ctx.Render<SettingsPage>();
@@ -45,7 +45,7 @@ public class SettingsLicenseUsersTests
 	[Theory]
 	[InlineData("Administrator", "Общие настройки")]
 	[InlineData("Guest", "Нет доступа.")]
-	public void Settings_page_is_for_the_administrator_only(string role, string shown)
+	public void SettingsPageIsForTheAdministratorOnly(string role, string shown)
 	{
 		using var ctx = new UiContext(role);
 		ctx.Get<NavigationManager>().NavigateTo("/settings");
@@ -54,7 +54,7 @@ public class SettingsLicenseUsersTests
 	}
 
 	[Fact]
-	public void Licenses_page_lists_licenses()
+	public void LicensesPageListsLicenses()
 	{
 		using var ctx = new UiContext();
 		ctx.Server.Licenses = new[]
@@ -76,7 +76,7 @@ public class SettingsLicenseUsersTests
 	static XElement[] StoredUsers(UiContext ctx) => XDocument.Load(ctx.UsersFile).Root.Element("UsersRoot").Elements().ToArray();
 
 	[Fact]
-	public async Task Users_page_adds_a_user_who_can_log_in()
+	public async Task UsersPageAddsAUserWhoCanLogIn()
 	{
 		using var ctx = new UiContext();
 		var page = Users(ctx, 1);
@@ -91,7 +91,7 @@ public class SettingsLicenseUsersTests
 	}
 
 	[Fact]
-	public async Task Users_page_edits_and_deletes_a_user()
+	public async Task UsersPageEditsAndDeletesAUser()
 	{
 		using var ctx = new UiContext();
 		await ctx.Get<IUserDataManagerService>().CreateUser(new UserDto { Name = "operator", Password = "secret", Role = "Guest" });
@@ -106,7 +106,7 @@ public class SettingsLicenseUsersTests
 	}
 
 	[Fact]
-	public async Task First_user_of_an_empty_list_gets_id_1()
+	public async Task FirstUserOfAnEmptyListGetsId1()
 	{
 		using var ctx = new UiContext();
 		File.WriteAllText(ctx.UsersFile, "<AuthenticationSettings><UsersRoot /></AuthenticationSettings>");
@@ -115,7 +115,7 @@ public class SettingsLicenseUsersTests
 	}
 
 	[Fact]
-	public void Serial_speed_and_opc_ua_port_are_read_back_from_the_address()
+	public void SerialSpeedAndOpcUaPortAreReadBackFromTheAddress()
 	{
 		using var ctx = new UiContext();
 		var service = ctx.Get<IEditAddressService>();
