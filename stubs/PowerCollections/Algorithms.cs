@@ -2,24 +2,14 @@
 // its Deque<T> comes from the served Nito.Collections.Deque.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Wintellect.PowerCollections
 {
 	public static class Algorithms
 	{
 		/// <summary>First minimal element; an empty collection throws.</summary>
-		public static T Minimum<T>(IEnumerable<T> collection, Comparison<T> comparison)
-		{
-			using (IEnumerator<T> e = collection.GetEnumerator())
-			{
-				if (!e.MoveNext())
-					throw new InvalidOperationException("The collection is empty.");
-				T min = e.Current;
-				while (e.MoveNext())
-					if (comparison(e.Current, min) < 0)
-						min = e.Current;
-				return min;
-			}
-		}
+		public static T Minimum<T>(IEnumerable<T> collection, Comparison<T> comparison) =>
+			collection.Aggregate((min, item) => comparison(item, min) < 0 ? item : min);
 	}
 }
