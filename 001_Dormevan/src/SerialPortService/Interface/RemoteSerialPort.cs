@@ -130,7 +130,8 @@ namespace Dormevan.SerialPortService.Interface
       TraceHlp2.AddMessage("Подключаемся к serial:{0}:{1}:8:N:1", portName, baudRate);
       // The line settings are always 8 data bits, no parity, 1 stop bit; only the name and baud
       // rate vary, e.g. "serial:COM3:115200:8:N:1".
-      client.Connect($"serial:{portName}:{baudRate}:8:N:1");
+      if (!client.Connect($"serial:{portName}:{baudRate}:8:N:1"))
+        throw new IOException($"Не удалось подключиться к serial:{portName}:{baudRate}:8:N:1");
       Diagnostics.ModemDeviceInfo = $"{DateTime.Now.ToString("T")}: Подключились к serial:{portName}:{baudRate}:8:N:1";
       TraceHlp2.AddMessage("Подключились к serial:{0}:{1}:8:N:1", portName, baudRate);
     }
