@@ -108,8 +108,8 @@ namespace Dormevan.Grinder
         {
             return (ParamAggregate.ParamId == other.ParamAggregate.ParamId) &&
                    (ParamAggregate.AggrId == other.ParamAggregate.AggrId) &&
-                   (TimeStampUTC.AddMilliseconds(-TimeStampUTC.Millisecond) ==
-                    other.TimeStampUTC.AddMilliseconds(-other.TimeStampUTC.Millisecond));
+                   (TimeStampUTC.AddTicks(-(TimeStampUTC.Ticks % TimeSpan.TicksPerSecond)) ==
+                    other.TimeStampUTC.AddTicks(-(other.TimeStampUTC.Ticks % TimeSpan.TicksPerSecond)));
         }
 
         /// <summary>
