@@ -39,7 +39,12 @@ namespace Dormevan.IO.Lapb
 			// has its caller's buffer overwritten; the data goes to whichever request is current
 			// when it arrives.
 			var innerResult = new InnerReadResult { Buffer = new byte[count] };
-			lock (locker) innerReadResult = innerResult;
+			lock (locker)
+			{
+				// A base read is still running for a cancelled request; its data goes to this one.
+				if (innerReadResult != null) return result;
+				innerReadResult = innerResult;
+			}
 			try
 			{
 				baseStream.BeginRead(innerResult.Buffer, 0, count, asyncResult =>
@@ -53,6 +58,7 @@ namespace Dormevan.IO.Lapb
 					{
 						innerResult.Error = err;
 					}
+					innerResult.Done = true;
 					// If no outer request is pending (it was cancelled), the result stays stored
 					// and is handed to the next BeginRead.
 					TryComplete();
@@ -61,6 +67,7 @@ namespace Dormevan.IO.Lapb
 			catch (Exception err)
 			{
 				innerResult.Error = err;
+				innerResult.Done = true;
 				TryComplete();
 			}
 			return result;
@@ -78,7 +85,7 @@ namespace Dormevan.IO.Lapb
 			lock (locker)
 			{
 				request = outerReadRequest;
-				if (outerReadRequest != null && innerReadResult != null)
+				if (outerReadRequest != null && innerReadResult != null && innerReadResult.Done)
 				{
 					Copy(innerReadResult, outerReadRequest);
 					completed = true;
@@ -109,14 +116,17 @@ namespace Dormevan.IO.Lapb
 		/// </summary>
 		private void CancelRead(OuterReadRequest requestToCancel)
 		{
+			var cancelled = false;
 			lock (locker)
 			{
 				if (ReferenceEquals(outerReadRequest, requestToCancel))
 				{
 					outerReadRequest = null;
+					cancelled = true;
 					Monitor.Pulse(locker);
 				}
 			}
+			if (!cancelled) return;
 			requestToCancel.Error = new OperationCanceledException();
 			requestToCancel.Complete();
 		}
@@ -237,6 +247,7 @@ namespace Dormevan.IO.Lapb
 			public byte[] Buffer;
 			public volatile int BytesRead;
 			public volatile Exception Error;
+			public volatile bool Done;
 		}
 
 		private class AsyncResult : IAsyncResult, IDisposable
