@@ -49,7 +49,7 @@ namespace Dormevan.LPort.OpcServer
         {
             lock (captures_locker)
             {
-                // A loop rather than a single wait, because Pulse wakes one waiter that may want a
+                // A loop rather than a single wait, because PulseAll wakes waiters that may want a
                 // different id or may lose the race.
                 while (captures.ContainsKey(id))
                 {
@@ -67,9 +67,8 @@ namespace Dormevan.LPort.OpcServer
             lock (captures_locker)
             {
                 captures.Remove(id);
-                // Wakes only one waiter. If that waiter is waiting for another id, it goes back to
-                // waiting and this id's waiters keep sleeping until the next Release.
-                Monitor.Pulse(captures_locker);
+                // Wakes all waiters. Those waiting for another id go back to waiting.
+                Monitor.PulseAll(captures_locker);
             }
         }
     }
