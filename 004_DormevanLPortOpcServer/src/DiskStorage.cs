@@ -53,7 +53,7 @@ namespace Dormevan.LPort.OpcServer
                     String dir = System.IO.Path.GetDirectoryName(path);
                     // The directory is created first because WriteAllBytes fails when the folder
                     // is missing.
-                    if (!Directory.Exists(dir))
+                    if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                         Directory.CreateDirectory(dir);
                     File.WriteAllBytes(path, data);
                 }
