@@ -39,7 +39,7 @@ namespace Dormevan.Opc
                     if (type.IsArray)
                     {
                         // Array elements are numbered from 1, which is also their display name.
-                        return obj.As<Array>().OfType<object>().Select((element, index) => new Element() { Index = index + 1, ElementValue = element }).ToArray();
+                        return obj.As<Array>().Cast<object>().Select((element, index) => new Element() { Index = index + 1, ElementValue = element }).ToArray();
                     }
                     else
                     {
