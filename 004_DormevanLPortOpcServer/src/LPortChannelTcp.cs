@@ -22,14 +22,13 @@ namespace Dormevan.LPort.OpcServer
         }
         public string GetResponseXml(string requestXml)
         {
-            // Only the first resolved address is tried; the socket is IPv4, so an IPv6-only first
-            // address fails to connect.
-            var ips = System.Net.Dns.GetHostAddresses(host);
+            // The socket is IPv4, so only the resolved IPv4 addresses are tried, in order.
+            var ips = Array.FindAll(System.Net.Dns.GetHostAddresses(host), a => a.AddressFamily == AddressFamily.InterNetwork);
             string answerXml;
             
             using (var sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
-                sock.Connect(ips[0], port);
+                sock.Connect(ips, port);
                 // One hour per Receive call, not for the whole answer.
                 sock.ReceiveTimeout = (int)TimeSpan.FromHours(1).TotalMilliseconds;
                 TraceHlp2.Write("==Соединение открыто {0}, порт {1}", host, port);
