@@ -394,9 +394,8 @@ namespace Dormevan.LPort.OpcServer
 				this.deviceStateList = deviceStateList;
 				if (outputDeviceListChanged)
 				{
-					// ToDictionary throws on duplicate names; the exception is caught in
-					// SynchronizeWithConfigurator and this whole sync run is dropped.
-					deviceStateIndex = deviceStateList.ToDictionary(deviceState => deviceState.Name);
+					// On duplicate names the first device with that name is the one found by name.
+					deviceStateIndex = deviceStateList.GroupBy(deviceState => deviceState.Name).ToDictionary(group => group.Key, group => group.First());
 					deviceStateIndex_ById = deviceStateList.ToDictionary(deviceState => deviceState.Id);
 				}
 			}
@@ -1624,13 +1623,15 @@ namespace Dormevan.LPort.OpcServer
                 case ItemKind.CurHistory:
 				case ItemKind.XYSeries:
 					{
-                        // A current value is served by a history read from two hours back; the
-                        // callback fires only when at least one value came back.
+                        // A current value is served by a history read from two hours back; with no
+                        // value back, the callback gets the error instead.
                         HdaReadRequest request = new HdaReadRequest(device, new ServerHdaItemRequest(item, DateTime.UtcNow.AddHours(-2), DateTime.MaxValue,
                                                                (values, error) =>
                                                                {
                                                                    if(values.OrEmpty().Length > 0)
                                                                        callback(values.Last(), error);
+                                                                   else
+                                                                       callback(null, error ?? new Exception("Нет данных для итема: " + item));
                                                                }));
 						Enqueue(request);
 						return;

@@ -32,6 +32,23 @@ namespace Dormevan.Tests.OpcServer
 		}
 
 		[Fact]
+		public void DeviceWithTheNameOfAnotherIsStillTakenIn()
+		{
+			var before = Configurator.GetDeviceList().ToArray();
+			var twin = new ModelDevice(before[0].Name, "tcp-trf://127.0.0.1:5599") { IsEnabled = false };
+			try
+			{
+				Configurator.UpdateDeviceList(before.Append(twin));
+				ServerWorld.WaitFor(() => Factory.Current.DataSource.FindDeviceById(twin.Id) != null);
+				Assert.Equal(before[0].Id, Factory.Current.DataSource.FindDeviceByName(before[0].Name).Id);
+			}
+			finally
+			{
+				Configurator.UpdateDeviceList(before);
+			}
+		}
+
+		[Fact]
 		public void SettingsAreSavedAndReadBack()
 		{
 			var old = Configurator.GetSettings();
