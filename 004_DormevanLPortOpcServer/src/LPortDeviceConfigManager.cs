@@ -60,7 +60,7 @@ namespace Dormevan.LPort.OpcServer
           // The comparison uses the override as the baseline when one exists, because after a
           // value-only update that could not be applied in place, the current values live only
           // there.
-          var compareResult = LPortDeviceConfigComparer.Compare(config, propertyValuesOverride, newConfig);
+          var compareResult = LPortDeviceConfigComparer.Compare(this.RuntimeConfig, propertyValuesOverride, newConfig);
           if (IsConfigChanged(compareResult))
           {
             // No ConfigChanged event is raised for the first configuration, when there was nothing
