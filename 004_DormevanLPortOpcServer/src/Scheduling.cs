@@ -224,6 +224,9 @@ namespace Dormevan.LPort.OpcServer
 			var t = Advising.UpdateRate;
 			if (t == null)
 				return false;
+			// A zero rate has no boundary, as in GetNextReadTime.
+			if (t.Value == TimeSpan.Zero)
+				return false;
 			var anchor = Advising.Group.CreateTime;
 			var delta = currentTime - anchor;
 			// Ready once the last data arrived before the most recent boundary of the group grid
