@@ -126,6 +126,8 @@ namespace Dormevan.LPort.OpcServer.Util
 
                     groupCaptures.Remove(groupKey);                    
                     ResetQueuePositionCache();
+                    // Wakes one waiting consumer so it rescans the now free group.
+                    Monitor.Pulse(locker);
                 }
             }
         }
