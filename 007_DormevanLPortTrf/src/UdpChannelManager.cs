@@ -51,10 +51,12 @@ public class UdpChannelManager
 
     private static IPEndPoint Resolve(string host, int port)
     {
-        // Uses the first address DNS returns.
+        // Uses the first IPv4 address DNS returns, since the socket is IPv4, else the first address.
         IPAddress[] hostAddresses = Dns.GetHostAddresses(host);
 
-        return new IPEndPoint(hostAddresses.First(), port);
+        return new IPEndPoint(
+            hostAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? hostAddresses.First(),
+            port);
     }
 
     internal void Register(IPEndPoint remoteEndPoint)
@@ -148,8 +150,8 @@ public class UdpChannelManager
                     if ((timeSpan <= TimeSpan.Zero) || !Monitor.Wait(locker, timeSpan))
                         break;
                 }
-                remoteEndPoint = null;
-                return false;
+                remoteEndPoint = acceptRequest.RemoteEndPoint;
+                return remoteEndPoint != null;
             }
             finally
             {
