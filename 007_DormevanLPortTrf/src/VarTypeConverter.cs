@@ -21,6 +21,7 @@ public class VarTypeConverter
         _ when type == typeof(byte) => VarType.UnsignedInteger8,
         _ when type == typeof(ushort) => VarType.UnsignedInteger16,
         _ when type == typeof(uint) => VarType.UnsignedInteger32,
+        _ when type == typeof(long) => VarType.Integer64,
         _ when type == typeof(ulong) => VarType.UnsignedInteger64,
         _ => VarType.Empty,
     };
