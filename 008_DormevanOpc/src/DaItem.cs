@@ -247,7 +247,8 @@ namespace Dormevan.Opc
 		}
 		internal DaServerState(DaServer server)
 		{
-			Init(new Getter<bool>(() => true));
+			var serverRef = new WeakReference(server);
+			Init(new Getter<bool>(() => serverRef.IsAlive));
 		}
 
 		private void Init(Getter<bool> isAliveGetter)
