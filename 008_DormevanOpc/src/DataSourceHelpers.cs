@@ -149,10 +149,13 @@ namespace Dormevan.Opc
 		
 		System.Collections.ICollection IOpcDataSource.GetElementChilds(object[] path)
 		{
-			// The root returns only subgroups, so items with one-part names are not listed at the
-			// top level.
+			// The root returns its subgroups followed by its items, so items with one-part names
+			// are listed at the top level.
 			if (path.Length == 0)
-				return rootGroupCache.Result.SubGroups;
+			{
+				Group root = rootGroupCache.Result;
+				return root.SubGroups.Cast<object>().Concat(root.Items.Cast<object>()).ToArray();
+			}
 			
 			// Item
 			if (IsItem(path))
