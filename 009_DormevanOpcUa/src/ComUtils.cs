@@ -41,7 +41,7 @@ namespace Dormevan.Opc.Ua {
           output = StatusCodes.BadNotConnected;
           break;
         case OpcQuality.COMM_FAILURE:
-          output = StatusCodes.BadOutOfService;
+          output = StatusCodes.BadCommunicationError;
           break;
         case OpcQuality.DEVICE_FAILURE:
           output = StatusCodes.BadDeviceFailure;

@@ -167,6 +167,7 @@ public static class StatusCodes
     public const uint Bad = 0x80000000;
     public const uint BadUnexpectedError = 0x80010000;
     public const uint BadInternalError = 0x80020000;
+    public const uint BadCommunicationError = 0x80050000;
     public const uint BadServerHalted = 0x800E0000;
     public const uint BadCertificateUntrusted = 0x801A0000;
     public const uint BadSessionIdInvalid = 0x80250000;
