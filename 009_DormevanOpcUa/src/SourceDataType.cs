@@ -34,7 +34,7 @@ namespace Dormevan.Opc.Ua {
 
       // Only the exact VT_BSTR code gets this rank; VT_BSTR|VT_ARRAY keeps OneDimension.
       if (vartype == (short)VarEnum.VT_BSTR) {
-        m_valueRank = ValueRanks.OneOrMoreDimensions;
+        m_valueRank = ValueRanks.Scalar;
       }
 
       m_supportsDeadband = false;
