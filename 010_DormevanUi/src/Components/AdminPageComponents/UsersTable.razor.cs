@@ -223,12 +223,6 @@ namespace Dormevan.Ui.Components.AdminPageComponents
                     builder.CloseElement();
                     builder.CloseElement();
 
-                    // This row is emitted before the enclosing tr is closed, so it ends up nested
-                    // inside the user's row.
-                    if (user.IsEditInvalid)
-                    {
-                        builder.AddMarkupContent(71, "<tr><td colspan=\"4\"><p class=\"text-danger\">Не правильно введены данные пользователя</p></td></tr>");
-                    }
                 }
                 else
                 {
@@ -280,6 +274,13 @@ namespace Dormevan.Ui.Components.AdminPageComponents
                 }
 
                 builder.CloseElement();
+
+                // The error is added as its own row after the user's row closes, so the table
+                // structure stays valid.
+                if (user.IsEdited && user.IsEditInvalid)
+                {
+                    builder.AddMarkupContent(100, "<tr><td colspan=\"4\"><p class=\"text-danger\">Не правильно введены данные пользователя</p></td></tr>");
+                }
             }
         }
 
