@@ -50,9 +50,9 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.EditAddressComponents
 
         protected override void OnInitialized()
         {
-            // Assigns the field directly, so the parent is not told about the 0 → -1 change; with
-            // SpeedValue 0 the parent keeps 0 while the list shows "Авто".
-            _speedValue = SpeedValue == 0 ? _defaultValue : SpeedValue;
+            // Assigns through the setter, so the parent is told about the 0 → -1 change and
+            // keeps the same value the list shows.
+            SpeedValue = SpeedValue == 0 ? _defaultValue : SpeedValue;
             // Id ends in "Select" only, unlike the protocol selector's "ProtocolSelect", so the
             // two do not collide for the same link type.
             _communicationTypeId = $"{DeviceCommunicationType}Select";
