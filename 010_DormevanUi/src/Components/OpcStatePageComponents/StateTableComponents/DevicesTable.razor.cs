@@ -206,7 +206,7 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
             builder.AddContent(2, text);
             // The pencil icon appears only on rows whose device matches a selected device by id,
             // so editing is reachable only after selection.
-            if (device.CompareDeviceWithDevicesById(PortDevicesViewService.SelectedPortDevices))
+            if (IsAllowToEdit && device.CompareDeviceWithDevicesById(PortDevicesViewService.SelectedPortDevices))
             {
                 builder.AddMarkupContent(3, "&nbsp;");
                 builder.OpenElement(4, "span");
