@@ -154,6 +154,6 @@ namespace Dormevan.Ui.Components.SettingsPageComponents.CommonSettings
         /// instance to the groups, which rebuild their local bindings.
         /// </summary>
         public void ReverseSettings() =>
-            GetSettings();
+            InitPage();
     }
 }
