@@ -19,9 +19,10 @@ public class UpdateTimer
     {
         StopTimer();
         
-        _timer = new PeriodicTimer(TimeSpan.FromSeconds(_updateTime));
+        var timer = new PeriodicTimer(TimeSpan.FromSeconds(_updateTime));
+        _timer = timer;
 
-        while (await _timer.WaitForNextTickAsync())
+        while (await timer.WaitForNextTickAsync())
         {
             updateFunc.Invoke();
         }
@@ -31,9 +32,10 @@ public class UpdateTimer
     {
         StopTimer();
         
-        _timer = new PeriodicTimer(TimeSpan.FromSeconds(_updateTime));
+        var timer = new PeriodicTimer(TimeSpan.FromSeconds(_updateTime));
+        _timer = timer;
 
-        while (await _timer.WaitForNextTickAsync())
+        while (await timer.WaitForNextTickAsync())
         {
             await updateFunc.Invoke();
         }
