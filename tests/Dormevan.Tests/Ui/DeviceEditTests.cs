@@ -77,6 +77,21 @@ public class DeviceEditTests
 	}
 
 	[Fact]
+	public void DeletesTheDeviceLeftSelectedAfterAnotherIsDeselected()
+	{
+		using var ctx = new UiContext();
+		ctx.Server.Devices.AddRange(new[] { Device("Котельная", 1), Device("Насосная", 2) });
+		var page = Page(ctx, 2);
+		Select(page, "Котельная");
+		Select(page, "Насосная");
+		Select(page, "Котельная");
+		page.WaitForAssertion(() => Assert.False(UiContext.Button(page, "Удалить").HasAttribute("disabled")));
+		UiContext.Button(page, "Удалить").Click();
+		Save(page);
+		page.WaitForAssertion(() => Assert.Equal(new[] { "Котельная" }, ctx.Server.Devices.Select(d => d.Name)));
+	}
+
+	[Fact]
 	public void EnablesAndStopsPolling()
 	{
 		using var ctx = new UiContext();

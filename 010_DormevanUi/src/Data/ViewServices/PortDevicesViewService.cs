@@ -256,8 +256,9 @@ public class PortDevicesViewService : IPortDevicesViewService
         if (device.CompareDeviceWithDevicesById(SelectedPortDevices))
         {
             SelectedPortDevices.Remove(device);
-            _stateDeviceSelectService.DeleteButtonState = false;
-            _stateDeviceSelectService.DeviceWorkButtonsState = false;
+            _stateDeviceSelectService.DeleteButtonState = SelectedPortDevices.Any();
+            _stateDeviceSelectService.DeviceWorkButtonsState =
+                SelectedPortDevices.Any(dev => !String.IsNullOrEmpty(dev.PortDevice.Url));
             return true;
         }
 
