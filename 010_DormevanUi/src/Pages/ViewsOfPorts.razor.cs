@@ -166,6 +166,7 @@ public partial class ViewsOfPorts : IDisposable
             await InvokeAsync(async () =>
             {
                 _devicesParameters.Filter = StateSearchFilterService.SearchText;
+                SetPageToFirst();
                 //Выполнить запрос на сервер с параметрами как у таймера. Выполнить запрос ожидая выполнение, по этому делегата выполняет таймер.
                 await _updateTimer.RunTimerAsync(GetDevices).ConfigureAwait(false);
             });

@@ -74,6 +74,20 @@ public class DevicesPageTests
 	}
 
 	[Fact]
+	public void SearchFromALaterPageShowsTheFirstPageOfMatches()
+	{
+		using var ctx = new UiContext(updateInterval: 1);
+		ctx.Server.Devices.AddRange(Enumerable.Range(1, 30).Select(i => Device("Прибор " + i, i)));
+		var page = Page(ctx, 25);
+		page.FindAll("li.page-item").Single(li => li.TextContent.Contains("след.")).Click();
+		page.WaitForAssertion(() => Assert.Equal(5, page.FindAll("tbody tr").Count));
+		var input = page.Find("#filter");
+		input.Input("Прибор 3");
+		input.KeyUp(Key.Enter);
+		page.WaitForAssertion(() => Assert.Equal(new[] { "Прибор 3", "Прибор 30" }, Names(page).Order()), TimeSpan.FromSeconds(5));
+	}
+
+	[Fact]
 	public void PagesAndRowsPerPage()
 	{
 		using var ctx = new UiContext();
