@@ -26,7 +26,7 @@ namespace Dormevan.Ui.Services.SortDevicesService.Tables
           
             // ToList takes one snapshot, so the Not branch and the view models are built from the
             // same device list.
-            var devices = _portDevicesService.GetAllPortDevices().ToList();
+            var devices = portDevices.ToList();
 
             // Each view model holds its device and its computed quality; the 0 passed in is not
             // used for ordering.
