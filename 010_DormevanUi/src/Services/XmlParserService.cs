@@ -62,7 +62,7 @@ public class XmlParserService : Interfaces.IXmlParserService
 
     private string GetElementValue(XElement element)
     {
-        var valueString = element.Value;
+        var valueString = string.Concat(element.Nodes().OfType<XText>().Select(t => t.Value));
         // The element's text is kept only when it parses as an int; otherwise the unit is empty.
         var isInt = int.TryParse(valueString, out var _);
         return isInt ? valueString : string.Empty;
