@@ -46,7 +46,7 @@ namespace Dormevan.AtModem
             modemStatusCallback = modemStatusCallback ?? Modem.NullStatusCallback;
 
             //---------
-            bool serialPortOpenedExternally = false;
+            bool portOpenedHere = false;
 
             try
             {
@@ -57,7 +57,7 @@ namespace Dormevan.AtModem
                         // The flag is set before Open() so that if Open() itself throws (other
                         // than for access), the outer catch still tries to Close the port this
                         // constructor meant to own.
-                        serialPortOpenedExternally = true;
+                        portOpenedHere = true;
                         serialPort.Open();
                     }
                 }
@@ -88,7 +88,7 @@ namespace Dormevan.AtModem
                     this.serialPort = serialPort;
                     // needSerialPortClose is true only when the port was closed on entry, so a
                     // port opened by the caller stays open after Dispose.
-                    this.needSerialPortClose = serialPortOpenedExternally;
+                    this.needSerialPortClose = portOpenedHere;
                     //---------
                 }
                 catch 
@@ -105,7 +105,7 @@ namespace Dormevan.AtModem
             {
                 // Runs after the inner catch has disposed the modem, so the port is closed last
                 // and only if this constructor opened it.
-                if (serialPortOpenedExternally) 
+                if (portOpenedHere) 
                     serialPort.Close();
                 throw;
             }
@@ -141,7 +141,7 @@ namespace Dormevan.AtModem
             modemStatusCallback = modemStatusCallback ?? Modem.NullStatusCallback;
 
             //---------
-            bool serialPortOpenedExternally = false;
+            bool portOpenedHere = false;
             
             try
             {
@@ -150,7 +150,7 @@ namespace Dormevan.AtModem
                 {
                     if (!serialPort.IsOpen)
                     {
-                        serialPortOpenedExternally = true;
+                        portOpenedHere = true;
                         serialPort.Open();
                     }
                 }
@@ -173,7 +173,7 @@ namespace Dormevan.AtModem
                     DataStream = new StreamWrapper(serialPort.BaseStream, GetStreamError);
                     this.modem = modem;
                     this.serialPort = serialPort;
-                    this.needSerialPortClose = serialPortOpenedExternally;
+                    this.needSerialPortClose = portOpenedHere;
 
                 }
                 catch 
@@ -184,7 +184,7 @@ namespace Dormevan.AtModem
             }
             catch
             {
-                if (serialPortOpenedExternally) 
+                if (portOpenedHere) 
                     serialPort.Close();
                 throw;
             }

@@ -261,7 +261,7 @@ namespace Dormevan.AtModem
 
 		private void ReportError(Exception exc)
 		{
-			var modemError = exc is ModemErrorException ? (ModemError)((ModemErrorException)exc).ModemError : ModemError.Unknown;
+			var modemError = exc is ModemErrorException ? ((ModemErrorException)exc).ModemError : ModemError.Unknown;
 			this.modemStatusCallback.ReportError(modemError, exc);
 
 			this.traceSource.TraceInformation("{0}: {1}", this.serialPortName, exc.Message);
@@ -375,14 +375,14 @@ namespace Dormevan.AtModem
 				var tick = Environment.TickCount;
 				for (string line = null; ; )
 				{
-					var ostime = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tick);
+					var timeLeft = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tick);
 					// A blank line opens "\r\nRING\r\n"; a remote port's read may outlast the timeout
 					// (UnetClient retries), so the line after it is still read.
-					if (ostime <= TimeSpan.Zero && line != "")
+					if (timeLeft <= TimeSpan.Zero && line != "")
 						return false;
 					try
 					{
-						if ((line = PortHlp.Traced_ReadLine(this.serialPort, ostime > TimeSpan.Zero ? ostime : TimeSpan.FromMilliseconds(100), this.traceSource)).ToUpperInvariant() == "RING")
+						if ((line = PortHlp.Traced_ReadLine(this.serialPort, timeLeft > TimeSpan.Zero ? timeLeft : TimeSpan.FromMilliseconds(100), this.traceSource)).ToUpperInvariant() == "RING")
 							return true;
 					}
 					catch (TimeoutException)
@@ -558,8 +558,8 @@ namespace Dormevan.AtModem
 			{
 				if (condition())
 					return true;
-				var ostime = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tick);
-				if (ostime <= TimeSpan.Zero)
+				var timeLeft = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tick);
+				if (timeLeft <= TimeSpan.Zero)
 					return false;
 				Thread.Sleep(recheckInterval);
 			}
@@ -607,7 +607,7 @@ namespace Dormevan.AtModem
 				this.modemStatusCallback.ReportModemState(state.Value);
 			try
 			{
-				var response = MakeRawCommand2(this.serialPort, command,
+				var response = MakeRawCommand(this.serialPort, command,
 					answer => okAnswers.Contains(answer),
 					answer => noAnswers.Contains(answer),
 					answer => errorAnswers.Contains(answer) || answer.StartsWith("+CME ERROR"), false, out errorResponse, true);
@@ -649,7 +649,7 @@ namespace Dormevan.AtModem
 			// Если что-то плохо, то выдаст одну из строк ”NO CARRIER или NO DIALTONE или BUSY”, будет продолжать находиться в командном режиме.
 
 			var tick = Environment.TickCount;
-			var response = MakeRawCommand2(this.serialPort, command,
+			var response = MakeRawCommand(this.serialPort, command,
 				answer => answer.StartsWith("CONNECT"),
 				answer => noAnswers.Contains(answer),
 				answer => errorAnswers.Contains(answer) || answer.StartsWith("+CME ERROR"), false, out string errorResponse, true);
@@ -736,7 +736,7 @@ namespace Dormevan.AtModem
 			try
 			{
 				string errorResponse;
-				var gsmErrorReport = MakeRawCommand2(this.serialPort, "AT+CEER",
+				var gsmErrorReport = MakeRawCommand(this.serialPort, "AT+CEER",
 					answer => okAnswers.Contains(answer), answer => noAnswers.Contains(answer),
 					answer => errorAnswers.Contains(answer) || answer.StartsWith("+CME ERROR"), false, out errorResponse, true);
 				if (errorResponse != null && errorResponse.StartsWith("+CME ERROR"))
@@ -978,10 +978,10 @@ namespace Dormevan.AtModem
 			{ }
 		}
 
-		private string MakeRawCommand2(ISerialPort port, string command,
+		private string MakeRawCommand(ISerialPort port, string command,
 			Getter<bool, string> isOkAnswerCheck, Getter<bool, string> isNoAnswerCheck, Getter<bool, string> isErrorAnswerCheck, bool skipExtendedErrorRequest)
 		{
-			return MakeRawCommand2(port, command,
+			return MakeRawCommand(port, command,
 				isOkAnswerCheck, isNoAnswerCheck, isErrorAnswerCheck, true, out _, skipExtendedErrorRequest);
 		}
 
@@ -993,7 +993,7 @@ namespace Dormevan.AtModem
 		/// modem's echo setting must not produce anything else there. The reads block for the
 		/// port's current read timeout, which is why callers set that timeout before each command.
 		/// </summary>
-		private string MakeRawCommand2(ISerialPort port, string command,
+		private string MakeRawCommand(ISerialPort port, string command,
 			Getter<bool, string> isOkAnswerCheck, Getter<bool, string> isNoAnswerCheck, Getter<bool, string> isErrorAnswerCheck,
 			bool throwOnError, out string errorResponse, bool skipExtendedErrorRequest)
 		{
@@ -1036,7 +1036,7 @@ namespace Dormevan.AtModem
 						string extendedError;
 						try
 						{
-							var extendedErrorAnswer = MakeRawCommand2(port, "AT+CEER", 
+							var extendedErrorAnswer = MakeRawCommand(port, "AT+CEER", 
 								answer => okAnswers.Contains(answer), 
 								answer => noAnswers.Contains(answer),
 								answer => errorAnswers.Contains(answer) || answer.StartsWith("+CME ERROR"),

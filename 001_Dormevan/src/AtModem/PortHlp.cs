@@ -37,7 +37,7 @@ namespace Dormevan.AtModem
         /// <param name="skipExtendedErrorRequest">не запрашивать расширенную информацию об ошибке</param>
         public static string MakeCommand(this ISerialPort port, string command, bool skipExtendedErrorRequest)
         {
-            return MakeRawCommand2(port, command,
+            return MakeRawCommand(port, command,
                 //как проверять ответ о корректном завершении
                 line => okAnswers.Contains(line),
                 //как проверять ответ о некорректном завершении
@@ -47,7 +47,7 @@ namespace Dormevan.AtModem
                 skipExtendedErrorRequest);
         }
 
-        public static string MakeRawCommand2(this ISerialPort port, string command,
+        public static string MakeRawCommand(this ISerialPort port, string command,
             //как проверять ответ о корректном завершении
             Getter<bool, string/*line*/> isOkAnswerCheck,
             //как проверять ответ о некорректном завершении
@@ -57,7 +57,7 @@ namespace Dormevan.AtModem
             bool skipExtendedErrorRequest)
         {
             string errorResponse;
-            return MakeRawCommand2(port, command, isOkAnswerCheck, isNoAnswerCheck, isErrorAnswerCheck, true, out errorResponse, skipExtendedErrorRequest);
+            return MakeRawCommand(port, command, isOkAnswerCheck, isNoAnswerCheck, isErrorAnswerCheck, true, out errorResponse, skipExtendedErrorRequest);
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Dormevan.AtModem
         /// a failing final line is returned in errorResponse and the lines read so far are returned
         /// instead of throwing.
         /// </summary>
-        public static string MakeRawCommand2(this ISerialPort port, string command,
+        public static string MakeRawCommand(this ISerialPort port, string command,
             //как проверять ответ о корректном завершении
             Getter<bool, string/*line*/> isOkAnswerCheck,
             //как проверять ответ о некорректном завершении
@@ -120,7 +120,7 @@ namespace Dormevan.AtModem
                         {
                             // Nested call with throwOnError false and skipExtendedErrorRequest
                             // true, so a failing AT+CEER cannot recurse into another AT+CEER.
-                            commandError_CEER = MakeRawCommand2(port, "AT+CEER",
+                            commandError_CEER = MakeRawCommand(port, "AT+CEER",
                                 //как проверять ответ о корректном завершении
                                 answer => okAnswers.Contains(answer),
                                 //как проверять ответ о некорректном завершении

@@ -75,7 +75,7 @@ namespace Dormevan.ModemManagement
 			var localServer = new ServerInfo { Host = "localhost", Port = 9999 };
 			return configuration.Servers.SelectMany(persistServer => persistServer.Modems.Select(persistModem =>
 			{
-				var modemInfo = new ModemInfo
+				return new ModemInfo
 				{
 					ModemId = ModemInfoHlp.GetModemId(persistServer.Host, persistServer.Port, persistModem.Port),
 					ServerInfo = serverInfos.FindObject(persistServer) ?? localServer,
@@ -87,7 +87,6 @@ namespace Dormevan.ModemManagement
 					ConsumerInfo = consumerInfos.FindObject(persistModem.Consumer) ?? new ConsumerInfo { Name = persistModem.Consumer},
 					Settings = persistModem.Settings
 				};
-				return modemInfo;
 
 			})).ToArray();
 		}
@@ -119,7 +118,7 @@ namespace Dormevan.ModemManagement
 			var newModems = modems.Select(persistModem =>
 				{
 					var oldModem = oldModems.FirstOrDefault(m => IsSamePort(m, persistModem.ServerInfo, persistModem.PortName));
-					var modemInfo = new ModemInfo
+					return new ModemInfo
 					{
 						ModemId = ModemInfoHlp.GetModemId(persistModem.ServerInfo.Host, persistModem.ServerInfo.Port, PortNameToLinux(persistModem.PortName)),
 						ServerInfo = new ServerInfo
@@ -137,7 +136,6 @@ namespace Dormevan.ModemManagement
 						Diagnostics = oldModem?.Diagnostics ?? new ModemDiagnosticsInfo(),
 						IsCaptured = oldModem?.IsCaptured ?? false
 					};
-					return modemInfo;
 				}).ToArray();
 
 			lock (locker)
@@ -145,20 +143,20 @@ namespace Dormevan.ModemManagement
 
 			// Modems are grouped by host and port so that each server appears once in the saved
 			// configuration; the existing Consumers list is kept.
-			var dctByServer = new Dictionary<Tuple<string,int>, List<ModemInfo>>();
+			var modemsByServer = new Dictionary<Tuple<string,int>, List<ModemInfo>>();
 
 			foreach(var m in newModems)
 			{
-				var t = new Tuple<string, int>(m.ServerInfo.Host, m.ServerInfo.Port); 
-				if (!dctByServer.ContainsKey(t))
+				var serverKey = new Tuple<string, int>(m.ServerInfo.Host, m.ServerInfo.Port); 
+				if (!modemsByServer.ContainsKey(serverKey))
 				{
-					dctByServer[t] = new List<ModemInfo>();
+					modemsByServer[serverKey] = new List<ModemInfo>();
 				}
-				dctByServer[t].Add(m);
+				modemsByServer[serverKey].Add(m);
 			}
 
 			var servers = new List<Server>();
-			foreach (var kv in dctByServer)
+			foreach (var kv in modemsByServer)
 			{
 				var server = new Server { Host = kv.Key.Item1, Port = kv.Key.Item2 };
 				server.Modems = kv.Value.Select(m => new Modem { Port = m.PortName, SimId = m.SimId, Phone = m.SelfPhoneNumber, 

@@ -247,27 +247,27 @@ namespace Dormevan.SerialPortService.Interface
     /// </summary>
     public string ReadLine()
     {
-      byte[] newAll;
+      byte[] buffered;
       while (true)
       {
-        newAll = client.ReadAll();
-        for (int i = 0; i < newAll.Length; ++i)
+        buffered = client.ReadAll();
+        for (int i = 0; i < buffered.Length; ++i)
         {
-          if (IsCRLF(newAll[i]))
+          if (IsCRLF(buffered[i]))
           {
-            string result = Encoding.UTF8.GetString(newAll, 0, i);
-            while (i < newAll.Length && IsCRLF(newAll[i]))
+            string result = Encoding.UTF8.GetString(buffered, 0, i);
+            while (i < buffered.Length && IsCRLF(buffered[i]))
               ++i;
             // Bytes after the line ending go back to the front of the queue so the next read sees
             // them first.
-            if (i < newAll.Length)
-              client.Unget(newAll.AsSpan(i, newAll.Length - i).ToArray());
+            if (i < buffered.Length)
+              client.Unget(buffered.AsSpan(i, buffered.Length - i).ToArray());
             return result;
           }
         }
         // With no line ending yet, all the data goes back and one more network chunk is awaited
         // before scanning again.
-        client.Unget(newAll);
+        client.Unget(buffered);
         client.ReadAny();
       }
     }

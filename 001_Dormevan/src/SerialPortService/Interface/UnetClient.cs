@@ -119,7 +119,7 @@ namespace Dormevan.SerialPortService.Interface
       Console.WriteLine("Connecting to {0}", addr);
       TraceHlp2.AddMessage("Connecting to {0}: {1} ms {2}", addr, ReadTimeout, Thread.CurrentThread.Name);
       state = ClientState.Connecting;
-      SendPacket((byte) 1, connId, Encoding.UTF8.GetBytes(addr));
+      SendPacket(1, connId, Encoding.UTF8.GetBytes(addr));
       while (state == ClientState.Connecting)
       {
         ReadAny(); //ждем первого ответа
@@ -133,7 +133,7 @@ namespace Dormevan.SerialPortService.Interface
 
     public void Disconnect()
     {
-      SendPacket((byte) 3, connId, new byte[0]);
+      SendPacket(3, connId, new byte[0]);
     }
 
     //сообщения, не относящиеся к данным. Имеет смысл еще слать при закрытом и проч.
@@ -141,11 +141,11 @@ namespace Dormevan.SerialPortService.Interface
     {
       // The payload is the 4-byte little-endian function code followed by the optional data.
       var dataSize = data == null ? 0 : data.Length;
-      var data2 = new byte[dataSize + 4];
-      BinaryPrimitives.WriteInt32LittleEndian(data2.AsSpan(0, 4), fn);
+      var payload = new byte[dataSize + 4];
+      BinaryPrimitives.WriteInt32LittleEndian(payload.AsSpan(0, 4), fn);
       if (data != null)
-        Buffer.BlockCopy(data, 0, data2, 4, dataSize);
-      SendPacket(4, connId, data2);
+        Buffer.BlockCopy(data, 0, payload, 4, dataSize);
+      SendPacket(4, connId, payload);
     }
 
     public void Send(byte[] data, int offset, int len)
