@@ -51,8 +51,7 @@ namespace Dormevan.IO.Lapb
 				{
 					try
 					{
-						var bytesRead = baseStream.EndRead(asyncResult);
-						innerResult.BytesRead = bytesRead;
+						innerResult.BytesRead = baseStream.EndRead(asyncResult);
 					}
 					catch (Exception err)
 					{

@@ -155,11 +155,11 @@ namespace Dormevan.IO.Lapb
 		/// </summary>
 		static bool DoUntil(Getter<bool, TimeSpan> actionWithTimeout, TimeSpan timeout)
 		{
-			var timeoutSpecified = Environment.TickCount;
+			var startTick = Environment.TickCount;
 			TimeSpan timeoutLeft;
 			for (; ; )
 			{
-				timeoutLeft = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - timeoutSpecified);
+				timeoutLeft = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - startTick);
 				if (timeoutLeft <= TimeSpan.Zero)
 				{
 					return false;

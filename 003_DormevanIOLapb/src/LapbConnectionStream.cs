@@ -262,9 +262,9 @@ namespace Dormevan.IO.Lapb
 		{
 			var skb = LAPB.GetSkb(buffer, offset, count);
 			lapb_frame frame;
-			// Decodes with the fixed argument 4 and reports true only for a well-formed SABM
-			// frame; a decode error gives false.
-			return LAPB.decode(4, skb, out frame) >= 0 && frame.type == FrameType.LAPB_SABM;
+			// Decodes in DCE mode (LapbCodes.LAPB_DCE) and reports true only for a well-formed
+			// SABM frame; a decode error gives false.
+			return LAPB.decode(LapbCodes.LAPB_DCE, skb, out frame) >= 0 && frame.type == FrameType.LAPB_SABM;
 		}
 	}
 }

@@ -37,11 +37,11 @@ namespace Dormevan.IO.Lapb
 		{
 			if (timer != null)
 			{
-				var handler = new AutoResetEvent(false);
-				timer.Dispose(handler);
+				var disposedEvent = new AutoResetEvent(false);
+				timer.Dispose(disposedEvent);
 				// Waits until any callback in progress finishes, so none runs after Dispose
 				// returns.
-				handler.WaitOne();
+				disposedEvent.WaitOne();
 				timer = null;
 			}
 		}

@@ -32,8 +32,7 @@ namespace Dormevan.IO.Lapb.Internal
                     if (format.EndsWith("\n"))
                         format = format.Substring(0, format.Length - 1);
 
-                    string netFormat = ConverToNetFormat(format);
-                    traceSource.TraceInformation(netFormat, args);
+                    traceSource.TraceInformation(ConvertToNetFormat(format), args);
                 }
                 catch (System.Exception ex)
                 {
@@ -73,7 +72,7 @@ namespace Dormevan.IO.Lapb.Internal
         /// Maps %d, %s, %u and %02x in any case to numbered .NET placeholders in order; "%d %02x"
         /// becomes "{0:d} {1:x2}". Any other % is copied as is.
         /// </summary>
-        static string ConverToNetFormat(string format)
+        static string ConvertToNetFormat(string format)
         {
             // Literal braces are doubled first so they survive String.Format; the placeholders
             // added later are not touched.

@@ -40,9 +40,9 @@ namespace Dormevan.IO.Lapb.Internal
 
 		public int put(int len)
 		{
-			int tmp = tail;
+			int oldTail = tail;
 			tail += len;
-			return tmp;
+			return oldTail;
 		}
 
 		public int trim(int len)
@@ -52,11 +52,11 @@ namespace Dormevan.IO.Lapb.Internal
 
 		public CSocketBuffer cutOff(int len)
 		{
-			CSocketBuffer this_ = new CSocketBuffer(len, 0);
+			CSocketBuffer tailPart = new CSocketBuffer(len, 0);
 			// Moves the last len bytes into a new buffer and shortens this one; for example with
 			// 10 bytes, cutOff(3) leaves 7.
-			Buffer.BlockCopy(head, trim(len), this_.head, this_.put(len), len);
-			return this_;
+			Buffer.BlockCopy(head, trim(len), tailPart.head, tailPart.put(len), len);
+			return tailPart;
 		}
 
 		public int getLen()

@@ -18,7 +18,7 @@ namespace Dormevan.IO.Lapb.Internal
 		const int T1 = 1;
 		const int T2 = 2;
 		const int MaxAddressOctets = 5;
-		const int Modulus = Constants2.LAPB_SMODULUS;
+		const int Modulus = LapbDefaults.LAPB_SMODULUS;
 
 		readonly int address;
 		readonly ITransportLevel upper;
@@ -44,9 +44,9 @@ namespace Dormevan.IO.Lapb.Internal
 			token = traceToken;
 			parms.t1 = t1;
 			parms.t2 = t2;
-			parms.n2 = Constants2.LAPB_DEFAULT_N2;
-			parms.window = Constants2.LAPB_DEFAULT_WINDOW;
-			parms.mode = Constants2.LAPB_DEFAULT_MODE;
+			parms.n2 = LapbDefaults.LAPB_DEFAULT_N2;
+			parms.window = LapbDefaults.LAPB_DEFAULT_WINDOW;
+			parms.mode = LapbDefaults.LAPB_DEFAULT_MODE;
 			parms.state = Link_State.LAPB_STATE_0;
 		}
 
@@ -62,7 +62,7 @@ namespace Dormevan.IO.Lapb.Internal
 		public ResultCode setparms(lapb_parms_struct parms)
 		{
 			if (parms.t1 < 1 || parms.t2 < 1 || parms.n2 < 1 || parms.window < 1 || parms.window >= Modulus
-				|| (parms.mode & Constants3.LAPB_EXTENDED) != 0)
+				|| (parms.mode & LapbCodes.LAPB_EXTENDED) != 0)
 				return ResultCode.LAPB_INVALUE;
 			if (this.parms.state == Link_State.LAPB_STATE_0)
 				this.parms.mode = parms.mode;
@@ -173,7 +173,7 @@ namespace Dormevan.IO.Lapb.Internal
 				frame.ns = (c >> 1) & 7;
 				frame.nr = (c >> 5) & 7;
 			}
-			else if ((c & 3) == 1)
+			else if ((c & 3) == (int)FrameType.LAPB_S)
 			{
 				frame.type = (FrameType)(c & 0x0f);
 				frame.nr = (c >> 5) & 7;
@@ -203,8 +203,8 @@ namespace Dormevan.IO.Lapb.Internal
 		/// </summary>
 		static byte AddressOctet(int mode, CommandResponseBit cr)
 		{
-			bool first = (cr == CommandResponseBit.LAPB_COMMAND) == ((mode & Constants3.LAPB_DCE) != 0);
-			if ((mode & Constants3.LAPB_MLP) != 0)
+			bool first = (cr == CommandResponseBit.LAPB_COMMAND) == ((mode & LapbCodes.LAPB_DCE) != 0);
+			if ((mode & LapbCodes.LAPB_MLP) != 0)
 				return first ? Control_field_templates.LAPB_ADDR_C : Control_field_templates.LAPB_ADDR_D;
 			return first ? Control_field_templates.LAPB_ADDR_A : Control_field_templates.LAPB_ADDR_B;
 		}

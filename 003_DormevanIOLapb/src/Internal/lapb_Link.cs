@@ -83,7 +83,7 @@ namespace Dormevan.IO.Lapb.Internal
         LAPB_POLLON = 1,
     }
     /// <summary>
-    /// Members keep the same order as the LAPB_* integers in Constants3, so casts between them line
+    /// Members keep the same order as the LAPB_* integers in LapbCodes, so casts between them line
     /// up from 0 to 8.
     /// </summary>
     enum ResultCode
@@ -109,7 +109,7 @@ namespace Dormevan.IO.Lapb.Internal
         public const int MAX_PACKET_HEAD = LAPB_HEADER_LEN; /* Largest amount to reserve */
         public const int MAX_PACKET_TAIL = 2;/* Largest amount to place after DATA to be contigious */
     }
-    static class Constants2
+    static class LapbDefaults
     {
         public const int LAPB_DEFAULT_MODE = 0;/* LAPB_STANDARD */
         public const int LAPB_DEFAULT_WINDOW = 7;/* Window=7 */
@@ -126,7 +126,7 @@ namespace Dormevan.IO.Lapb.Internal
         public const int SOS_ADDRESS_FLAG = 0x1800;
     }
 
-    static class Constants3
+    static class LapbCodes
     {
         public const int LAPB_OK  =0   ;   /* OK */
         public const int LAPB_BADTOKEN=1  ;   /* Bad token */
