@@ -58,7 +58,7 @@ namespace Dormevan.LPort.OpcServer
         /// </summary>
         public Stream GetConnectionStream(string requestId, TimeSpan timeout)
         {
-            var tickCount = Environment.TickCount;
+            var startTickCount = Environment.TickCount;
             lock (locker)
             {
                 var request = requests.FindObject(requestId);
@@ -68,8 +68,8 @@ namespace Dormevan.LPort.OpcServer
                 {
                     // Environment.TickCount is an int in milliseconds; the subtraction stays
                     // correct across its wraparound as long as the wait is under about 24.8 days.
-                    var wt = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
-                    if (wt < TimeSpan.Zero || !System.Threading.Monitor.Wait(locker, wt))
+                    var remainingTimeout = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - startTickCount);
+                    if (remainingTimeout < TimeSpan.Zero || !System.Threading.Monitor.Wait(locker, remainingTimeout))
                         break;
                 }
                 if (request.IsClosed)
@@ -121,7 +121,7 @@ namespace Dormevan.LPort.OpcServer
 
         internal bool WaitForConnectionClose(string requestId, TimeSpan timeout)
         {
-            var tickCount = Environment.TickCount;
+            var startTickCount = Environment.TickCount;
             lock (locker)
             {
                 var request = requests.FindObject(requestId);
@@ -131,8 +131,8 @@ namespace Dormevan.LPort.OpcServer
                     return true;
                 while (!request.IsClosed)
                 {
-                    var wt = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
-                    if (wt < TimeSpan.Zero || !System.Threading.Monitor.Wait(locker, wt))
+                    var remainingTimeout = timeout - TimeSpan.FromMilliseconds(Environment.TickCount - startTickCount);
+                    if (remainingTimeout < TimeSpan.Zero || !System.Threading.Monitor.Wait(locker, remainingTimeout))
                         break;
                 }
                 return request.IsClosed;

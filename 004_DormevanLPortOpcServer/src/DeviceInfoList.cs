@@ -96,22 +96,22 @@ namespace Dormevan.LPort.OpcServer
             set { _url = value; }
         }
 
-        bool? _en;
+        bool? _isEnabled;
 
         public bool IsEnabled
         {
-            get { return _en != null ? _en.Value : orig.IsEnabled; }
-            set { _en = value; }
+            get { return _isEnabled != null ? _isEnabled.Value : orig.IsEnabled; }
+            set { _isEnabled = value; }
         }
 
-        bool? _ch;
+        bool? _isChanged;
 
         public bool IsChanged
         {
-            get { return _ch != null ? _ch.Value : orig.IsChanged; }
+            get { return _isChanged != null ? _isChanged.Value : orig.IsChanged; }
             // The flag is kept relative to the wrapped device: setting true stores the opposite of
             // its current state, and setting false stores its current state.
-            set { _ch = value ? !orig.IsChanged : orig.IsChanged; }
+            set { _isChanged = value ? !orig.IsChanged : orig.IsChanged; }
         }
 
         public bool IsConfigRead => orig.IsConfigRead;

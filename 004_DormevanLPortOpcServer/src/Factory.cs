@@ -51,8 +51,6 @@ namespace Dormevan.LPort.OpcServer
             // serves as the browser.
             var lportSourceWrapped = new LPortDataSource2(lportSource, ':', GetNameEncoder(lportConfigurator.ServerSettings, false));
 
-            var browser = lportSourceWrapped;
-
             // The UA-side wrapper escapes the ':' separator, so a name containing ':' is not split
             // as a path.
             var lportSourceWrapped2 = new LPortDataSource2(lportSource, ':', GetNameEncoder(lportConfigurator.ServerSettings, true));
@@ -73,7 +71,7 @@ namespace Dormevan.LPort.OpcServer
 
             Configurator = lportConfigurator;
             DataSource = lportSource;
-            Browser = browser;
+            Browser = lportSourceWrapped;
             DataSource2 = lportSourceWrapped;
             DataSourceWrapper = lportSourceWrapped2;
         }

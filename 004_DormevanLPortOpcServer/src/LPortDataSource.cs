@@ -764,7 +764,7 @@ namespace Dormevan.LPort.OpcServer
 										settings,
 										_device => _device.Config == null,
 										_device => _device.configChangeTick != _device.ChangeTick,
-										_device => LPortDeviceChannelBuilder.IsBinaryConfgNeeded(_device.RealUrl) && _device.ConfigManager.GetRuntimeConfig() == null,
+										_device => LPortDeviceChannelBuilder.IsBinaryConfigNeeded(_device.RealUrl) && _device.ConfigManager.GetRuntimeConfig() == null,
 										(_device, userConfigReadRequest) => userConfigReadRequest == null || userConfigReadRequest.CallsCount < 3 || userConfigReadRequest.ConfigChangeTick != _device.ChangeTick, //Попыток - 3!
 										(_device, userConfigReadRequest) => userConfigReadRequest.CallsCount == 0 || !_device.LastCallFinishTime.HasValue ? currentTime :
 											_device.LastCallFinishTime.Value + TimeSpan.FromSeconds(5),
@@ -866,10 +866,10 @@ namespace Dormevan.LPort.OpcServer
 			List<LPortDeviceState> devices = new List<LPortDeviceState>();
 			while (deviceTimeQueue.Count > 0)
 			{
-				TimeQueueEntry<LPortDeviceState> tqe = deviceTimeQueue.FindMin();
-				if (tqe.Time > currentTime)
+				TimeQueueEntry<LPortDeviceState> entry = deviceTimeQueue.FindMin();
+				if (entry.Time > currentTime)
 					break;
-				LPortDeviceState device = tqe.Item;
+				LPortDeviceState device = entry.Item;
 				devices.Add(device);
 				deviceTimeQueue.DeleteMin();
 				deviceTimeQueue_Handles.Remove(device.Id);
@@ -919,9 +919,9 @@ namespace Dormevan.LPort.OpcServer
 							{
                                 // An item with no value yet takes DateTime.MinValue as its time,
                                 // so it counts as due at once.
-                                DateTime theTime = advising.LastValue.OrDefault(DefaultDaOpcValue).TimeStamp;
+                                DateTime lastValueTime = advising.LastValue.OrDefault(DefaultDaOpcValue).TimeStamp;
 
-                                DateTime? time = advising.UpdateRate != null ? (DateTime?)theTime + advising.UpdateRate.Value : null;
+                                DateTime? time = advising.UpdateRate != null ? (DateTime?)lastValueTime + advising.UpdateRate.Value : null;
 								return time.HasValue && time.Value <= _currentTime;
 							}, DateTime.UtcNow);
 						ProcessImmediateHdaAdvisings();
@@ -988,7 +988,7 @@ namespace Dormevan.LPort.OpcServer
 		/// </summary>
 		void ProcessDeviceDaAdvisings(IEnumerable<DaItem> advisings, Func<LPortDeviceState, IItem, bool> isItemValidGetter)
 		{
-			Syncrhonize(
+			Synchronize(
 				advisings.Select(advising => new { Advising = advising, Device = FindDevice(advising.ItemHandle), Item = FindItem<IItem>(advising.ItemHandle) })
 					.Where(a => a.Device != null && a.Item != null && a.Item.IsOperationSupported(ItemOperation.Read) && isItemValidGetter(a.Device, a.Item)),
 				a => a.Advising,
@@ -1104,7 +1104,7 @@ namespace Dormevan.LPort.OpcServer
 			{
 				lock (nativeHdaAdvisingStatesByDevice_locker)
 				{
-				Syncrhonize(
+				Synchronize(
 					allAdvisings,
 					advising => advising.Advising,
 					nativeHdaAdvisingStates,
@@ -1501,7 +1501,7 @@ namespace Dormevan.LPort.OpcServer
 		/// time rights.Add throws, because the key is already in rights but was never added to the
 		/// copy.
 		/// </summary>
-		static void Syncrhonize<TLeft, TRight, TKey>(
+		static void Synchronize<TLeft, TRight, TKey>(
 			IEnumerable<TLeft> lefts,
 			Getter<TKey, TLeft> leftKeyGetter,
 			IDictionary<TKey, TRight> rights,
@@ -1539,7 +1539,7 @@ namespace Dormevan.LPort.OpcServer
 			IDictionary<TKey, TRight> rights,
 			Getter<TRight, TLeft> rightCreator)
 		{
-			var l = new List<TRight>();
+			var values = new List<TRight>();
 			foreach (TLeft left in lefts)
 			{
 				TKey key = leftKeyGetter(left);
@@ -1549,9 +1549,9 @@ namespace Dormevan.LPort.OpcServer
 					value = rightCreator(left);
 					rights.Add(key, value);
 				}
-				l.Add(value);
+				values.Add(value);
 			}
-			return l;
+			return values;
 		}
 
 		static LPortDeviceState FindDevice(object handle)
@@ -1593,7 +1593,7 @@ namespace Dormevan.LPort.OpcServer
 			{
 				// Invalid items get both the exception and a value with BadConfigurationError
 				// quality.
-				COMException ex = new COMException(string.Format("Запрос на Da чтение невалидного итема '{0}' прибора '{1}'", item, device), unchecked((int)0xC0040010));
+				COMException ex = new COMException(string.Format("Запрос на Da чтение невалидного итема '{0}' прибора '{1}'", item, device), Queue.InvalidItemIdErrorCode);
 				TraceHlp2.WriteException(ex);
 				callback(new OpcValue(DateTime.UtcNow, null, OpcQuality.BadConfigurationError), ex);
 				return;
@@ -1649,7 +1649,7 @@ namespace Dormevan.LPort.OpcServer
 			if (!device.IsItemValid(item))
 			{
 				TraceHlp2.AddMessage("In AsyncReadHistory: item is not valid");
-				COMException ex = new COMException(string.Format("Запрос на Hda чтение невалидного итема '{0}' прибора '{1}'", item, device), unchecked((int)0xC0040010));
+				COMException ex = new COMException(string.Format("Запрос на Hda чтение невалидного итема '{0}' прибора '{1}'", item, device), Queue.InvalidItemIdErrorCode);
 				TraceHlp2.WriteException(ex);
 				callback(null, ex);
 				return;

@@ -87,9 +87,9 @@ namespace Dormevan.LPort.OpcServer
             if (StringHlp3.IsNullOrEmpty(fullName)) return root;
             string[] nodePath = fullName.Split(pathSeparator);
             var node = root;
-            foreach (string nodeId0 in nodePath)
+            foreach (string encodedNodeId in nodePath)
             {
-                string nodeId = nameEncoder.DecodeName(nodeId0);
+                string nodeId = nameEncoder.DecodeName(encodedNodeId);
                 var childNode = node.FindDescendantById(nodeId);
                 if (childNode == null) return null;
                 node = childNode;
@@ -595,8 +595,7 @@ namespace Dormevan.LPort.OpcServer
         {
             // A new node object is created on every call, so node identity is not stable between
             // browses; callers have to compare nodes by path, not by reference.
-            var children = LPortDataSource.FilterItems(device.GetItemChildren(item)).Select(child => new LPortItemNode(device, child, this)).ToArray();
-            return children;
+            return LPortDataSource.FilterItems(device.GetItemChildren(item)).Select(child => new LPortItemNode(device, child, this)).ToArray();
         }
 
         public override BaseNode FindChildByName(string name)

@@ -175,7 +175,7 @@ namespace Dormevan.LPort.OpcServer
         /// the gsm, gsm-(lapb-)http and at-lapb-http(s) schemes that CreateLPortChannel itself rejects. Returns false for
         /// unparsable or relative strings instead of throwing.
         /// </summary>
-        public static bool IsBinaryConfgNeeded(string urlString)
+        public static bool IsBinaryConfigNeeded(string urlString)
         {
             Uri requestUri = UriHlp.TryParse(urlString, UriKind.Absolute);
             if (requestUri == null)
@@ -235,8 +235,8 @@ namespace Dormevan.LPort.OpcServer
 
         /// <summary>
         /// Returns null when logging is off or the file cannot be created. Callers treat null as
-        /// "no log", so a log failure never stops the connection. Each file is capped at 10485760
-        /// bytes (10 MiB).
+        /// "no log", so a log failure never stops the connection. Each file is capped at
+        /// BinaryFileLog.DefaultMaxLogSize bytes (10 MiB).
         /// </summary>
         internal static BinaryFileLog CreateLogIfNeeded(bool isNeeded, string dir, string logName, string extension)
         {
@@ -251,7 +251,7 @@ namespace Dormevan.LPort.OpcServer
 
                     // The device name is encoded so that characters not allowed in file names do
                     // not break the path.
-                    return new BinaryFileLog(Path.Combine(dir, string.Format("{0}{1}", FileHlp2.EncodeForFileName(logName), extension)), 10485760L);
+                    return new BinaryFileLog(Path.Combine(dir, string.Format("{0}{1}", FileHlp2.EncodeForFileName(logName), extension)), BinaryFileLog.DefaultMaxLogSize);
                 }
                 catch (Exception e)
                 {
@@ -341,9 +341,9 @@ namespace Dormevan.LPort.OpcServer
                     // Path layout is /address/bitstuffing. For example, "/3/BitStuffing" gives
                     // LAPB address 3 with bit stuffing on. A missing or non-numeric address
                     // becomes 0.
-                    string[] tcpPortAndBitStuffing = requestUri.AbsolutePath.Split(new[] { '/', '\\' }, 3);
-                    int lapbAddressFromUri = tcpPortAndBitStuffing.Length >= 2 ? tcpPortAndBitStuffing[1].ToTypeOrDefault<int>() : 0;
-                    bool useBitStuffingFromUri = tcpPortAndBitStuffing.Length >= 3 && string.Compare(tcpPortAndBitStuffing[2], "bitstuffing", true) == 0;
+                    string[] addressAndBitStuffing = requestUri.AbsolutePath.Split(new[] { '/', '\\' }, 3);
+                    int lapbAddressFromUri = addressAndBitStuffing.Length >= 2 ? addressAndBitStuffing[1].ToTypeOrDefault<int>() : 0;
+                    bool useBitStuffingFromUri = addressAndBitStuffing.Length >= 3 && string.Compare(addressAndBitStuffing[2], "bitstuffing", true) == 0;
                     // Default port 5557.
                     return Create_UdpLapbChannel(requestUri.Host, requestUri.IsDefaultPort ? 5557 : requestUri.Port, lapbAddressFromUri, useBitStuffingFromUri);
 
@@ -509,18 +509,17 @@ namespace Dormevan.LPort.OpcServer
                         {
                             using (var lapbLog = DisposeWrapper.Wrap(CreateLapbLogIfNeeded()))
                             {
-                                var udpStreamHolder2 = udpStreamHolder;
                                 var lapbLogSource = GetLapbTraceSource(lapbLog.Value);
                                 var connectionId = string.Format("{0}:{1}#{2}", host, port, lapbAddress);
                                 using (var lapb = DisposeWrapper.Wrap(new LapbConnectionStream(lapbAddress, new ThreadSafeStreamHolder(
-                                    CreateStreamWrapper(udpStreamHolder2.Value, string.Format("UDP({0}:{1}){2}", host, port, isSos ? " SOS" : ""), channelLog.Value, Level.Channel)), useBitStuffing, LapbSettings.Default, lapbLogSource, connectionId)))
+                                    CreateStreamWrapper(udpStreamHolder.Value, string.Format("UDP({0}:{1}){2}", host, port, isSos ? " SOS" : ""), channelLog.Value, Level.Channel)), useBitStuffing, LapbSettings.Default, lapbLogSource, connectionId)))
                                 {
                                     transportLog.Value?.Trace(string.Format("LAPB: Установлено соединение с портом {0}", lapbAddress));
 
                                     var logicalStream = CreateStreamWrapper(lapb.Value, string.Format("LAPB({0})", connectionId), transportLog.Value, Level.Logical);
                                     // Dispose order: LAPB first, the UDP stream after it, and the
                                     // capture last.
-                                    return new LapbBinaryChannel(new Disposer(lapb.Release(), lapbLog.Release(), udpStreamHolder2.Release(), transportLog.Release(), channelLog.Release(), udpChannelCapture.Release()), logicalStream);
+                                    return new LapbBinaryChannel(new Disposer(lapb.Release(), lapbLog.Release(), udpStreamHolder.Release(), transportLog.Release(), channelLog.Release(), udpChannelCapture.Release()), logicalStream);
                                 }
                             }
                         }

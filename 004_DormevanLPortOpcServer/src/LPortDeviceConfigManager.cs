@@ -132,17 +132,17 @@ namespace Dormevan.LPort.OpcServer
 
     internal IItem[] GetItemChildren(IItem item)
     {
-      IRuntimeConfig a = this.RuntimeConfig;
-      if (a != null)
-        return a.GetItemChildren(item);
+      IRuntimeConfig runtimeConfig = this.RuntimeConfig;
+      if (runtimeConfig != null)
+        return runtimeConfig.GetItemChildren(item);
       else return Array<IItem>.Empty;
     }
 
     internal IItem FindItemByName(IItem parentItem, string childName)
     {
-      IRuntimeConfig a = this.RuntimeConfig;
-      if (a != null)
-        return a.FindChildByName(parentItem, childName);
+      IRuntimeConfig runtimeConfig = this.RuntimeConfig;
+      if (runtimeConfig != null)
+        return runtimeConfig.FindChildByName(parentItem, childName);
       else return null;
     }
 
@@ -165,9 +165,9 @@ namespace Dormevan.LPort.OpcServer
         if (this.propertyValuesOverride != null)
           return propertyValuesOverride.FindObject(property);
 
-        IRuntimeConfig a = this.RuntimeConfig;
-        if (a != null)
-          return a.FindPropertyValue(property);
+        IRuntimeConfig runtimeConfig = this.RuntimeConfig;
+        if (runtimeConfig != null)
+          return runtimeConfig.FindPropertyValue(property);
         else return null;
       }
     }
@@ -176,9 +176,9 @@ namespace Dormevan.LPort.OpcServer
     {
       lock (configLocker)
       {
-        IRuntimeConfig a = this.RuntimeConfig;
-        if (a != null)
-          return a.IsItemValid(item);
+        IRuntimeConfig runtimeConfig = this.RuntimeConfig;
+        if (runtimeConfig != null)
+          return runtimeConfig.IsItemValid(item);
         else return false;
       }
     }
@@ -191,12 +191,12 @@ namespace Dormevan.LPort.OpcServer
     {
       try
       {
-        string provisionallyConfigFilePath = this.ConfigCacheFilePath;
-        string provisionallyConfigDirectoryPath = Path.GetDirectoryName(provisionallyConfigFilePath);
-        if (!Directory.Exists(provisionallyConfigDirectoryPath))
-          Directory.CreateDirectory(provisionallyConfigDirectoryPath);
+        string configCacheFilePath = this.ConfigCacheFilePath;
+        string configCacheDirectoryPath = Path.GetDirectoryName(configCacheFilePath);
+        if (!Directory.Exists(configCacheDirectoryPath))
+          Directory.CreateDirectory(configCacheDirectoryPath);
         ClearConfigOnDisk();
-        XmlSerialization2.Save(config, FileStreamInfo.WithFilename(provisionallyConfigFilePath).WithFormating());
+        XmlSerialization2.Save(config, FileStreamInfo.WithFilename(configCacheFilePath).WithFormating());
       }
       catch (Exception exc)
       {
@@ -208,11 +208,11 @@ namespace Dormevan.LPort.OpcServer
     {
       try
       {
-        string provisionallyConfigFilePath = ConfigCacheFilePath;
-        if (File.Exists(provisionallyConfigFilePath))
+        string configCacheFilePath = ConfigCacheFilePath;
+        if (File.Exists(configCacheFilePath))
         {
-          Config config = XmlSerialization2.Load<Config>(provisionallyConfigFilePath);
-          TraceHlp2.AddMessage("{0} {1} LoadConfigFromDisk => {2}", Id, provisionallyConfigFilePath, config);
+          Config config = XmlSerialization2.Load<Config>(configCacheFilePath);
+          TraceHlp2.AddMessage("{0} {1} LoadConfigFromDisk => {2}", Id, configCacheFilePath, config);
           return config;
         }
       }
@@ -227,13 +227,13 @@ namespace Dormevan.LPort.OpcServer
     {
       try
       {
-        string provisionallyConfigFilePath = ConfigCacheFilePath;
-        if (File.Exists(provisionallyConfigFilePath))
+        string configCacheFilePath = ConfigCacheFilePath;
+        if (File.Exists(configCacheFilePath))
         {
-          string backupConfigFilePath = provisionallyConfigFilePath + ".old";
+          string backupConfigFilePath = configCacheFilePath + ".old";
           if (File.Exists(backupConfigFilePath))
             File.Delete(backupConfigFilePath);
-          File.Move(provisionallyConfigFilePath, backupConfigFilePath);
+          File.Move(configCacheFilePath, backupConfigFilePath);
         }
       }
       catch (Exception exc)

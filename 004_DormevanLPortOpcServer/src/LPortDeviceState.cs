@@ -423,8 +423,7 @@ namespace Dormevan.LPort.OpcServer
 
 		 public DateTime? CurrentDeviceTime(DateTime currentServerTime)
 		 {
-			 var currentTime = currentServerTime;
-			 return this.DeviceTimeDelta != null ? currentTime + this.DeviceTimeDelta : null;
+			 return this.DeviceTimeDelta != null ? currentServerTime + this.DeviceTimeDelta : null;
 		 }
 
 		 public DateTime? LastTimeSyncTime

@@ -42,10 +42,10 @@ namespace Dormevan.LPort.OpcServer
         {
             string driversDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string assemblyPath = ApplicationHlp.MapPath(desc.AssemblyFileName, false);
-            var got = Assembly.LoadFrom(assemblyPath);
+            var assembly = Assembly.LoadFrom(assemblyPath);
             // CreateInstance returns null when the type name is not found, so that scheme maps to
             // null.
-            return (ILPortDriver)got.CreateInstance(desc.DriverTypeName);
+            return (ILPortDriver)assembly.CreateInstance(desc.DriverTypeName);
         }
 
         public ILPortDriver FindDriver(string urlScheme)

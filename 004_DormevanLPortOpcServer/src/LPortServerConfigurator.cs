@@ -29,19 +29,19 @@ namespace Dormevan.LPort.OpcServer {
 
 			this.deviceConfigFilePath = ApplicationHlp.MapPath("DeviceList.config");
 
-			var settings2 = LoadSettings<LPortServerSettings>(settingsPath);
-			if (settings2 == null)
+			var loadedSettings = LoadSettings<LPortServerSettings>(settingsPath);
+			if (loadedSettings == null)
 			{
-				settings2 = new LPortServerSettings();
+				loadedSettings = new LPortServerSettings();
 				var connSettings = LoadConnectionSettings(TorteBex.Library.ApplicationHlp.MapPath("ConnectionSettings.config"));
-				settings2.ConnectionSettings.Port = connSettings.Port;
-				settings2.ConnectionSettings.RequestTimeout = connSettings.RequestTimeout;
-				settings2.ConnectionSettings.ModemManager = connSettings.ModemManager;
-				settings2.ConnectionSettings.EnableUdpSosListener = connSettings.EnableUdpSosListener;
-				settings2.ConnectionSettings.UdpSosListenerPort = connSettings.UdpSosListenerPort;
-				settings2.ConnectionSettings.UdpLocalPort = connSettings.UdpLocalPort;
+				loadedSettings.ConnectionSettings.Port = connSettings.Port;
+				loadedSettings.ConnectionSettings.RequestTimeout = connSettings.RequestTimeout;
+				loadedSettings.ConnectionSettings.ModemManager = connSettings.ModemManager;
+				loadedSettings.ConnectionSettings.EnableUdpSosListener = connSettings.EnableUdpSosListener;
+				loadedSettings.ConnectionSettings.UdpSosListenerPort = connSettings.UdpSosListenerPort;
+				loadedSettings.ConnectionSettings.UdpLocalPort = connSettings.UdpLocalPort;
 			}
-			this.settings = settings2;
+			this.settings = loadedSettings;
 		}
 
 		private object settings_SetLocker = new object();
@@ -125,11 +125,9 @@ namespace Dormevan.LPort.OpcServer {
 		/// <returns>Список устройств (для старого клиента).</returns>
 		public IEnumerable<ILPortDevice> GetDeviceList()
 		{
-			var result =
+			return
 				from deviceState in Factory.Current.DataSource.DeviceStates
 				select (ILPortDevice)new DeviceStateWrapper(deviceState);
-
-			return result;
 		}
 
 		/// <summary>
@@ -741,11 +739,9 @@ namespace Dormevan.LPort.OpcServer {
 		{
 			try
 			{
-				var result =
+				return
 					(from modem in Factory.Current.DataSource.GetModemInfos()
 					 select (IModemInfo)new ModemInfoWrapper(modem)).ToArray();
-
-				return result;
 			}
 			catch (Exception e)
 			{

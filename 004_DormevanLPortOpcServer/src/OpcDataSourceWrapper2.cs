@@ -120,7 +120,7 @@ internal class OpcDataSourceWrapper2_WithSupportForPropertyItems : IOpcDataSourc
             var item = itemForProperty_Getter(path, property);
             if (item != null)
             {
-                return (object[])DataSourceHlp.AddToPath(path, item);
+                return DataSourceHlp.AddToPath(path, item);
             }
         }
         return null;

@@ -37,7 +37,7 @@ namespace Dormevan.LPort.OpcServer
 
 		private const int MaxChannelProblemsErrorsPerDevice = 30;
 
-		private const int InvalidItemIdErrorCode = unchecked((int)0xC0040010);
+		internal const int InvalidItemIdErrorCode = unchecked((int)0xC0040010);
 
 		public Queue(LPortDataSource core, string queueName, IChannelPool channelPool)
 		{
@@ -94,14 +94,14 @@ namespace Dormevan.LPort.OpcServer
 			{
 				// Works on a copy, so anything left in the copy afterwards is a registered request
 				// that the new set no longer contains.
-				var existed = new Dictionary<Request, IRequestToken>(requestTokens);
+				var staleTokens = new Dictionary<Request, IRequestToken>(requestTokens);
 				foreach (var request in requests)
-					if (!existed.ContainsKey(request))
+					if (!staleTokens.ContainsKey(request))
 						newRequests.Add(request);
 					else
-						existed.Remove(request);
+						staleTokens.Remove(request);
 
-				foreach (var pair in existed)
+				foreach (var pair in staleTokens)
 				{
 					requestTokens.Remove(pair.Key);
 					removedTokens.Add(pair.Value);
@@ -132,14 +132,14 @@ namespace Dormevan.LPort.OpcServer
 				// OrEmpty gives a detached empty dictionary when the device has no entry yet, so
 				// removing from it changes nothing.
 				var existed = requestTokens_ByDevice.FindObject(device.Id).OrEmpty();
-				var existedPlusNew = new Dictionary<Request, IRequestToken>(existed);
+				var staleTokens = new Dictionary<Request, IRequestToken>(existed);
 				foreach (var request in requests)
-					if (!existedPlusNew.ContainsKey(request))
+					if (!staleTokens.ContainsKey(request))
 						newRequests.Add(request);
 					else
-						existedPlusNew.Remove(request);
+						staleTokens.Remove(request);
 
-				foreach (var pair in existedPlusNew)
+				foreach (var pair in staleTokens)
 				{
 					existed.Remove(pair.Key);
 					removedTokens.Add(pair.Value);
@@ -207,8 +207,6 @@ namespace Dormevan.LPort.OpcServer
 
 		public void RefreshProcessingThreads()
 		{
-			var queue = this;
-
 			var threadCount = ChannelPool.ChannelCount;
 			// Without a valid licence all processing threads are asked to stop.
 			if (!core.IsLicenseValid)
@@ -218,7 +216,7 @@ namespace Dormevan.LPort.OpcServer
 
 			while (threadStates.Count < threadCount)
 			{
-				var threadState = new QueueProcessingThreadState(queue);
+				var threadState = new QueueProcessingThreadState(this);
 				var thread = new Thread(QueueProcessingThread)
 				{
 					Name = string.Format("Разбор запросов {0}:{1}", QueueName, (threadStates.Count + 1)),
@@ -263,7 +261,6 @@ namespace Dormevan.LPort.OpcServer
 		private void RunPolling(QueueProcessingThreadState threadState)
 		{
 
-			var queue = this;
 			var channelPool = ChannelPool;
 
 			while (!threadState.IsMustCancel)
@@ -272,7 +269,7 @@ namespace Dormevan.LPort.OpcServer
 				// Polls in one-second waits so the cancel flag is checked at least once a second.
 				// A null capture only comes back on cancellation.
 				using (var groupCapture = GetWhen(
-					() => queue.DequeueGroupCaptureOrWait(TimeSpan.FromSeconds(1)),
+					() => this.DequeueGroupCaptureOrWait(TimeSpan.FromSeconds(1)),
 					capture => capture != null || threadState.IsMustCancel
 				))
 				{
@@ -373,9 +370,9 @@ namespace Dormevan.LPort.OpcServer
 
 			// A failed capture is logged and treated as null, so the device is released without a
 			// session. Only ChannelProblemException marks the channel as bad.
-			using (var channelCaptureW = DisposeWrapper.Wrap(SafeCaptureChannel(channelPool)))
+			using (var channelCaptureHolder = DisposeWrapper.Wrap(SafeCaptureChannel(channelPool)))
 			{
-				var channelCapture = channelCaptureW.Value;
+				var channelCapture = channelCaptureHolder.Value;
 				if (channelCapture == null)
 				{
 					TraceHlp2.Write("Нет доступных каналов");
@@ -953,7 +950,7 @@ namespace Dormevan.LPort.OpcServer
 				if (responseItem != null)
                 {
 					var opcValue = new OpcValue(lportResponse.TimeStamp, ItemHlp.ParseValue(responseItem.Value, request.ItemRequest.Item.ValueType),
-                        (OpcQuality)(short)responseItem.ValueQuality.OrDefault(192));
+                        (OpcQuality)responseItem.ValueQuality.OrDefault((int)OpcQuality.Good));
 					request.Executed(opcValue, null);
                 }
                 else
@@ -1029,7 +1026,7 @@ namespace Dormevan.LPort.OpcServer
 			{
 				var responseItem = responseItemsById.FindObject(advising.Item.Id);
 				if (responseItem != null)
-					advising.OnData(new OpcValue(response.TimeStamp, ItemHlp.ParseValue(responseItem.Value, advising.Item.ValueType), (OpcQuality)(short)responseItem.ValueQuality.OrDefault(192)), null);
+					advising.OnData(new OpcValue(response.TimeStamp, ItemHlp.ParseValue(responseItem.Value, advising.Item.ValueType), (OpcQuality)responseItem.ValueQuality.OrDefault((int)OpcQuality.Good)), null);
 				else
 					advising.OnData(null, new Exception(string.Format("В ответе прибора {0} на Da запрос нет итема {1}", device, advising.Item)));
 
@@ -1147,12 +1144,12 @@ namespace Dormevan.LPort.OpcServer
         private static OpcValue[] GetOpcValuesForItem(IEnumerable<HdaRecord> records, Protocol.IItem item)
         {
            
-            // Records without a timestamp are dropped. A missing quality becomes 192.
+            // Records without a timestamp are dropped. A missing quality becomes OpcQuality.Good (192).
             var opcValues = records.Where(record => record.TimeStamp != null).Select(record =>
 			{
 				var timeStamp = record.TimeStamp.Value;
 				var value = ItemHlp.ParseValue(record.Value, item.ValueType);
-				var quality = ((OpcQuality)(short)record.Quality.GetValueOrDefault(192));
+				var quality = ((OpcQuality)record.Quality.GetValueOrDefault((int)OpcQuality.Good));
 
 				return new OpcValue(timeStamp, value, quality);
 			});
@@ -1239,8 +1236,8 @@ namespace Dormevan.LPort.OpcServer
 										try
 										{
 											var modemId = atChannel.ModemInfo.ModemId;
-											var cancelcapture = atChannelPool.ModemManager.GetModemInfos(new[] { modemId }).First().IsCaptureRequested;
-											if (cancelcapture)
+											var isCaptureRequested = atChannelPool.ModemManager.GetModemInfos(new[] { modemId }).First().IsCaptureRequested;
+											if (isCaptureRequested)
 											{
 												TraceHlp2.Write(" Канал {0} затребован другим потребителем. Освобождаем канал", channelCapture.Channel);
 												break;
@@ -1325,11 +1322,11 @@ namespace Dormevan.LPort.OpcServer
 		internal static void ProcessSos(LPortDataSource core, Stream lapbStream)
 		{
 			bool prevBitStuffingState = false;
-			var tempData = LPortTrfParser.ReadPacket(lapbStream, out prevBitStuffingState);
+			var packet = LPortTrfParser.ReadPacket(lapbStream, out prevBitStuffingState);
 			Exception readException = null;
 			do
 			{
-				foreach (var pdu in LPortTrfParser.ParseResponse(tempData))
+				foreach (var pdu in LPortTrfParser.ParseResponse(packet))
 				{
 					TraceHlp2.Write("Пришел SOS-пакет: {0}", pdu);
 
@@ -1355,27 +1352,27 @@ namespace Dormevan.LPort.OpcServer
 
 						if (pdu.CommandId == CommandId.DaSosResponseV1 || pdu.CommandId == CommandId.DaSosResponseV2)
 						{
-							var response = LPortTrfParser.ParseDaResponse(tempData, deviceConfig, core.TrfBlockTemplates);
+							var response = LPortTrfParser.ParseDaResponse(packet, deviceConfig, core.TrfBlockTemplates);
 							device.OnSos(new Response { DaResponse = response });
 						}
 						else if (pdu.CommandId == CommandId.HdaAdvJournalV2)
 						{
 							TraceHlp2.Write("Пришел журнал в SOS-пакете ({0} байт)", pdu.Data.Length);
 
-							var journalEvents = LPortTrfParser.ParseHdaJournalResponse(tempData, deviceConfig)
+							var journalEvents = LPortTrfParser.ParseHdaJournalResponse(packet, deviceConfig)
 								.Where(j => (int)ParseHdaItemAggregate(j.ItemId) == (int)StandardAggregate.Gw2Event || ParseHdaItemAggregate(j.ItemId) == Trf.Aggregate.Raw)
 								.ToArray();
 
 							// после парсинга кодируем записи, используя шаблоны событий и определяем уровень важности записи
 							foreach (var p in journalEvents)
 							{
-								// 192 is the good-quality base. Important or alarm events get 195,
+								// OpcQuality.Good (192) is the base. Important or alarm events get 195,
 								// all others get 194, so clients can tell how serious a journal
 								// record is.
-								p.Quality = 192 + (isSos(device, p) ? 3 : 2);
+								p.Quality = (int)OpcQuality.Good + (isSos(device, p) ? 3 : 2);
 							};
 							
-							foreach (var jrnl in journalEvents) TraceHlp2.Write ("Запись: id={0} quality={1} {2} value={3}", jrnl.ItemId, jrnl.Quality.ToString(), jrnl.TimeStamp.ToString(), jrnl.Value);
+							foreach (var record in journalEvents) TraceHlp2.Write ("Запись: id={0} quality={1} {2} value={3}", record.ItemId, record.Quality.ToString(), record.TimeStamp.ToString(), record.Value);
 
 							// после вычисления сигнальности записи отправляем события
 							// получаем только готовые для обновления события по подписке
@@ -1398,7 +1395,7 @@ namespace Dormevan.LPort.OpcServer
 					}
 				}
 
-				tempData = LPortTrfParser.ReadPacket(lapbStream, out readException, ref prevBitStuffingState);
+				packet = LPortTrfParser.ReadPacket(lapbStream, out readException, ref prevBitStuffingState);
 			} while (readException == null);
 		}
 
@@ -1415,7 +1412,7 @@ namespace Dormevan.LPort.OpcServer
 				// Event levels 6 and up count as SOS. An index outside the event table falls
 				// through and is also treated as SOS.
 				if (eventIndex < gw2EventItem.EventInfos.Length)
-					return ((UInt16)(gw2EventItem.EventInfos[eventIndex].Level) >= 6);  // 6 - Важные события; 7 - Аварийные события
+					return gw2EventItem.EventInfos[eventIndex].Level >= EventLevel.Sos;  // 6 - Важные события; 7 - Аварийные события
             }
 			// Also reached when the device configuration is not dynamic, so every record is then
 			// marked at alarm level.

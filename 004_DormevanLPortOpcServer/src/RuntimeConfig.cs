@@ -54,8 +54,7 @@ namespace Dormevan.LPort.OpcServer
             var childrenIndex = GetItemChildrenIndex((RuntimeItem)item);
             if (childrenIndex != null)
             {
-                var items = childrenIndex.Values.ToArray();
-                return items;
+                return childrenIndex.Values.ToArray();
             }
             return Array<IItem>.Empty;
         }

@@ -221,32 +221,32 @@ namespace Dormevan.LPort.OpcServer
 
 		public bool IsReadyToRead(DateTime currentTime)
 		{
-			var t = Advising.UpdateRate;
-			if (t == null)
+			var updateRate = Advising.UpdateRate;
+			if (updateRate == null)
 				return false;
 			// A zero rate has no boundary, as in GetNextReadTime.
-			if (t.Value == TimeSpan.Zero)
+			if (updateRate.Value == TimeSpan.Zero)
 				return false;
 			var anchor = Advising.Group.CreateTime;
 			var delta = currentTime - anchor;
 			// Ready once the last data arrived before the most recent boundary of the group grid
 			// anchored at the group creation time, e.g. rate 10s, created 12:00:00, now 12:00:25
 			// gives boundary 12:00:20.
-			return lastOnDataTime < anchor + delta.AlignLow(t.Value);
+			return lastOnDataTime < anchor + delta.AlignLow(updateRate.Value);
 		}
 
 		public DateTime? GetNextReadTime()
 		{
-			var t = Advising.UpdateRate;
-			if (t == null)
+			var updateRate = Advising.UpdateRate;
+			if (updateRate == null)
 				return null;
 			// A zero rate has no next boundary, and aligning to a zero span is avoided.
-			if (t.Value == TimeSpan.Zero)
+			if (updateRate.Value == TimeSpan.Zero)
 				return null;
 			var anchor = Advising.Group.CreateTime;
 			var delta = lastOnDataTime - anchor;
 			// Next boundary after the last data, on the same grid as IsReadyToRead.
-			return anchor + delta.AlignUp(t.Value);
+			return anchor + delta.AlignUp(updateRate.Value);
 		}
 
 		public void OnData(OpcValue opcValue, Exception error)
@@ -334,9 +334,8 @@ namespace Dormevan.LPort.OpcServer
 			var time = updateParameters.UpdateAnchorTime + (deviceTime - updateParameters.UpdateShift - updateParameters.UpdateAnchorTime).AlignLow(updateParameters.UpdateInterval);
 
 			TimeSpan? delta = null;
-			var a = time;
-			var b = Advising.LastReturnedValueTime;
-			if (b != null) delta = a - b.Value;
+			var lastReturnedValueTime = Advising.LastReturnedValueTime;
+			if (lastReturnedValueTime != null) delta = time - lastReturnedValueTime.Value;
 
 			// Read when that boundary is at least one subscription interval past the last returned
 			// value.
@@ -355,8 +354,8 @@ namespace Dormevan.LPort.OpcServer
 		{
 			if (span == TimeSpan.FromHours(24)) // день нам надо выравнивать по локальной полуночи, а не по UTC полуночи
 			{
-				var el = dt.ToLocalTime().TimeOfDay;
-				return dt - el + TimeSpan.FromDays(el.Ticks == 0 ? 0 : 1);
+				var localTimeOfDay = dt.ToLocalTime().TimeOfDay;
+				return dt - localTimeOfDay + TimeSpan.FromDays(localTimeOfDay.Ticks == 0 ? 0 : 1);
 			}
 
 			// A zero span leaves the time unchanged instead of aligning to zero.
@@ -369,8 +368,8 @@ namespace Dormevan.LPort.OpcServer
 		{
 			if (span == TimeSpan.FromHours(24)) // день нам надо выравнивать по локальной полуночи, а не по UTC полуночи
 			{
-				var el = dt.ToLocalTime().TimeOfDay;
-				return dt - el;
+				var localTimeOfDay = dt.ToLocalTime().TimeOfDay;
+				return dt - localTimeOfDay;
 			}
 
 			if (span.Ticks == 0)

@@ -60,10 +60,7 @@ namespace Dormevan.Opc
             if (lastObject is Member)
                 return ((Member)lastObject).MemberInfo.Name;
             if (lastObject is Element)
-            {
-                var element = (Element)lastObject;
-                return element.Index.ToString();
-            }
+                return ((Element)lastObject).Index.ToString();
 
             return null;
 		}

@@ -66,16 +66,16 @@ namespace Dormevan.LPort.OpcServer.Util.NameEncoders
         public string EncodeName(string name)
         {
             var sb = new StringBuilder();
-            bool has_prev_latin = false;
+            bool prevWasTransliterated = false;
             foreach (char c in name) {
                 if (c == '_') { // если есть знаки '_' - то это проблема и их нужно удваивать
                     sb.Append("__");
                     continue;                    
                 }
                 int ind = -1;
-                // is_latin is true for a Cyrillic letter, which gets transliterated. It is false
+                // isTransliterated is true for a Cyrillic letter, which gets transliterated, false
                 // for a Latin letter, '~' or '\'', and null for anything else.
-                bool? is_latin = true;
+                bool? isTransliterated = true;
                 // 'А'..'я' is one contiguous block of 64 letters, so c - 'А' is the table index.
                 if (('А' <= c) && (c <= 'я'))
                     ind = c - 'А';
@@ -84,15 +84,15 @@ namespace Dormevan.LPort.OpcServer.Util.NameEncoders
                 else if (c == 'ё')
                     ind = irregularPartStart + 1;
                 else if (('A' <= c && c <= 'Z') || ('a' <= c && c <= 'z') || c == '~' || c == '\'')
-                    is_latin = false;
+                    isTransliterated = false;
                 else
-                    is_latin = null;
-                if (is_latin != null) {
-                    if (is_latin != has_prev_latin)
+                    isTransliterated = null;
+                if (isTransliterated != null) {
+                    if (isTransliterated != prevWasTransliterated)
                         sb.Append('_');
-                    has_prev_latin = (bool)is_latin;
+                    prevWasTransliterated = (bool)isTransliterated;
                 }
-                if (is_latin == true)
+                if (isTransliterated == true)
                     sb.Append(TranslitTable[ind]);
                 else 
                     sb.Append(c);
@@ -101,8 +101,8 @@ namespace Dormevan.LPort.OpcServer.Util.NameEncoders
         }
 
         /// <summary>
-        /// Each step consumes oldc_length encoded characters. The loop's own i++ adds the last one,
-        /// hence i += oldc_length - 1.
+        /// Each step consumes encodedLength encoded characters. The loop's own i++ adds the last one,
+        /// hence i += encodedLength - 1.
         /// </summary>
         public string DecodeName(string encodedName)
         {
@@ -123,83 +123,83 @@ namespace Dormevan.LPort.OpcServer.Util.NameEncoders
 					continue;
 				}
 				// Outside a transliterated run, characters are copied unchanged.
-				char newc = c;
-				int oldc_length = 1;
+				char decodedChar = c;
+				int encodedLength = 1;
                 if (in_latin_part) {
                     var is_capital = 'A' <= c && c <= 'Z';
                     var is_small = 'a' <= c && c <= 'z';
                     if (is_capital) {
                         // JJ, JA, JU and JO each decode to one letter: Й, Я, Ю, Ё.
                         if (c == 'J' && cnext != null) {
-                            oldc_length = 2;
-                            if (cnext == 'J') newc = 'Й';
-                            else if (cnext == 'A') newc = 'Я';
-                            else if (cnext == 'U') newc = 'Ю';
-                            else if (cnext == 'O') newc = 'Ё';
+                            encodedLength = 2;
+                            if (cnext == 'J') decodedChar = 'Й';
+                            else if (cnext == 'A') decodedChar = 'Я';
+                            else if (cnext == 'U') decodedChar = 'Ю';
+                            else if (cnext == 'O') decodedChar = 'Ё';
                         }
 						else if (cnext == 'H') { // одна или две буквы кодируются H
-                            oldc_length = 2;
-                            if (c == 'Z') newc = 'Ж';
-                            else if (c == 'C') newc = 'Ч';
+                            encodedLength = 2;
+                            if (c == 'Z') decodedChar = 'Ж';
+                            else if (c == 'C') decodedChar = 'Ч';
                             else if (c == 'S') { // блин, тут ещё варианты SH и SHH(Щ)
                                 // SH and SHH share a prefix, so the third character decides: SHH
                                 // is Щ, otherwise Ш.
-                                var c0next = i+2 >= encodedName.Length ? (char?)null : (char?)encodedName[i+2];
-                                if (c0next == 'H') {// дополнительного H для SHH - если его нет, то SH
-                                    oldc_length = 3;
-                                    newc = 'Щ'; 
+                                var charAfterNext = i+2 >= encodedName.Length ? (char?)null : (char?)encodedName[i+2];
+                                if (charAfterNext == 'H') {// дополнительного H для SHH - если его нет, то SH
+                                    encodedLength = 3;
+                                    decodedChar = 'Щ'; 
                                 }
-                                else newc = 'Ш'; 
+                                else decodedChar = 'Ш'; 
                             }
-							else if (c == 'E') newc = 'Э';
+							else if (c == 'E') decodedChar = 'Э';
 						}
 						else {
 							// A single capital maps by its offset from 'A' into the first half of
 							// the table.
 							int ibase = 'A';
-							newc = BackTranslitTable[c - ibase];
+							decodedChar = BackTranslitTable[c - ibase];
 						}
                     }
 					else if (is_small) {
                             if (c == 'j' && cnext != null) {
-                                oldc_length = 2;
-                                if (cnext == 'j') newc = 'й';
-                                else if (cnext == 'a') newc = 'я';
-                                else if (cnext == 'u') newc = 'ю';
-                                else if (cnext == 'o') newc = 'ё';
+                                encodedLength = 2;
+                                if (cnext == 'j') decodedChar = 'й';
+                                else if (cnext == 'a') decodedChar = 'я';
+                                else if (cnext == 'u') decodedChar = 'ю';
+                                else if (cnext == 'o') decodedChar = 'ё';
                             }
 							else if (cnext == 'h') {
-                                oldc_length = 2;
-                                if (c == 'z') newc = 'ж';
-                                else if (c == 'c') newc = 'ч';
+                                encodedLength = 2;
+                                if (c == 'z') decodedChar = 'ж';
+                                else if (c == 'c') decodedChar = 'ч';
                                 else if (c == 's') { // блин, тут ещё варианты sh и shh(щ)
-                                    var c0next = i+2 >= encodedName.Length ? (char?)null : (char?)encodedName[i+2];
-                                    if (c0next == 'h') {// дополнительного h для sHH - если его нет, то SH
-                                        oldc_length = 3;
-                                        newc = 'щ'; 
+                                    var charAfterNext = i+2 >= encodedName.Length ? (char?)null : (char?)encodedName[i+2];
+                                    if (charAfterNext == 'h') {// дополнительного h для sHH - если его нет, то SH
+                                        encodedLength = 3;
+                                        decodedChar = 'щ'; 
                                     }
-                                    else newc = 'ш'; 
+                                    else decodedChar = 'ш'; 
                                 }
-                                else if (c == 'e') newc = 'э';
+                                else if (c == 'e') decodedChar = 'э';
 							}
 							else {
 								// 'a' - 26 shifts small letters into the second half: 'b' gives
 								// index 27, which is 'б'.
 								int ibase = 'a' - BackTranslitTable.Length/2;
-								newc = BackTranslitTable[c - ibase];
+								decodedChar = BackTranslitTable[c - ibase];
 							}
 					} else if (c == '~') {
                         // The capital hard and soft signs carry a trailing '|'. Without it the
                         // small sign is meant.
-                        if (cnext=='|') {oldc_length=2; newc = 'Ъ';}
-                        else newc = 'ъ';
+                        if (cnext=='|') {encodedLength=2; decodedChar = 'Ъ';}
+                        else decodedChar = 'ъ';
                     } else if (c == '\'') {
-                        if (cnext=='|') {oldc_length=2; newc = 'Ь';}
-                        else newc = 'ь';
+                        if (cnext=='|') {encodedLength=2; decodedChar = 'Ь';}
+                        else decodedChar = 'ь';
                     }
 				}
-				sb.Append(newc);
-                i += oldc_length - 1;
+				sb.Append(decodedChar);
+                i += encodedLength - 1;
 			}
 			return sb.ToString();
         }
