@@ -131,9 +131,9 @@ namespace Dormevan.LPort.Trf
             // keeps its own timeout, whatever value was passed in.
             if (Channel is IBinaryChannel_WithTimeout)
             {
-                IBinaryChannel_WithTimeout binChannel2 = (IBinaryChannel_WithTimeout)Channel;
-                if (binChannel2.CanTimeout)
-                    binChannel2.ReadTimeout = timeout;
+                IBinaryChannel_WithTimeout timeoutChannel = (IBinaryChannel_WithTimeout)Channel;
+                if (timeoutChannel.CanTimeout)
+                    timeoutChannel.ReadTimeout = timeout;
             }
 
             // Only the responses received before the first null are kept, so a failed or timed-out

@@ -312,9 +312,9 @@ namespace Dormevan.LPort.Trf
       if (!settings.IsHideHistSubItems)
         foreach (var aggregate in AggregateSupport.AggregateDescriptions.Where(aggregate => (item.IsStatAggregateCalculate(aggregate.Id) || item.IsJournalAggregateCalculate(aggregate.Id)) &&
             // пропустить минутные аггрегаты, если они неактивны (в т.ч. для журнальных 5400-агрегатов)
-            !(aggregate.Id == Aggregate.Total && !item.IsStatAggregateCalculate((Aggregate)5400)) &&
+            !(aggregate.Id == Aggregate.Total && !item.IsStatAggregateCalculate(Aggregate.Total_Hist)) &&
             // пропустить журнальные аналоговые
-            !(aggregate.Id == (Aggregate)5601 && !settings.IsAddOldAnalogJournal)))
+            !(aggregate.Id == Aggregate.Analog_Journal && !settings.IsAddOldAnalogJournal)))
         {
           var hdaSubItem = GenerateHdaSubItem(item, aggregate);
           result.Add(hdaSubItem);
@@ -329,11 +329,6 @@ namespace Dormevan.LPort.Trf
     }
 
     internal IItem DeviceItemInternalChildFinder(TItemsExc.Item item, string childName) {
-
-      // дочерние элементы
-      var hasChildren = GetDeviceItemChildren(item.Id).Count > 0;
-
-      // ===
 
       // испульзуем блочный шаблон устройства
       IDictionary<string, BlockTemplateStorage> myBlockTemplates = this.blockTemplates;

@@ -20,20 +20,20 @@ internal class JournalItem
         item.ItemId = reader.ReadUInt16();
 
         int dataSize = reader.ReadUInt16();
-        var reader_ = new BinaryReader(new MemoryStream(reader.ReadBytes(dataSize)));
+        var recordReader = new BinaryReader(new MemoryStream(reader.ReadBytes(dataSize)));
 
         ArrayList list = new();
         try
         {
             // The first record carries a full time, so this start value is never used for it.
             var previousTime = DateTime.MinValue;
-            while (reader_.BaseStream.Position != reader_.BaseStream.Length)
+            while (recordReader.BaseStream.Position != recordReader.BaseStream.Length)
             {
                 // Only the first record of a block reads an absolute time; later records depend on
                 // the previous time, so records must be read in order.
-                var i = JournalRecord.Read(reader_, list.Count == 0, previousTime, timeOffset);
-                list.Add(i);
-                previousTime = i.Time;
+                var record = JournalRecord.Read(recordReader, list.Count == 0, previousTime, timeOffset);
+                list.Add(record);
+                previousTime = record.Time;
             }
         }
         catch (Exception ex)
@@ -54,11 +54,11 @@ internal class JournalItem
     public static JournalItem[] ReadAll(byte[] packetData, TimeSpan timeOffset, ArrayList errors)
     {
         var items = new List<JournalItem>();
-        using (var treader = new BinaryReader(new MemoryStream(packetData)))
+        using (var reader = new BinaryReader(new MemoryStream(packetData)))
         {
-            while (treader.BaseStream.Position < treader.BaseStream.Length)
+            while (reader.BaseStream.Position < reader.BaseStream.Length)
             {
-                var item = JournalItem.Read(treader, timeOffset, errors);
+                var item = JournalItem.Read(reader, timeOffset, errors);
                 items.Add(item);
 
                 // After an error the stream position may be unreliable, so reading stops.

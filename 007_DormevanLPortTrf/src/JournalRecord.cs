@@ -15,11 +15,11 @@ internal class JournalRecord
         LowEu, LoLoLimit, LoLimit, Normal, HiLimit, HiHiLimit, HiEu,
     }
 
-    const Aggregate ChannelJournal = (Aggregate)5600;
-    const Aggregate ChannelJournalByFloat = (Aggregate)5601;
-    const Aggregate MainJournal = (Aggregate)5700;
-    const Aggregate MainJournalWithData = (Aggregate)5701;
-    const Aggregate MainJournalWithCodes = (Aggregate)5702;
+    const Aggregate ChannelJournal = Aggregate.JournalTransitionStates;
+    const Aggregate ChannelJournalByFloat = Aggregate.JournalTransitionStatesValue;
+    const Aggregate MainJournal = Aggregate.JournalFiscal;
+    const Aggregate MainJournalWithData = Aggregate.JournalFiscalCodeValue;
+    const Aggregate MainJournalWithCodes = Aggregate.JournalFiscalCode;
 
     public DateTime Time;
     /// <summary>
@@ -37,24 +37,24 @@ internal class JournalRecord
 
     public static JournalRecord Read(BinaryReader reader, bool isFirst, DateTime previousTime, TimeSpan timeOffset)
     {
-        var item = new JournalRecord();
+        var record = new JournalRecord();
 
         // Flags come first because they set the time size and whether extra data follows.
         int rawFlags = reader.ReadByte();
-        item.RawFlags = rawFlags;
+        record.RawFlags = rawFlags;
         if (isFirst)
-            item.Time = TrfReader.ReadTime(reader)
+            record.Time = TrfReader.ReadTime(reader)
                 .Add(-timeOffset);
         else
-            item.Time = AddToJournalTime(previousTime, TrfReader.ReadPackedTime(reader, item.TimeSize));
+            record.Time = AddToJournalTime(previousTime, TrfReader.ReadPackedTime(reader, record.TimeSize));
 
-        if (item.IsAdditionalData)
+        if (record.IsAdditionalData)
         {
             int size = reader.ReadByte();
-            item.AdditionalData = reader.ReadBytes(size);
+            record.AdditionalData = reader.ReadBytes(size);
         }
 
-        return item;
+        return record;
     }
 
     /// <summary>
@@ -90,21 +90,21 @@ internal class JournalRecord
 
     string GetSystemJournalValue_WithData_String(DeviceConfiguration deviceConfig)
     {
-        var d = AggregateSupport.FindSystemJournalEventDescription((TrfSystemJournalEvent)this.Value);
-        if (d == null)
+        var description = AggregateSupport.FindSystemJournalEventDescription((TrfSystemJournalEvent)this.Value);
+        if (description == null)
             return this.Value.ToString();
-        var data = d.DataItemDescriptions
+        var data = description.DataItemDescriptions
             .Select(dataItemDesc => (Name: dataItemDesc.Name, Value: Safe_GetDataItemValue_String(this.AdditionalData, dataItemDesc)))
             .ToArray();
         // For a property change, the raw PropertyValue text is replaced by one decoded from the
         // item and property ids in the extra data.
-        if (d.Id == TrfSystemJournalEvent.PropertyChange)
+        if (description.Id == TrfSystemJournalEvent.PropertyChange)
         {
             var propertyValue = Safe_GetPropertyValue_String(this.AdditionalData, deviceConfig);
             data = data.Select(item => item.Name == "PropertyValue" ? (item.Name, propertyValue) : item).ToArray();
         }
         // Example output: "Name: {A: 1, B: 2}".
-        return $"{d.Name}: {{{data.Select(d => $"{d.Name}: {d.Value}").JoinToString(", ")}}}";
+        return $"{description.Name}: {{{data.Select(d => $"{d.Name}: {d.Value}").JoinToString(", ")}}}";
     }
 
     /// <summary>

@@ -123,21 +123,21 @@ namespace Dormevan.LPort.Trf
 
         private Response ProcessConfigRequest()
         {
-            byte[] data1 = protocol.ReadConfiguration(this);
-            DeviceConfiguration deviceConfig = LPortTrfParser.ParseConfigResponse(data1);
+            byte[] configData = protocol.ReadConfiguration(this);
+            DeviceConfiguration deviceConfig = LPortTrfParser.ParseConfigResponse(configData);
             try
             {
                 if (deviceConfig.ConfigId == 0)
                     if (protocol is BinaryTrfProtocol)
                     {
-                        byte[] data2 = LPortTrfParser.UnparsePacket(new Packet()
+                        byte[] setDeviceIdRequest = LPortTrfParser.UnparsePacket(new Packet()
                         {
                             CommandId = CommandId.SET_DEVICEID,
                             DeviceId = deviceConfig.DeviceId,
                             ConfigId = new Random().Next(1, 32767),
                             TimeStamp = DateTime.UtcNow
                         });
-                        int configId = LPortTrfParser.ParseResponse(((BinaryTrfProtocol)protocol).GetTrfResponseData(this, new[] { data2 }))[0].ConfigId;
+                        int configId = LPortTrfParser.ParseResponse(((BinaryTrfProtocol)protocol).GetTrfResponseData(this, new[] { setDeviceIdRequest }))[0].ConfigId;
                         deviceConfig = new DeviceConfiguration(deviceConfig.Templates, deviceConfig.Items, deviceConfig.ItemOrder, deviceConfig.DeviceId, configId, deviceConfig.TimeStamp);
                     }
             }
@@ -147,9 +147,9 @@ namespace Dormevan.LPort.Trf
             }
             Config configXml = XmlSerialization2.LoadFromText<Config>(LPortTrfConfigTreeGenerator.GenerateTree(deviceConfig, blockTemplates));
             Response response = new Response();
-            response.TimeStamp = LPortTrfParser.ParseResponseTimeStamp(data1);
+            response.TimeStamp = LPortTrfParser.ParseResponseTimeStamp(configData);
             response.ConfigResponse = configXml;
-            SetDeviceConfig(deviceConfig, data1);
+            SetDeviceConfig(deviceConfig, configData);
             return response;
         }
 
@@ -229,13 +229,13 @@ namespace Dormevan.LPort.Trf
                             int deviceItemId = t.deviceItem.Id, deviceItemParamId = t.deviceProperty.Id;
                             TItemsExc.Item deviceItem = DeviceConfig.Items.Find(deviceItemId);
                             TDeviceExc.Property deviceItemParam = (deviceItem != null ? deviceItem.Template.FindProperty(deviceItemParamId) : null);
-                            Exception error2 = deviceItem == null ? new Exception("В конфигурации не найден итем с id = " + deviceItemId)
+                            Exception lookupError = deviceItem == null ? new Exception("В конфигурации не найден итем с id = " + deviceItemId)
                                                     : deviceItemParam == null
                                                         ? new Exception(string.Format("В конфигурации для итема {0} не найдено свойство с id = {1}", deviceItemId, deviceItemParamId))
                                                         : null;
-                            if (error2 != null)
+                            if (lookupError != null)
                             {
-                                errors.Add(new ErrorResult() { Code = ErrorResult.ItemNotFound.Code, Text = error2.Message });
+                                errors.Add(new ErrorResult() { Code = ErrorResult.ItemNotFound.Code, Text = lookupError.Message });
                             }
                             else
                             {
@@ -261,9 +261,9 @@ namespace Dormevan.LPort.Trf
                 else
                 {
                     var body = protocol.ReadDaData(this, DeviceConfig.DeviceId, DeviceConfig.ConfigId);
-                    DaResponse daResponseItem = LPortTrfParser.ParseDaResponse(body, DeviceConfig, blockTemplates);
-                    if (!response.TimeStamp.HasValue) response.TimeStamp = daResponseItem.TimeStamp;
-                    itemValues.AddRange(daResponseItem.ItemValues);
+                    DaResponse daResponse = LPortTrfParser.ParseDaResponse(body, DeviceConfig, blockTemplates);
+                    if (!response.TimeStamp.HasValue) response.TimeStamp = daResponse.TimeStamp;
+                    itemValues.AddRange(daResponse.ItemValues);
                 }
             }
             response.DaResponse = new DaResponse() { ItemValues = itemValues.ToArray(), TimeStamp = response.TimeStamp ?? DateTime.MinValue };
@@ -285,23 +285,23 @@ namespace Dormevan.LPort.Trf
                 .Select(itemRequest =>
                 {
                     int itemId;
-                    Aggregate rAverage;
+                    Aggregate aggregate;
                     bool isValid = false;
                     TItemsExc.Item deviceItem = null;
                     try
                     {
-                        Dormevan.LPort.Trf.LPortTrfConfigTreeGenerator.ParseHdaItemId(itemRequest.ItemId, out itemId, out rAverage);
+                        Dormevan.LPort.Trf.LPortTrfConfigTreeGenerator.ParseHdaItemId(itemRequest.ItemId, out itemId, out aggregate);
                         deviceItem = DeviceConfig.Items.Find(itemId);
-                        isValid = deviceItem != null && AggregateSupport.FindAggregateDescription(rAverage) != null;
+                        isValid = deviceItem != null && AggregateSupport.FindAggregateDescription(aggregate) != null;
                     }
-                    catch { itemId = -1; rAverage = (Aggregate)(-1); }
+                    catch { itemId = -1; aggregate = (Aggregate)(-1); }
                     return new
                     {
                         ItemRequest = itemRequest,
                         IsValid = isValid,
                         ItemId = itemId,
-                        EstimatedAnswerSize = EstimateAnswerSize(deviceItem, itemRequest.StartTime, itemRequest.EndTime, AggregateSupport.IsJournalAggregate(rAverage)),
-                        IsJournal = AggregateSupport.IsJournalAggregate(rAverage)
+                        EstimatedAnswerSize = EstimateAnswerSize(deviceItem, itemRequest.StartTime, itemRequest.EndTime, AggregateSupport.IsJournalAggregate(aggregate)),
+                        IsJournal = AggregateSupport.IsJournalAggregate(aggregate)
                     };
                 })
                 .Where(t => t.IsValid)
@@ -387,7 +387,7 @@ namespace Dormevan.LPort.Trf
             if (startTime + t < now) t = now - startTime;
             var interval = TimeSpan.Zero;
             if (item != null) interval = item.SamplingPeriod;
-            return item == null || isJournal || interval <= TimeSpan.Zero ? 32 * (int)t.TotalHours : 16 * ((int)(t.TotalSeconds / (double)interval.TotalSeconds) + 2);
+            return item == null || isJournal || interval <= TimeSpan.Zero ? 32 * (int)t.TotalHours : 16 * ((int)(t.TotalSeconds / interval.TotalSeconds) + 2);
         }
 
         private static List<List<T>> Partition<T>(IEnumerable<T> xs, Func<T, int> selector, int lim)
@@ -477,8 +477,8 @@ namespace Dormevan.LPort.Trf
                             itemValue = new TrfItemValue() { ItemId = deviceItemId, Value = value };
                         }
                     }
-                    var errCode = error == null ? null : new ErrorResult() { Code = ErrorResult.ItemNotFound.Code, Text = error.Message };
-                    return new { item, itemValue, itemParamValue, err = errCode };
+                    var errorResult = error == null ? null : new ErrorResult() { Code = ErrorResult.ItemNotFound.Code, Text = error.Message };
+                    return new { item, itemValue, itemParamValue, err = errorResult };
                 })
                 .GroupBy(t => new { IsError = t.err != null, IsProperty = t.itemParamValue != null })
                 .OrderBy(group => !group.Key.IsError)
@@ -501,8 +501,8 @@ namespace Dormevan.LPort.Trf
                 byte[] body;
                 if (group.Key.IsProperty)
                 {
-                    var params_ = group.Select(t => t.itemParamValue).ToArray();
-                    body = protocol.WriteParams(this, DeviceConfig.DeviceId, DeviceConfig.ConfigId, params_, DeviceConfig);
+                    var paramValues = group.Select(t => t.itemParamValue).ToArray();
+                    body = protocol.WriteParams(this, DeviceConfig.DeviceId, DeviceConfig.ConfigId, paramValues, DeviceConfig);
                 }
                 else
                 {
@@ -510,15 +510,15 @@ namespace Dormevan.LPort.Trf
                     body = protocol.WriteItems(this, DeviceConfig.DeviceId, DeviceConfig.ConfigId, items, DeviceConfig);
                 }
 
-                ErrorResult error_;
-                Dormevan.LPort.Protocol.Item[] responseItemValues = LPortTrfParser.ParseWriteItemsOrParamsResponse(body, group.Key.IsProperty, DeviceConfig, out error_);
+                ErrorResult writeError;
+                Dormevan.LPort.Protocol.Item[] responseItemValues = LPortTrfParser.ParseWriteItemsOrParamsResponse(body, group.Key.IsProperty, DeviceConfig, out writeError);
 
                 responseItems.AddRange(responseItemValues);
 
-                if (error_ != null)
+                if (writeError != null)
                 {
-                    TraceHlp2.AddMessage("Write error: {0}", error_.Code);
-                    if (error_.Code == "PartialWrite")
+                    TraceHlp2.AddMessage("Write error: {0}", writeError.Code);
+                    if (writeError.Code == "PartialWrite")
                     {
                         foreach (var t in group)
                         {
@@ -528,7 +528,7 @@ namespace Dormevan.LPort.Trf
                     else
                     {
                         foreach (var t in group)
-                            errorsDict[t.item] = error_;
+                            errorsDict[t.item] = writeError;
                     }
                 }
 
@@ -593,7 +593,7 @@ namespace Dormevan.LPort.Trf
                 LogPackets("Получены SOS-данные", data);
                 if (sosHandler != null)
                 {
-                    if (data.Length >= 11 && (data[10] == 0x29))
+                    if (data.Length >= 11 && (data[10] == (byte)CommandId.READ_JOURNAL))
                     {
                         TraceHlp2.Write("Пришел журнал в SOS-пакете ({0} байт)", data.Length);
                         // пришел журнал
@@ -611,10 +611,10 @@ namespace Dormevan.LPort.Trf
                     {
                         if (DeviceConfig == null) throw new Exception("Не получится разобрать SOS от прибора без его конфигурации");
                         DaResponse daResponse = LPortTrfParser.ParseDaResponse(data, DeviceConfig, blockTemplates);
-                        var response2 = new Response();
-                        response2.DaResponse = daResponse;
-                        response2.TimeStamp = LPortTrfParser.ParseResponseTimeStamp(data);
-                        sosHandler.OnSos(response2);
+                        var sosResponse = new Response();
+                        sosResponse.DaResponse = daResponse;
+                        sosResponse.TimeStamp = LPortTrfParser.ParseResponseTimeStamp(data);
+                        sosHandler.OnSos(sosResponse);
                     }
                 }
             }

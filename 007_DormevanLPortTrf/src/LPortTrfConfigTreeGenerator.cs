@@ -124,7 +124,7 @@ namespace Dormevan.LPort.Trf
                 var isTrfGroup = GetItemChildren(tree, item.Id).Count > 0;
 
                 // формируем массив агрегаций для айтема
-                var lportAggregatedItem = AggregateSupport.AggregateDescriptions
+                var aggregateIds = AggregateSupport.AggregateDescriptions
                     .Select(aggregate => aggregate.Id)
                     .Where(aggregateId =>
                     {
@@ -217,9 +217,9 @@ namespace Dormevan.LPort.Trf
                 if (!settings.IsHideHistSubItems)
                 {
                     // добавляем агрегированные данные
-                    foreach (var lportAggregationId in lportAggregatedItem)
+                    foreach (var aggregateId in aggregateIds)
                     {
-                        WriteHdaSubItem(xmlWriter, item, lportAggregationId);
+                        WriteHdaSubItem(xmlWriter, item, aggregateId);
                     }
                 }
 
@@ -350,7 +350,7 @@ namespace Dormevan.LPort.Trf
             if (!settings.IsHideHistSubItems)
             {
                 // формируем массив агрегаций для айтема
-                var lportAggregatedItem = AggregateSupport.AggregateDescriptions
+                var aggregateIds = AggregateSupport.AggregateDescriptions
                     .Select(aggregate => aggregate.Id)
                     .Where(aggregateId =>
                     {
@@ -376,9 +376,9 @@ namespace Dormevan.LPort.Trf
                     })
                     .ToArray();
 
-                foreach (var lportAggregationId in lportAggregatedItem)
+                foreach (var aggregateId in aggregateIds)
                 {
-                    var lportAggregationItem = GenerateHdaSubItem(item, lportAggregationId);
+                    var lportAggregationItem = GenerateHdaSubItem(item, aggregateId);
                     lportItemChildren.Add(lportAggregationItem);
                 }
             }

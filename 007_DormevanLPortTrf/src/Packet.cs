@@ -34,11 +34,10 @@ public class Packet
 
 	public override string ToString()
 	{
-		var t = this;
 		// Data may be null (the short constructor passes null), so both the length and the hex
 		// dump go through OrEmpty to keep ToString from throwing.
 		return string.Format("{0} (DeviceId = {1}, ConfigId = {2}, TimeStamp = {3}, Data.Length = {4}, IsLast = {5}), Data = {6}",
-			t.CommandId, t.DeviceId, t.ConfigId, t.TimeStamp, t.Data.OrEmpty().Length, t.IsLast, BitConverter.ToString(t.Data.OrEmpty()));
+			this.CommandId, this.DeviceId, this.ConfigId, this.TimeStamp, this.Data.OrEmpty().Length, this.IsLast, BitConverter.ToString(this.Data.OrEmpty()));
 	}
 }
 }

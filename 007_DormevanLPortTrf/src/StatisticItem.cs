@@ -29,15 +29,15 @@ internal class StatisticItem
         int dataSize = reader.ReadUInt16();
         // Records are parsed from a copy of exactly dataSize bytes, so a bad record cannot shift
         // the outer stream.
-        var reader_ = new BinaryReader(new MemoryStream(reader.ReadBytes(dataSize)));
+        var recordReader = new BinaryReader(new MemoryStream(reader.ReadBytes(dataSize)));
 
         ArrayList list = new();
         try
         {
-            while (reader_.BaseStream.Position != reader_.BaseStream.Length)
+            while (recordReader.BaseStream.Position != recordReader.BaseStream.Length)
             {
-                var statItem = StatisticRecord.Read(reader_, deviceItem, timeOffset);
-                list.Add(statItem);
+                var record = StatisticRecord.Read(recordReader, deviceItem, timeOffset);
+                list.Add(record);
             }
         }
         catch (Exception ex)

@@ -11,14 +11,14 @@ namespace Dormevan.LPort.Trf;
 /// </summary>
 internal class StatisticRecord
 {
-    const Aggregate ProcessPoints = (Aggregate)5400;
-    const int EventStateFirst = 5300;
-    const int EventStateLast = 5306;
-    const int EventDurationTotalFirst = 5500;
+    const Aggregate ProcessPoints = Aggregate.Total_Hist;
+    const int EventStateFirst = (int)Aggregate.CustomFunctionForEuTypeReal_TimeInStateGood;
+    const int EventStateLast = (int)Aggregate.CustomFunctionForEuTypeReal_TimeInStateGoodHigh;
+    const int EventDurationTotalFirst = (int)Aggregate.CumulativeTimeInStateBase;
     const int EventDurationTotalLast = 5519;
-    const int EventCounterFirst = 5520;
+    const int EventCounterFirst = (int)Aggregate.CumulativeCountInStateBase;
     const int EventCounterLast = 5539;
-    const int EventDurationLocalFirst = 5540;
+    const int EventDurationLocalFirst = (int)Aggregate.TimeInStateBase;
     const int EventDurationLocalLast = 5559;
 
     public DateTime Time;
@@ -111,10 +111,10 @@ internal class StatisticRecord
 
     public static StatisticRecord Read(BinaryReader reader, TItemsExc.Item deviceItem, TimeSpan timeOffset)
     {
-        var item = new StatisticRecord();
+        var record = new StatisticRecord();
 
         // The record time is stored as controller time and moved back by timeOffset.
-        item.Time = TrfReader.ReadTime(reader)
+        record.Time = TrfReader.ReadTime(reader)
             .Add(-timeOffset);
 
         // Items sampled over 65535 seconds need a 17th bit for counts and in-period seconds,
@@ -133,39 +133,39 @@ internal class StatisticRecord
                 // Bit 0 adds 65536: a stored count of 10 with bit 0 set gives 65546.
                 pointCount += (flags & 0x01) << 16;
             }
-            item.PointCount = pointCount;
+            record.PointCount = pointCount;
         }
 
         if (deviceItem.AggregateFlags.IsTotal)
         {
             if (deviceItem.AggregateFlags.IsFloat)
-                item.Total = (double)reader.ReadSingle();
+                record.Total = (double)reader.ReadSingle();
             else
-                item.Total = reader.ReadUInt64();
+                record.Total = reader.ReadUInt64();
         }
 
         if (deviceItem.AggregateFlags.IsMean)
         {
             if (deviceItem.AggregateFlags.IsFloat)
-                item.Mean = (double)reader.ReadSingle();
+                record.Mean = (double)reader.ReadSingle();
             else
-                item.Mean = reader.ReadUInt32();
+                record.Mean = reader.ReadUInt32();
 
             if (deviceItem.AggregateFlags.IsStdDev)
             {
                 if (deviceItem.AggregateFlags.IsFloat)
-                    item.StdDev = (double)reader.ReadSingle();
+                    record.StdDev = (double)reader.ReadSingle();
                 else
-                    item.StdDev = reader.ReadUInt64();
+                    record.StdDev = reader.ReadUInt64();
             }
         }
 
         if (deviceItem.AggregateFlags.IsMax)
         {
             if (deviceItem.AggregateFlags.IsFloat)
-                item.Max = (double)reader.ReadSingle();
+                record.Max = (double)reader.ReadSingle();
             else
-                item.Max = reader.ReadUInt16();
+                record.Max = reader.ReadUInt16();
 
             if (deviceItem.AggregateFlags.IsMaxTime)
             {
@@ -175,16 +175,16 @@ internal class StatisticRecord
                 if (isBigItem)
                     second += TestBit(flags, 1) << 16;
                 // Example: record time 12:00:00 with 90 seconds gives 11:58:30.
-                item.MaxTime = item.Time - TimeSpan.FromSeconds(second);
+                record.MaxTime = record.Time - TimeSpan.FromSeconds(second);
             }
         }
 
         if (deviceItem.AggregateFlags.IsMin)
         {
             if (deviceItem.AggregateFlags.IsFloat)
-                item.Min = (double)reader.ReadSingle();
+                record.Min = (double)reader.ReadSingle();
             else
-                item.Min = reader.ReadUInt16();
+                record.Min = reader.ReadUInt16();
 
             if (deviceItem.AggregateFlags.IsMinTime)
             {
@@ -192,7 +192,7 @@ internal class StatisticRecord
                 int second = reader.ReadUInt16();
                 if (isBigItem)
                     second += TestBit(flags, 2) << 16;
-                item.MinTime = item.Time - TimeSpan.FromSeconds(second);
+                record.MinTime = record.Time - TimeSpan.FromSeconds(second);
             }
         }
 
@@ -213,9 +213,9 @@ internal class StatisticRecord
             }
             list.Add(eventData);
         }
-        item.EventData = (TEventData[])list.ToArray(typeof(TEventData));
+        record.EventData = (TEventData[])list.ToArray(typeof(TEventData));
 
-        return item;
+        return record;
 
         static int TestBit(int value, int bitNumber) =>
             (value >> bitNumber) & 1;

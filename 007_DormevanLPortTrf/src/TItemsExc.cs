@@ -90,10 +90,10 @@ namespace Dormevan.LPort.Trf
 				// события: 5300+i - время в состоянии i вещественного элемента, 5500/5520/5540+i - время, число входов и время за интервал для прочих
 				int n = (int)aggregate;
 				bool isReal = Template.EuType == EuType.Real;
-				if (n >= 5300 && n <= 5306)
-					return isReal && HasEvent(n - 5300, e => e.IsTotalTime);
-				if (n >= 5500 && n < 5560 && !isReal)
-					return HasEvent((n - 5500) % 20, n < 5520 ? e => e.IsTotalTime : n < 5540 ? e => e.IsCounter : e => e.IsLocalTime);
+				if (n >= (int)Aggregate.CustomFunctionForEuTypeReal_TimeInStateGood && n <= (int)Aggregate.CustomFunctionForEuTypeReal_TimeInStateGoodHigh)
+					return isReal && HasEvent(n - (int)Aggregate.CustomFunctionForEuTypeReal_TimeInStateGood, e => e.IsTotalTime);
+				if (n >= (int)Aggregate.CumulativeTimeInStateBase && n < 5560 && !isReal)
+					return HasEvent((n - (int)Aggregate.CumulativeTimeInStateBase) % 20, n < (int)Aggregate.CumulativeCountInStateBase ? e => e.IsTotalTime : n < (int)Aggregate.TimeInStateBase ? e => e.IsCounter : e => e.IsLocalTime);
 				return false;
 			}
 

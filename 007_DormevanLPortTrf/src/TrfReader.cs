@@ -17,8 +17,8 @@ internal class TrfReader
     /// </summary>
     static readonly DateTime zeroTime = new(1980, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-    const int TimeAttributeContainerVarType = 73;
-    const int BcdAttributeVarType = 80;
+    const int TimeAttributeContainerVarType = (int)VARENUM.VT_VERSIONED_STREAM;
+    const int BcdAttributeVarType = (int)VARENUM.VT_BITFIELD;
 
     /// <summary>
     /// Reads one scalar of the given type code; the two attribute codes are handled here before
@@ -62,17 +62,17 @@ internal class TrfReader
             return Read(reader, varType);
         // Array header is three 16-bit words: element count, an ignored word, then bytes per
         // element.
-        int size1 = reader.ReadUInt16();
+        int elementCount = reader.ReadUInt16();
         reader.ReadUInt16();
-        int size2 = reader.ReadUInt16();
+        int elementSize = reader.ReadUInt16();
 
         ArrayList list = new();
-        for (int i = 0; i < size1; i++)
+        for (int i = 0; i < elementCount; i++)
         {
-            // Each element is read from its own slice of exactly size2 bytes, so the outer stream
-            // always advances by size2 even if the value is shorter.
-            var reader1 = new BinaryReader(new MemoryStream(reader.ReadBytes(size2)));
-            list.Add(Read(reader1, varType));
+            // Each element is read from its own slice of exactly elementSize bytes, so the outer stream
+            // always advances by elementSize even if the value is shorter.
+            var elementReader = new BinaryReader(new MemoryStream(reader.ReadBytes(elementSize)));
+            list.Add(Read(elementReader, varType));
 
         }
 
@@ -173,7 +173,7 @@ internal class TrfReader
     /// <summary>
     /// Any of bits 0x4000 or 0x0800 marks an array; the element type lives in the low byte.
     /// </summary>
-    public static bool IsArray(int varType) => (varType & 0x4800) != 0;
+    public static bool IsArray(int varType) => (varType & (int)(VARENUM.VT_BYREF | VARENUM.VT_BYINDEX)) != 0;
 
-    public static int ElementVarType(int varType) => varType & 0xFF;
+    public static int ElementVarType(int varType) => varType & (int)VARENUM.VT_TYPEMASK_TRF;
 }

@@ -99,17 +99,17 @@ public class UdpChannelManager
         {
             while (true)
             {
-                var queue1 = DictionaryHlp3.FindObject( receivedDataQueues, remoteEndPoint);
+                var queue = DictionaryHlp3.FindObject( receivedDataQueues, remoteEndPoint);
 
-                if (queue1 == null)
+                if (queue == null)
                     throw new Exception("Не зарегистрирован адрес: " + remoteEndPoint);
                 
-                if (queue1.Count > 0)
+                if (queue.Count > 0)
                 {
                     // Wakes other waiters on the shared lock so they re-check their own state.
                     Monitor.PulseAll(locker);
 
-                    return queue1.Dequeue();
+                    return queue.Dequeue();
                 }
 
                 // The remaining wait is recomputed after every wake-up. Example: a 5 s timeout

@@ -35,7 +35,7 @@ public class VarTypeConverter
             SingleType2VarType(type);
 
     static Type SimpleVarType2Type(VarType varType) =>
-        (VarType)varType switch
+        varType switch
         {
             VarType.Bool => typeof(bool),
             VarType.Date => typeof(DateTime),

@@ -12,9 +12,9 @@ namespace Dormevan.Opc
 		/// </summary>
 		public static object FindChildNode(this IOpcBrowser browser, object node, string childName)
 		{
-			var browser2 = ServiceProviderHlp.GetService<IOpcBrowser_FindChildNode>(browser);
-			if (browser2 != null)
-				return browser2.FindChildNode(node, childName);
+			var childNodeFinder = ServiceProviderHlp.GetService<IOpcBrowser_FindChildNode>(browser);
+			if (childNodeFinder != null)
+				return childNodeFinder.FindChildNode(node, childName);
 			foreach (var childNode in browser.GetNodeChildren(node))
 			{
 				if (browser.GetNodeName(childNode) == childName)

@@ -140,9 +140,9 @@ namespace Dormevan.Opc
 				// duplicates.
 				foreach (var source in dataSources)
 				{
-					var path2 = DataSourceHlp.FindChildElementPath(source, Array<object>.Empty, childName);
-					if (path2 != null)
-						return new object[] { new KeyValuePair<IOpcDataSource, object>(source, path2[0]) };
+					var childPath = DataSourceHlp.FindChildElementPath(source, Array<object>.Empty, childName);
+					if (childPath != null)
+						return new object[] { new KeyValuePair<IOpcDataSource, object>(source, childPath[0]) };
 				}
 				return null;
 			}

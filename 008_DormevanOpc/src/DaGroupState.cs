@@ -179,16 +179,15 @@ internal    set => isEnabled = value; }
 
   internal void OnTick(Executter<List<OpcValueForCallback>> fireCallback)
   {
-    var daGroupState = this;
-    if (!daGroupState.IsActive)
+    if (!this.IsActive)
       return;
     // Polling runs only when the source cannot push data, and at most one read is outstanding; a
     // new read starts once the previous has finished and at least one update period has passed
     // since the last start.
-    if (!dataSource.CanAdvise && daGroupState.IsEnabled && waitingForReadAnswer <= 0 && (lastUpdateTime + daGroupState.UpdateRate <= DateTime.UtcNow))
+    if (!dataSource.CanAdvise && this.IsEnabled && waitingForReadAnswer <= 0 && (lastUpdateTime + this.UpdateRate <= DateTime.UtcNow))
     {
       lastUpdateTime = DateTime.UtcNow;
-      var serverItems =  daGroupState.FindAllActiveItems();
+      var serverItems =  this.FindAllActiveItems();
       Executter<OpcValueForCallback[]> readComplete = delegate(OpcValueForCallback[] valuesForCallback)
       {
         Interlocked.Decrement(ref waitingForReadAnswer);
@@ -202,11 +201,11 @@ internal    set => isEnabled = value; }
     
 		// The group flag is cleared atomically before the items are scanned, so a change raised
 		// during the scan sets it again and is reported on the next tick rather than lost.
-		if (fireCallback != null && daGroupState.IsEnabled && Interlocked.Exchange(ref daGroupState.IsChangeInValues, 0) != 0)
+		if (fireCallback != null && this.IsEnabled && Interlocked.Exchange(ref this.IsChangeInValues, 0) != 0)
     {
       // Each item flag is cleared only for active items; inactive items keep their flag until they
       // become active again.
-      var changedItems = daGroupState.SelectServerItems(item => item.IsActive && Interlocked.Exchange(ref item.IsChanged, 0) != 0);
+      var changedItems = this.SelectServerItems(item => item.IsActive && Interlocked.Exchange(ref item.IsChanged, 0) != 0);
       if (changedItems.Count > 0)
       {
         List<OpcValueForCallback> valuesForCallback = changedItems.ConvertAll(serverItem => new OpcValueForCallback(serverItem.ClientHandle, serverItem.LastValue, 0));
@@ -225,9 +224,8 @@ internal    set => isEnabled = value; }
     List<OpcValueForCallback> valuesForCallback = new List<OpcValueForCallback>();
     object locker = new object();
     AutoResetEvent wakeupEvent = new AutoResetEvent(false);
-    foreach (DaItem serverItem in serverItems)
+    foreach (DaItem item in serverItems)
     {
-      DaItem item = serverItem;
       int clientHandle = item.ClientHandle;
 			// Runs on the data source's thread; the shared result list is guarded by the locker.
 			AsyncReadCallback onReadItem = delegate(OpcValue opcValue, Exception error)

@@ -73,18 +73,18 @@ namespace Dormevan.Opc
 		#endregion
 		#region FullName/Getter
 
-		Getter<string[], T> nameGetter;
+		Getter<string[], T> fullNameGetter;
 		
 		public Getter<string[], T> FullNameGetter
 		{
-			get { return nameGetter ?? NameGetter_Default; }
-			set { nameGetter = value; }
+			get { return fullNameGetter ?? FullNameGetter_Default; }
+			set { fullNameGetter = value; }
 		}
 		
 		/// <summary>
 		/// By default each item has one part, so every item sits at the root level.
 		/// </summary>
-		static string[] NameGetter_Default(T item)
+		static string[] FullNameGetter_Default(T item)
 		{ return new string[] { Convert.ToString(item) }; }
 		
 		#endregion

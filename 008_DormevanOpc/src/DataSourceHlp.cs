@@ -61,9 +61,9 @@ namespace Dormevan.Opc
 				return path;
 			// The split is on the raw separator, so escaped names must not contain it; EscapeName
 			// replaces it with the substitution character.
-			foreach (var togetherPiece in fullName.Split(pathSeparator))
+			foreach (var escapedPiece in fullName.Split(pathSeparator))
 			{
-				var piece = unescaper(togetherPiece);
+				var piece = unescaper(escapedPiece);
 				object[] newPath = FindChildElementPath(dataSource, path, piece);
 				if (newPath == null)
 					return null;

@@ -238,14 +238,14 @@ namespace Dormevan.Opc {
 		List<Executter> operations = new List<Executter>();
 
 		void DoOperations() {
-			Executter[] arOps;
+			Executter[] pendingOperations;
 			lock (operations) {
 				// Operations are taken under the lock and run outside it. Operations enqueued
 				// while a batch runs wait for the next pass.
-				arOps = operations.ToArray();
+				pendingOperations = operations.ToArray();
 				operations.Clear();
 			}
-			foreach (var op in arOps)
+			foreach (var op in pendingOperations)
 				try {
 					op.Invoke();
 				} catch (Exception x) {
@@ -276,57 +276,56 @@ namespace Dormevan.Opc {
 		public static event Action<HdaServerState, HdaItemAdvising> ItemAdvisingRemoved;
 
 		public HdaItemAdvising CancelAdvise(int dwCancelID) {
-			HdaItemAdvising ares = null;
+			HdaItemAdvising cancelledAdvising = null;
 			lock (advisings) {
 				var i = advisings.FindIndex(a => a.CancelHandle == dwCancelID);
 				if (i >= 0) {
-					ares = advisings[i];
+					cancelledAdvising = advisings[i];
 					advisings.RemoveAt(i);
 				}
 				// Removing the cancelled subscription from the pending send and read tables keeps
 				// the worker from handling it again.
-				if (ares != null) {
-					sendQueue.Remove(ares);
-					answerWaitingQueue.Remove(ares);
-					lastReadTimes.Remove(ares);
+				if (cancelledAdvising != null) {
+					sendQueue.Remove(cancelledAdvising);
+					answerWaitingQueue.Remove(cancelledAdvising);
+					lastReadTimes.Remove(cancelledAdvising);
 				}
 			}
 
-			if (ares != null) {
-				OpcHlp._Safe(ItemAdvisingRemoved, handler => handler(this, ares));
-				TraceHlp2.Write("Advise: Клиент {0}: Отменена подписка {1} на item '{2}'", DisplayClientName, ares.CancelHandle, ares.Item.ItemId);
+			if (cancelledAdvising != null) {
+				OpcHlp._Safe(ItemAdvisingRemoved, handler => handler(this, cancelledAdvising));
+				TraceHlp2.Write("Advise: Клиент {0}: Отменена подписка {1} на item '{2}'", DisplayClientName, cancelledAdvising.CancelHandle, cancelledAdvising.Item.ItemId);
 			}
 
-			return ares;
+			return cancelledAdvising;
 		}
 
 		internal HdaItemAdvising CancelWebAdvise(string itemClientHandle) {
-			HdaItemAdvising ares = null;
+			HdaItemAdvising cancelledAdvising = null;
 			lock (advisings) {
 				var i = advisings.FindIndex(a => a.Item.ClientHandleString == itemClientHandle);
 				if (i >= 0) {
-					ares = advisings[i];
+					cancelledAdvising = advisings[i];
 					advisings.RemoveAt(i);
 				}
 			}
 
-			if (ares != null) {
-				OpcHlp._Safe(ItemAdvisingRemoved, handler => handler(this, ares));
-				TraceHlp2.Write("Advise: Клиент {0}: Отменена подписка {1} на item '{2}'", DisplayClientName, ares.Item.ClientHandleString, ares.Item.ItemId);
+			if (cancelledAdvising != null) {
+				OpcHlp._Safe(ItemAdvisingRemoved, handler => handler(this, cancelledAdvising));
+				TraceHlp2.Write("Advise: Клиент {0}: Отменена подписка {1} на item '{2}'", DisplayClientName, cancelledAdvising.Item.ClientHandleString, cancelledAdvising.Item.ItemId);
 			}
 
-			return ares;
+			return cancelledAdvising;
 		}
 
 		internal void CancelAdviseAll() {
-			HdaItemAdvising[] arAdvising;
+			HdaItemAdvising[] cancelledAdvisings;
 			lock (advisings) {
-				arAdvising = advisings.ToArray();
+				cancelledAdvisings = advisings.ToArray();
 				advisings.Clear();
 			}
 			// Removal events are raised after the lock is released, once per subscription.
-			foreach (var item in arAdvising) {
-				var advising = item;
+			foreach (var advising in cancelledAdvisings) {
 				OpcHlp._Safe(ItemAdvisingRemoved, handler => handler(this, advising));
 			}
 			TraceHlp2.Write("Advise: Клиент {0}: Отменены все подписки", DisplayClientName);

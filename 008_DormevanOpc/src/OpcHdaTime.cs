@@ -84,29 +84,29 @@ namespace Dormevan.Opc
             DateTime result = previous;
             foreach (var subOffset in SplitOffset(offset))
             {
-                int realOffs = subOffset.Amount * sign;
-                switch (subOffset.Offset)
+                int signedAmount = subOffset.Amount * sign;
+                switch (subOffset.Unit)
                 {
                     case "S"://sec
-                        result = result.AddSeconds(realOffs);
+                        result = result.AddSeconds(signedAmount);
                         break;
                     case "M"://min
-                        result = result.AddMinutes(realOffs);
+                        result = result.AddMinutes(signedAmount);
                         break;
                     case "H"://hour
-                        result = result.AddHours(realOffs);
+                        result = result.AddHours(signedAmount);
                         break;
                     case "D":
-                        result = result.AddDays(realOffs);
+                        result = result.AddDays(signedAmount);
                         break;
                     case "W":
-                        result = result.AddDays(realOffs * 7);
+                        result = result.AddDays(signedAmount * 7);
                         break;
                     case "MO"://month
-                        result = result.AddMonths(realOffs);
+                        result = result.AddMonths(signedAmount);
                         break;
                     case "Y"://year
-                        result = result.AddYears(realOffs);
+                        result = result.AddYears(signedAmount);
                         break;
                     default: break;
                 }
@@ -156,11 +156,11 @@ namespace Dormevan.Opc
         class SubOffset
         {
             public int Amount;
-            public string Offset;
-            public SubOffset(int amount, string offset)
+            public string Unit;
+            public SubOffset(int amount, string unit)
             {
                 this.Amount = amount;
-                this.Offset = offset;
+                this.Unit = unit;
             }
 
         }
@@ -177,8 +177,8 @@ namespace Dormevan.Opc
             foreach (Match m in re.Matches(offset))
             {
                 int num = int.Parse(m.Result("${num}"));
-                string offs = m.Result("${offs}");
-                subOffs.Add(new SubOffset(num, offs));
+                string unit = m.Result("${offs}");
+                subOffs.Add(new SubOffset(num, unit));
             }
             return (SubOffset[])subOffs.ToArray(typeof(SubOffset));
         }

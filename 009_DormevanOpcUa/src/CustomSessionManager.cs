@@ -64,8 +64,8 @@ class CustomSessionManager : SessionManager
         );
         // The getter reads IsClosed on every call rather than capturing it once, so the access
         // state sees the session close later and its pending requests can stop.
-        session.HdaServerState = HdaServerState.CreateForUa(this.dataSource, session.Id.ToString(), clientDescription.ApplicationName.ToString(), (Getter<bool>)(() => !session.IsClosed), true);
-        session.DaServerState = DaServerState.CreateForUa(session.Id.ToString(), clientDescription.ApplicationName.ToString(), (Getter<bool>)(() => !session.IsClosed));
+        session.HdaServerState = HdaServerState.CreateForUa(this.dataSource, session.Id.ToString(), clientDescription.ApplicationName.ToString(), () => !session.IsClosed, true);
+        session.DaServerState = DaServerState.CreateForUa(session.Id.ToString(), clientDescription.ApplicationName.ToString(), () => !session.IsClosed);
         return session;
     }
 

@@ -775,9 +775,8 @@ internal class NodeManager: INodeManager
         // locker.
         var waitCount = indexes.Count;
         var locker = new Monitor();
-        foreach (var ix in indexes)
+        foreach (var i in indexes)
         {
-            var i = ix;
             try
             {
                 var managerHandle = ParseNodeId(nodesToRead[i].NodeId, out var error);
@@ -1016,9 +1015,8 @@ internal class NodeManager: INodeManager
         // callback.
         var waitCount = indexes.Count;
         var locker = new Monitor();
-        foreach (var ix in indexes)
+        foreach (var i in indexes)
         {
-            var i = ix;
             try
             {
                 var managerHandle = ParseNodeId(nodesToRead[i].NodeId, out var error);
@@ -1080,11 +1078,11 @@ internal class NodeManager: INodeManager
     /// </summary>
     private DataValue GetUaPropertyValue(object node, string uaPropertyName)
     {
-        var those = GetDaPropertiesForUaProperty(uaPropertyName);
-        if (those == null) return null;
+        var daPropertyIds = GetDaPropertiesForUaProperty(uaPropertyName);
+        if (daPropertyIds == null) return null;
 
         var properties = browser.GetItemProperties(node).GroupBy(p => p.PropertyId).ToDictionary(group => group.Key, group => group.First());
-        var values = those.Select(propertyId => properties.FindObject(propertyId).SafeGet(p => p.Value)).ToArray();
+        var values = daPropertyIds.Select(propertyId => properties.FindObject(propertyId).SafeGet(p => p.Value)).ToArray();
 
         var value = new DataValue();
 
@@ -1468,10 +1466,10 @@ internal class NodeManager: INodeManager
         // only failures are recorded.
         var waitCount = itemsToWrite.Count;
         var locker = new Monitor();
-        foreach (var ix in itemsToWrite)
+        foreach (var entry in itemsToWrite)
         {
-            var i = ix.Index;
-            var itemHandle = ix.ItemHandle;
+            var i = entry.Index;
+            var itemHandle = entry.ItemHandle;
             try
             {
                 // Only the Variant payload is passed on. Status and timestamps in the client's
@@ -1653,14 +1651,14 @@ internal class NodeManager: INodeManager
 
         // The last ':' separates node from property. Node names may contain ':', but property
         // suffixes may not.
-        var semiColon = nodeIdString.LastIndexOf(':');
-        if (semiColon == -1)
+        var colonIndex = nodeIdString.LastIndexOf(':');
+        if (colonIndex == -1)
         {
             error = new ServiceResult(StatusCodes.BadNodeIdInvalid);
             return null;
         }
 
-        var branchPath = nodeIdString.Substring(0, semiColon);
+        var branchPath = nodeIdString.Substring(0, colonIndex);
         node = browser.FindNode(branchPath);
         if (node == null)
         {
@@ -1670,10 +1668,10 @@ internal class NodeManager: INodeManager
 
         // A DA property suffix has to parse as an integer, so it cannot start with 'u'. That is
         // what tells the two property forms apart.
-        if (semiColon + 1 < nodeIdString.Length && nodeIdString[semiColon + 1] == 'u')
+        if (colonIndex + 1 < nodeIdString.Length && nodeIdString[colonIndex + 1] == 'u')
         {
             //UA property
-            var uaPropertyName = nodeIdString.Substring(semiColon + 2);
+            var uaPropertyName = nodeIdString.Substring(colonIndex + 2);
             // The UA property name is not checked here. An unknown name still yields a handle;
             // reading its value gives null and its data type is Unknown.
             return GetUaPropertyHandle(node, uaPropertyName);
@@ -1681,7 +1679,7 @@ internal class NodeManager: INodeManager
         else
         {
             //DA property
-            var propertyId = ConvertHlp.ToTypeOrDefault<int?>(nodeIdString.Substring(semiColon + 1));
+            var propertyId = ConvertHlp.ToTypeOrDefault<int?>(nodeIdString.Substring(colonIndex + 1));
             if (propertyId == null)
             {
                 error = new ServiceResult(StatusCodes.BadNodeIdInvalid);
