@@ -70,7 +70,7 @@ namespace Dormevan.Ui.Extensions
             services.AddSingleton<IEditAddressGsmGroup, EditAddressGsmGroup>();
             services.AddSingleton<IEditAddressTcpGroupType, EditAddressTcpGroupType>();
             services.AddSingleton<IEditAddressSerialPortGroup, EditAddressSerialPortGroup>();
-            services.AddSingleton<IEditAddressOrcUaGroup, EditAddressOrcUaGroup>();
+            services.AddSingleton<IEditAddressOpcUaGroup, EditAddressOpcUaGroup>();
             // Also registered in ConfigureServices; with both methods called the later
             // registration is the one resolved for a single instance.
             services.AddSingleton<IModemsService, ModemsService>();

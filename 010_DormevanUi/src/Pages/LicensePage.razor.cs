@@ -27,24 +27,24 @@ public partial class LicensePage : IDisposable
     protected override async Task OnInitializedAsync()
     {
         _updateTimer = new UpdateTimer(5);
-        await _updateTimer.RunTimerAsync(GetModems);
+        await _updateTimer.RunTimerAsync(LoadLicensesAsync);
     }
 
     protected override void OnInitialized()
     {
         // OnInitialized runs before OnInitializedAsync, so this requests a first load before the
         // timer is started.
-        InvokeAsync(GetModems);
+        InvokeAsync(LoadLicensesAsync);
     }
 
-    private async Task GetModems()
+    private async Task LoadLicensesAsync()
     {
         // InvokeAsync puts the load on the renderer's context, which StateHasChanged requires when
         // called from a timer callback.
-        await InvokeAsync(GetWithoutSortingModems);
+        await InvokeAsync(LoadLicenses);
     }
 
-    private void GetWithoutSortingModems()
+    private void LoadLicenses()
     {
         var licenses = LicensesService.GetLicenses();
         // On a null result the previous list stays on screen and only the toast reports the

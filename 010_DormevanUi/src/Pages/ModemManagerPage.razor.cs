@@ -95,7 +95,7 @@ public class ModemManagerPage : ComponentBase, IDisposable
         {
             // The row is mapped into a separate edit object, so the form works on that object
             // rather than the row in ModemsInfos.
-            EditedModem = ModemsMapExtensions.MapIModemToEditedModem(modem);
+            EditedModem = ModemsMapExtensions.MapPageModemToEditedModem(modem);
             ShowChangeModal = true;
             // Marks the form as an update; the add button leaves this false.
             _isModemUpdatedInEditForm = true;
@@ -116,7 +116,7 @@ public class ModemManagerPage : ComponentBase, IDisposable
                 // Resets the edit state so the next add starts from an empty modem in add mode.
                 EditedModem = new EditedModem();
                 _isModemUpdatedInEditForm = false;
-                await RunModalTimeIfEditorClosed();
+                await RunModemTimerIfEditorClosed();
             }));
             builder.CloseComponent();
         }
@@ -198,7 +198,7 @@ public class ModemManagerPage : ComponentBase, IDisposable
         _timerTime = SettingsManager.GetApplicationSettings().UpdateDataInterval;
     }
 
-    private async Task RunModalTimeIfEditorClosed()
+    private async Task RunModemTimerIfEditorClosed()
     {
         // Restarts refresh only if the form is still closed when this runs.
         if (!_showChangeModal) await _updateTimer.RunTimerAsync(GetModems);

@@ -74,7 +74,7 @@ public partial class ViewsOfPorts : IDisposable
     /// <summary>
     /// В зависимости от состояния этого поля отображается модальное окно добавления прибора
     /// </summary>
-    private bool _showAddModel;
+    private bool _showAddModal;
 
     /// <summary>
     /// В зависимости от состояния этого поля отображается модальное окно редактирования прибора
@@ -106,14 +106,14 @@ public partial class ViewsOfPorts : IDisposable
     /// </summary>
     private bool ShowAddModal
     {
-        get => _showAddModel;
+        get => _showAddModal;
         set
         {
             // Opening a dialog stops the periodic refresh so the table does not reload under an
             // open add or edit form; setting false does not restart it,
             // RunDeviceTimerIfDeviceEditorClosed does that.
             if (value) _updateTimer.StopTimer();
-            _showAddModel = value;
+            _showAddModal = value;
         }
     }
 
@@ -329,7 +329,7 @@ public partial class ViewsOfPorts : IDisposable
     {
         // The timer restarts only when both dialogs are closed, so closing one while the other is
         // still open keeps the refresh stopped.
-        if (_showAddModel || _showEditModal) return;
+        if (_showAddModal || _showEditModal) return;
         await _updateTimer.RunTimerAsync(GetDevices);
     }
 

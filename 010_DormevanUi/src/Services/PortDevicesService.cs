@@ -186,7 +186,7 @@ public class PortDevicesService : IPortDevicesService
             // First throws InvalidOperationException when no device has this id. That exception is
             // logged as a warning and swallowed, so updating a missing device leaves the list
             // unchanged.
-            portDevices.Remove(portDevices.First(orcDevice => orcDevice.Id.Equals(device.Id)));
+            portDevices.Remove(portDevices.First(storedDevice => storedDevice.Id.Equals(device.Id)));
             // The replacement is appended at the end, so the stored order changes with every
             // update.
             portDevices.Add(device);

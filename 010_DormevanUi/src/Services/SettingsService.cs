@@ -46,11 +46,11 @@ public class SettingsService : ISettingsService
             var initialSettings = _opcServerConfigurator.GetSettings();
             // The conversion is given the current settings so fields not shown on the common page
             // can be taken from them.
-            var canged = commonSettings.ConvertCommonSettingsToInfrastructure(initialSettings);
+            var changedSettings = commonSettings.ConvertCommonSettingsToInfrastructure(initialSettings);
 
             // Both the original and the changed settings are passed; the configurator receives the
             // state the edit was based on.
-            _opcServerConfigurator.SetSettings(initialSettings, canged);
+            _opcServerConfigurator.SetSettings(initialSettings, changedSettings);
             
             _logger.Information("Изменены общие настройки сервера");
         }

@@ -37,18 +37,18 @@ public class XmlParserService : Interfaces.IXmlParserService
                 var deviceName = elem.Attribute("name")?.Value;
                 // Names are built as a colon path, e.g. parent "Boiler" and item "T1" give
                 // "Boiler:T1", and deeper levels add further segments.
-                var fillDeviceName = parentName + ":" + deviceName;
+                var fullDeviceName = parentName + ":" + deviceName;
                 var deviceViewModel = elem.DeserializeXmlToObject<DeviceConfigurationViewModel>();
                 if (deviceViewModel != null)
                 {
-                    deviceViewModel.Name = fillDeviceName;
+                    deviceViewModel.Name = fullDeviceName;
                     deviceViewModel.MeasuringUnit = GetElementValue(elem);
                     deviceItems.Add(deviceViewModel);
                 }
                 // Children are descended into even when the item itself failed to deserialize.
                 if (elem.HasElements)
                 {
-                    deviceItems.AddRange(ParseElement(elem.Elements(), fillDeviceName));
+                    deviceItems.AddRange(ParseElement(elem.Elements(), fullDeviceName));
                 }
             }
         }

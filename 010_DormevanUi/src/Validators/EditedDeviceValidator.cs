@@ -16,7 +16,7 @@ public class EditedDeviceValidator : AbstractValidator<EditedDevice>
             v.Add(new GsmValidator());
             v.Add(new TcpIpValidator());
             v.Add(new SerialPortValidator());
-            v.Add(new OrcUaValidator());
+            v.Add(new OpcUaValidator());
         });
     }
 }

@@ -50,13 +50,13 @@ public class SerialPortViewModel : DeviceAddressViewModel
     }
 }
 
-public class OrcUaViewModel : DeviceAddressViewModel
+public class OpcUaViewModel : DeviceAddressViewModel
 {
     public string Address { get; set; } = string.Empty;
 
-    public OrcUaViewModel() { }
+    public OpcUaViewModel() { }
 
-    public OrcUaViewModel(string address, ProtocolType protocolType)
+    public OpcUaViewModel(string address, ProtocolType protocolType)
     {
         Address = address;
         ProtocolType = protocolType;

@@ -16,7 +16,7 @@ public class DeviceEditTests
 	[InlineData(0, "#PhoneInput", "89001234567", "#GsmProtocolSelect", "TRF", "at-lapb-trf://89001234567:2")]
 	[InlineData(1, "#IPInput", "127.0.0.1:6001", "#TcpIpProtocolSelect", "TCP", "tcp-trf://127.0.0.1:6001/2")]
 	[InlineData(2, "#PortInput", "COM3", "#SerialPortSelect", "9600", "serial-lapb-trf://COM3/2?baudRate=9600")]
-	[InlineData(3, "#OrcUaInput", "127.0.0.1:4840", "#OrcUaProtocolSelect", "TCP", "opc.tcp://127.0.0.1:4840/2")]
+	[InlineData(3, "#OpcUaInput", "127.0.0.1:4840", "#OpcUaProtocolSelect", "TCP", "opc.tcp://127.0.0.1:4840/2")]
 	public void AddsDeviceWithEachAddressEditorAndSavesIt(int kind, string input, string address, string select, string option, string url)
 	{
 		using var ctx = new UiContext();

@@ -120,6 +120,6 @@ public class SettingsLicenseUsersTests
 		using var ctx = new UiContext();
 		var service = ctx.Get<IEditAddressService>();
 		Assert.Equal(19200, service.GetModelByUrl<SerialPortViewModel>("serial-lapb-trf://COM3/2?baudRate=19200").Speed);
-		Assert.Equal("127.0.0.1:4840", service.GetModelByUrl<OrcUaViewModel>("opc.tcp://127.0.0.1:4840/2").Address);
+		Assert.Equal("127.0.0.1:4840", service.GetModelByUrl<OpcUaViewModel>("opc.tcp://127.0.0.1:4840/2").Address);
 	}
 }

@@ -5,7 +5,7 @@ namespace Dormevan.Ui.Components.SettingsPageComponents;
 /// </summary>
 public interface ISettingsComponent
 {
-    void GetSettings();
+    void LoadSettings();
     void SaveSettings();
     void ReverseSettings();
 }

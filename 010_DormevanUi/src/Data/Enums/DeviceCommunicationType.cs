@@ -20,6 +20,6 @@ namespace Dormevan.Ui.Data.Enums
         SerialPort,
 
         [Display(Name = "OPC UA")]
-        OrcUa
+        OpcUa
     }
 }

@@ -29,6 +29,6 @@ namespace Dormevan.Ui.Data.Enums
         UDP,
 
         [Display(Name = "UDP + битстаффинг")]
-        UDPBitstaffing
+        UDPBitstuffing
     }
 }

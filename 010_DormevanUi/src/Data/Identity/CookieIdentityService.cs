@@ -49,7 +49,7 @@ public class CookieIdentityService
 
         return existedUser is null
             ? (false, new ClaimsPrincipal())
-            : (true, BuildUserClaimsPrinciples(existedUser));
+            : (true, BuildUserClaimsPrincipal(existedUser));
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ public class CookieIdentityService
     /// </summary>
     /// <param name="user">Существующий пользователь</param>
     /// <returns></returns>
-    private ClaimsPrincipal BuildUserClaimsPrinciples(XmlUserIdentity user)
+    private ClaimsPrincipal BuildUserClaimsPrincipal(XmlUserIdentity user)
     {
         var claims = new List<Claim>
         {

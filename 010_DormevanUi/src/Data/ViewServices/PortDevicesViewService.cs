@@ -225,17 +225,17 @@ public class PortDevicesViewService : IPortDevicesViewService
                 return devices;
             }
 
-            filteredDevice.ForEach(ncd =>
+            filteredDevice.ForEach(device =>
             {
-                var changedDevice = ChangedDevices.FirstOrDefault(cd => cd.Equals(ncd));
+                var changedDevice = ChangedDevices.FirstOrDefault(cd => cd.Equals(device));
 
                 if (changedDevice is null)
                 {
                     return;
                 }
 
-                ncd.PortDevice.Name = changedDevice.PortDevice.Name;
-                ncd.PortDevice.Url = changedDevice.PortDevice.Url;
+                device.PortDevice.Name = changedDevice.PortDevice.Name;
+                device.PortDevice.Url = changedDevice.PortDevice.Url;
             });
 
             return devices;

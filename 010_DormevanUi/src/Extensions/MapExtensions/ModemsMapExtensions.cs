@@ -34,7 +34,7 @@ public static class ModemsMapExtensions
         return serverModem;
     }
     
-    public static EditedModem MapIModemToEditedModem(this PageModemViewModel modem)
+    public static EditedModem MapPageModemToEditedModem(this PageModemViewModel modem)
     {
         int.TryParse(modem.Port, out var port);
         

@@ -92,24 +92,24 @@ namespace Dormevan.Ui.Services.EditAddressServices
         {
             // An explicit address always takes the port position. The protocol default is used
             // only when the address is null.
-            return lapbAddress.HasValue ? $":{lapbAddress}" : this.GetDefaultProtocol(protocol);
+            return lapbAddress.HasValue ? $":{lapbAddress}" : this.GetDefaultLapbAddressSuffix(protocol);
         }
 
         /// <summary>
-        /// Метод <see cref="GetDefaultProtocol(ProtocolType)"/> возвращает строку стандартного протокола.
+        /// Метод <see cref="GetDefaultLapbAddressSuffix(ProtocolType)"/> возвращает суффикс стандартного lapb-адреса (":NN") для протокола.
         /// </summary>
         /// <param name="protocol">Тип протокола</param>
-        /// <returns>Строку по стандартному протоколу по типу протокола.</returns>
-        private string GetDefaultProtocol(ProtocolType protocol)
+        /// <returns>Строку суффикса стандартного lapb-адреса по типу протокола.</returns>
+        private string GetDefaultLapbAddressSuffix(ProtocolType protocol)
         {
             // None adds no port, so an "at-auto" link has no ":" part. TRF defaults to 0, HTTP to
             // 80 and HTTPS to 443.
             return protocol switch
             {
                 ProtocolType.None => string.Empty,
-                ProtocolType.TRF => ":" + 0.ToString(),
-                ProtocolType.HTTP => ":" + 80.ToString(),
-                ProtocolType.HTTPS => ":" + 443.ToString(),
+                ProtocolType.TRF => ":" + DeviceAddressSchemes.GsmAddressScheme.DefaultTrfLapbAddress.ToString(),
+                ProtocolType.HTTP => ":" + DeviceAddressSchemes.GsmAddressScheme.DefaultHttpLapbAddress.ToString(),
+                ProtocolType.HTTPS => ":" + DeviceAddressSchemes.GsmAddressScheme.DefaultHttpsLapbAddress.ToString(),
                 _ => string.Empty,
             };
         }

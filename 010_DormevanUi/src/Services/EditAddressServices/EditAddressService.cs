@@ -10,19 +10,19 @@ namespace Dormevan.Ui.Services.EditAddressServices
         private readonly IEditAddressGsmGroup _editAddressGsm;
         private readonly IEditAddressTcpGroupType _editAddressTcp;
         private readonly IEditAddressSerialPortGroup _editAddressSerialPort;
-        private readonly IEditAddressOrcUaGroup _editAddressOrcUa;
+        private readonly IEditAddressOpcUaGroup _editAddressOpcUa;
 
         public EditAddressService(
             IEditAddressGsmGroup editAddressGsm,
             IEditAddressTcpGroupType editAddressTcp,
             IEditAddressSerialPortGroup editAddressSerialPort,
-            IEditAddressOrcUaGroup editAddressOrcUa
+            IEditAddressOpcUaGroup editAddressOpcUa
         )
         {
             _editAddressGsm = editAddressGsm;
             _editAddressTcp = editAddressTcp;
             _editAddressSerialPort = editAddressSerialPort;
-            _editAddressOrcUa = editAddressOrcUa;
+            _editAddressOpcUa = editAddressOpcUa;
         }
 
         /// <summary>
@@ -46,8 +46,8 @@ namespace Dormevan.Ui.Services.EditAddressServices
             if ("serial-lapb-trf".Contains(uri.Scheme))
                 return DeviceCommunicationType.SerialPort;
 
-            if (DeviceAddressSchemes.OrcUaAddressScheme.OrcUaAddresses.Contains(uri.Scheme))
-                return DeviceCommunicationType.OrcUa;
+            if (DeviceAddressSchemes.OpcUaAddressScheme.OpcUaAddresses.Contains(uri.Scheme))
+                return DeviceCommunicationType.OpcUa;
             
             return DeviceCommunicationType.None;
         }
@@ -87,9 +87,9 @@ namespace Dormevan.Ui.Services.EditAddressServices
                 return model;
             }
 
-            if (typeof(T) == typeof(OrcUaViewModel))
+            if (typeof(T) == typeof(OpcUaViewModel))
             {
-                if (_editAddressOrcUa.GetModelDataByUrl(uri) is not T model)
+                if (_editAddressOpcUa.GetModelDataByUrl(uri) is not T model)
                     model = new T();
 
                 return model;
@@ -118,8 +118,8 @@ namespace Dormevan.Ui.Services.EditAddressServices
             if (typeof(T) == typeof(SerialPortViewModel))
                 return _editAddressSerialPort.BuildSerialLink(addressParams as SpeedAddressParams ?? new SpeedAddressParams());
 
-            if (typeof(T) == typeof(OrcUaViewModel))
-                return _editAddressOrcUa.BuildLink(addressParams as ProtocolAddressParams ?? new ProtocolAddressParams());
+            if (typeof(T) == typeof(OpcUaViewModel))
+                return _editAddressOpcUa.BuildLink(addressParams as ProtocolAddressParams ?? new ProtocolAddressParams());
 
 
             return string.Empty;

@@ -10,7 +10,7 @@ namespace Dormevan.Ui.Services.EditAddressServices
         {
             return new TcpIpViewModel(url.Authority, GetProtocolType(url));
         }
-        private bool IsUdpHasBitstaffing(Uri url)
+        private bool IsUdpHasBitstuffing(Uri url)
         {
             // The marker must be the last path segment, so a trailing slash leaves an empty
             // element and reads as plain UDP.
@@ -27,10 +27,10 @@ namespace Dormevan.Ui.Services.EditAddressServices
                 "http-trf" => ProtocolType.HTTP,
                 "https-trf" => ProtocolType.HTTPS,
                 "tcp-trf" => ProtocolType.TCP,
-                "udp-lapb-trf" => !IsUdpHasBitstaffing(url) switch
+                "udp-lapb-trf" => !IsUdpHasBitstuffing(url) switch
                 {
                     true => ProtocolType.UDP,
-                    false => ProtocolType.UDPBitstaffing
+                    false => ProtocolType.UDPBitstuffing
                 },
                 _ => ProtocolType.None
             };
@@ -43,7 +43,7 @@ namespace Dormevan.Ui.Services.EditAddressServices
             if (addressParams.LapbAddress != null)
                 lapbAddres = $"/{addressParams.LapbAddress}";
             string link= scheme + "://"+addressParams.Link+lapbAddres;
-            if (addressParams.ProtocolType == ProtocolType.UDPBitstaffing)
+            if (addressParams.ProtocolType == ProtocolType.UDPBitstuffing)
                 link += "/bitstuffing";
             return link;
         }
@@ -62,7 +62,7 @@ namespace Dormevan.Ui.Services.EditAddressServices
                 // Both UDP variants share one scheme. Only the "/bitstuffing" suffix added in
                 // BuildLink tells them apart when parsing.
                 case ProtocolType.UDP:
-                case ProtocolType.UDPBitstaffing:
+                case ProtocolType.UDPBitstuffing:
                     return "udp-lapb-trf";
                 default:
                     return "ip-auto";

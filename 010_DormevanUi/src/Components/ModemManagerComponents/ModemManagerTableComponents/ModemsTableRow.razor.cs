@@ -58,10 +58,10 @@ public class ModemsTableRow : ComponentBase
     {
         // The role is read only once, at initialization. A later role change does not affect a row
         // that already exists.
-        IsUserEditAllowed();
+        UpdateEditPermission();
     }
 
-    private void IsUserEditAllowed()
+    private void UpdateEditPermission()
     {
         // This is an exact, case-sensitive match on the role name.
         _isAllowToEdit = UserInformationStateContainer!.Role == "Administrator";

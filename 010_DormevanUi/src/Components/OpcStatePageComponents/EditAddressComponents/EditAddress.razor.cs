@@ -17,7 +17,7 @@ public partial class EditAddress : ComponentBase
 
     /// <summary>
     /// Each list limits the protocol choices offered to its group. GSM excludes TCP and UDP, and
-    /// the OrcUa group allows only TCP and HTTPS.
+    /// the OpcUa group allows only TCP and HTTPS.
     /// </summary>
     private IEnumerable<ProtocolType> _gsmTypeProtocols = new List<ProtocolType>
     {
@@ -32,10 +32,10 @@ public partial class EditAddress : ComponentBase
         ProtocolType.HTTPS,
         ProtocolType.TCP,
         ProtocolType.UDP,
-        ProtocolType.UDPBitstaffing
+        ProtocolType.UDPBitstuffing
     };
     
-    private IEnumerable<ProtocolType> _orcUaProtocols = new List<ProtocolType>
+    private IEnumerable<ProtocolType> _opcUaProtocols = new List<ProtocolType>
     {
         ProtocolType.TCP,
         ProtocolType.HTTPS
@@ -45,7 +45,7 @@ public partial class EditAddress : ComponentBase
     private GsmViewModel GsmViewModel { get; set; } = new();
     private TcpIpViewModel TcpIpViewModel { get; set; } = new();
     private SerialPortViewModel SerialPortViewModel { get; set; } = new();
-    private OrcUaViewModel OrcUaViewModel { get; set; } = new();
+    private OpcUaViewModel OpcUaViewModel { get; set; } = new();
 
     private int LapbAddress { get; set; }
 
@@ -74,7 +74,7 @@ public partial class EditAddress : ComponentBase
     		DeviceCommunicationType.Gsm => GsmViewModel,
     		DeviceCommunicationType.TcpIp => TcpIpViewModel,
     		DeviceCommunicationType.SerialPort => SerialPortViewModel,
-    		DeviceCommunicationType.OrcUa => OrcUaViewModel,
+    		DeviceCommunicationType.OpcUa => OpcUaViewModel,
     		_ => throw new ArgumentOutOfRangeException()
     	};
     }
@@ -93,8 +93,8 @@ public partial class EditAddress : ComponentBase
     		case DeviceCommunicationType.SerialPort:
     			SerialPortViewModel = EditAddressService.GetModelByUrl<SerialPortViewModel>(EditedDevice.Url);
     			break;			
-    		case DeviceCommunicationType.OrcUa:
-    			OrcUaViewModel = EditAddressService.GetModelByUrl<OrcUaViewModel>(EditedDevice.Url);
+    		case DeviceCommunicationType.OpcUa:
+    			OpcUaViewModel = EditAddressService.GetModelByUrl<OpcUaViewModel>(EditedDevice.Url);
     			break;
     		case DeviceCommunicationType.TcpIp:
     			TcpIpViewModel = EditAddressService.GetModelByUrl<TcpIpViewModel>(EditedDevice.Url);
@@ -120,7 +120,7 @@ public partial class EditAddress : ComponentBase
     	GsmViewModel = new GsmViewModel();
     	TcpIpViewModel = new TcpIpViewModel();
     	SerialPortViewModel = new SerialPortViewModel();
-    	OrcUaViewModel = new OrcUaViewModel();
+    	OpcUaViewModel = new OpcUaViewModel();
     }
 
     private void InitComponent()
@@ -138,29 +138,29 @@ public partial class EditAddress : ComponentBase
         // yields an empty string rather than throwing.
         EditedDevice.Url = SelectedCommunicationType switch
         {
-            DeviceCommunicationType.Gsm => SetDeviceGsmAddress(),
-            DeviceCommunicationType.TcpIp => SetDeviceTcpAddress(),
-            DeviceCommunicationType.SerialPort => SetDeviceSerialAddress(),
-            DeviceCommunicationType.OrcUa => SetOrcUaAddress(),
+            DeviceCommunicationType.Gsm => BuildGsmUrl(),
+            DeviceCommunicationType.TcpIp => BuildTcpIpUrl(),
+            DeviceCommunicationType.SerialPort => BuildSerialUrl(),
+            DeviceCommunicationType.OpcUa => BuildOpcUaUrl(),
             _ => string.Empty
         };
     }
 
-    private string SetDeviceGsmAddress()
+    private string BuildGsmUrl()
     {
         var protocolAddressParams = new ProtocolAddressParams(GsmViewModel.PhoneNumber, LapbAddress,
             GsmViewModel.ProtocolType);
         return EditAddressService.BuildUrlLinkByModel<GsmViewModel, ProtocolAddressParams>(protocolAddressParams);
     }
 
-    private string SetDeviceTcpAddress()
+    private string BuildTcpIpUrl()
     {
         var protocolAddressParams = new ProtocolAddressParams(TcpIpViewModel.IpAddress, LapbAddress,
             TcpIpViewModel.ProtocolType);
         return EditAddressService.BuildUrlLinkByModel<TcpIpViewModel, ProtocolAddressParams>(protocolAddressParams);
     }
 
-    private string SetDeviceSerialAddress()
+    private string BuildSerialUrl()
     {
         // The serial variant carries a line speed instead of a protocol type.
         var speedAddressParams = new SpeedAddressParams(SerialPortViewModel.PortName, LapbAddress,
@@ -168,10 +168,10 @@ public partial class EditAddress : ComponentBase
         return EditAddressService.BuildUrlLinkByModel<SerialPortViewModel, SpeedAddressParams>(speedAddressParams);
     }
 
-    private string SetOrcUaAddress()
+    private string BuildOpcUaUrl()
     {
-    	var protocolAddressParams = new ProtocolAddressParams(OrcUaViewModel.Address, LapbAddress, OrcUaViewModel.ProtocolType);
-    	return EditAddressService.BuildUrlLinkByModel<OrcUaViewModel, ProtocolAddressParams>(protocolAddressParams);
+    	var protocolAddressParams = new ProtocolAddressParams(OpcUaViewModel.Address, LapbAddress, OpcUaViewModel.ProtocolType);
+    	return EditAddressService.BuildUrlLinkByModel<OpcUaViewModel, ProtocolAddressParams>(protocolAddressParams);
     }
     
 }

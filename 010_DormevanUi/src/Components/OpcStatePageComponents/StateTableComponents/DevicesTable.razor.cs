@@ -232,7 +232,7 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
         /// </summary>
         private string GetLastErrorText(ILPortDevice context, CommunicationQuality? quality)
         {
-            var result = (string?)context.LastError;
+            var result = context.LastError;
             if (quality is not null && quality.Value.TotalCallsCount > 0)
             {
                 if (!string.IsNullOrEmpty(result))

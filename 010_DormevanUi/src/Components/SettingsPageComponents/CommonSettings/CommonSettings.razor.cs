@@ -123,7 +123,7 @@ namespace Dormevan.Ui.Components.SettingsPageComponents.CommonSettings
         {
             // Must come before the EditContext is built, because the context tracks the instance
             // it is given. Built earlier, it would track the previous model.
-            GetSettings();
+            LoadSettings();
 
             //EditContext класс для валидации формы
             _editContext = new EditContext(CommonSettingsViewModel);
@@ -132,7 +132,7 @@ namespace Dormevan.Ui.Components.SettingsPageComponents.CommonSettings
             _editContext.SetFieldCssClassProvider(new Validators.CssBootstrapValidatorProvider());
         }
 
-        public void GetSettings() =>
+        public void LoadSettings() =>
             CommonSettingsViewModel = SettingsService.GetCommonSettings();
 
         public void SaveSettings()

@@ -10,6 +10,6 @@ public interface IEditAddressTcpGroupType : IEditAddressProtocolGroupsType<TcpIp
 {
 }
 
-public interface IEditAddressOrcUaGroup : IEditAddressProtocolGroupsType<OrcUaViewModel>
+public interface IEditAddressOpcUaGroup : IEditAddressProtocolGroupsType<OpcUaViewModel>
 {
 }

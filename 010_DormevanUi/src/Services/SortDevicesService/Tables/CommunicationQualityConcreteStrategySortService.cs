@@ -39,8 +39,7 @@ namespace Dormevan.Ui.Services.SortDevicesService.Tables
                 case SortOrder.Not:
                     result = devices.OrderBy(delegate(ILPortDevice device)
                     {
-                        Guid id = device.Id;
-                        return id;
+                        return device.Id;
                     });
                     break;
                 case SortOrder.Asc:

@@ -17,7 +17,7 @@ namespace Dormevan.Ui.Services.SortDevicesService.Tables
         /// they have no error, or 1 with the error text; devices with no calls take dflt with their
         /// name.
         /// </summary>
-        static Tuple<int, string> QueueRank(ILPortDevice context, int dflt)
+        static Tuple<int, string> ErrorRank(ILPortDevice context, int dflt)
         {
             string lastErr = context.LastError;
 
@@ -39,8 +39,8 @@ namespace Dormevan.Ui.Services.SortDevicesService.Tables
             return sortOrder switch
             {
                 SortOrder.Not => portDevices.OrderBy(device => device.Id),
-                SortOrder.Asc=> portDevices.OrderBy(device => QueueRank(device,int.MaxValue)),
-                SortOrder.Desc => portDevices.OrderByDescending(device => QueueRank(device,int.MinValue)),
+                SortOrder.Asc=> portDevices.OrderBy(device => ErrorRank(device,int.MaxValue)),
+                SortOrder.Desc => portDevices.OrderByDescending(device => ErrorRank(device,int.MinValue)),
                 _ => throw new ArgumentOutOfRangeException(nameof(sortOrder), sortOrder, null)
             };
         }

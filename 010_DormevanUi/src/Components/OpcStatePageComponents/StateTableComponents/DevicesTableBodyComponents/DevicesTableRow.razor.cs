@@ -39,7 +39,7 @@ public class DevicesTableRow : ComponentBase
     /// </summary>
     protected override void OnInitialized()
     {
-        IsUserEditAllowed();
+        UpdateEditPermission();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -79,7 +79,7 @@ public class DevicesTableRow : ComponentBase
         builder.CloseElement();
     }
 
-    private void IsUserEditAllowed()
+    private void UpdateEditPermission()
     {
         // Only the exact role string "Guest" is denied; any other role, including an empty one,
         // may edit.

@@ -5,14 +5,14 @@ namespace Dormevan.Ui.Services.EditAddressServices
     using Dormevan.Ui.Data.Enums;
 
     /// <summary>
-    /// Класс <see cref="EditAddressOrcUaGroup"/>, который отвечает за обработку OrcUa-групп на странице редактирования телеметрии.
+    /// Класс <see cref="EditAddressOpcUaGroup"/>, который отвечает за обработку OpcUa-групп на странице редактирования телеметрии.
     /// </summary>
-    public class EditAddressOrcUaGroup : IEditAddressOrcUaGroup
+    public class EditAddressOpcUaGroup : IEditAddressOpcUaGroup
     {
         /// <inheritdoc/>
-        public OrcUaViewModel GetModelDataByUrl(Uri url)
+        public OpcUaViewModel GetModelDataByUrl(Uri url)
         {
-            return new OrcUaViewModel(url.Authority, this.GetProtocolType(url));
+            return new OpcUaViewModel(url.Authority, this.GetProtocolType(url));
         }
 
         /// <inheritdoc/>

@@ -1,6 +1,6 @@
 namespace Dormevan.Ui.Data.DeviceAddressSchemes;
 
-public static class OrcUaAddressScheme
+public static class OpcUaAddressScheme
 {
     public const string TcpAddress = "opc.tcp";
     public const string HttpsAddress = "opc.https";
@@ -8,7 +8,7 @@ public static class OrcUaAddressScheme
     /// <summary>
     /// Lists the OPC UA schemes in the same order as the constants above.
     /// </summary>
-    public static readonly List<string> OrcUaAddresses = new()
+    public static readonly List<string> OpcUaAddresses = new()
     {
         TcpAddress,
         HttpsAddress

@@ -4,9 +4,9 @@ using Dormevan.Ui.ViewModels;
 
 namespace Dormevan.Ui.Validators;
 
-public class OrcUaValidator : AbstractValidator<OrcUaViewModel>
+public class OpcUaValidator : AbstractValidator<OpcUaViewModel>
 {
-    public OrcUaValidator()
+    public OpcUaValidator()
     {
 
         // Either the IPv4 pattern of TcpIpValidator or dotted host labels ending in 2–6 letters,
