@@ -46,6 +46,7 @@ namespace Dormevan.Tests.OpcServer
 			{
 				Configurator.UpdateDeviceList(before);
 			}
+			ServerWorld.WaitFor(() => Configurator.GetDeviceList().All(d => d.Id != twin.Id));
 		}
 
 		[Fact]
