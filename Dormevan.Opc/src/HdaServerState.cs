@@ -31,7 +31,8 @@ namespace Dormevan.Opc {
 
 		internal HdaServerState(IOpcDataSource2 dataSource, HdaServer server) {
 			this.dataSource = dataSource;
-			Init(() => true, server.IsAdviseAware);
+			var serverRef = new WeakReference(server);
+			Init(() => serverRef.IsAlive, server.IsAdviseAware);
 		}
 
 		internal HdaServerState(IOpcDataSource2 dataSource, string webSessionId, ClientInfo clientInfo, Getter<bool> isAliveGetter, bool isAdviseAware) {
