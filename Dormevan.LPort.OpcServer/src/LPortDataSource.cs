@@ -1510,22 +1510,22 @@ namespace Dormevan.LPort.OpcServer
 		{
 			// This copy starts as every existing key; whatever is left after the loop has no
 			// matching left and is removed.
-			var newRightsKeys = new Dictionary<TKey, TRight>(rights);
+			var staleRights = new Dictionary<TKey, TRight>(rights);
 			foreach (TLeft left in lefts)
 			{
 				TKey key = leftKeyGetter(left);
-				if (!newRightsKeys.ContainsKey(key))
+				if (!staleRights.ContainsKey(key))
 				{
 					TRight rightValue = rightCreator(left);
 					rights.Add(key, rightValue);
 				}
 				else
-					newRightsKeys.Remove(key);
+					staleRights.Remove(key);
 			}
-			foreach (KeyValuePair<TKey, TRight> newRightsPair in newRightsKeys)
+			foreach (KeyValuePair<TKey, TRight> staleRight in staleRights)
 			{
-				rights.Remove(newRightsPair.Key);
-				rightDestructor(newRightsPair.Value);
+				rights.Remove(staleRight.Key);
+				rightDestructor(staleRight.Value);
 			}
 		}
 
