@@ -24,7 +24,6 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
         [Inject] private IPortDevicesViewService PortDevicesViewService { get; set; } = null!;
         [Inject] private StateInstrumentPanelService StateInstrumentPanelService { get; set; } = null!;
         [Inject] private StateDataSortingService StateDataSortingService { get; set; } = null!;
-        [Inject] private IPortDevicesService PortDevicesService { get; set; } = null!;
         [Inject] private NavigationManager NavigationManager { get; set; } = null!;
         /// <summary>
         /// Starts as a bare instance, not a rendered header, so the first RemoveSorting call acts
@@ -81,7 +80,7 @@ namespace Dormevan.Ui.Components.OpcStatePageComponents.StateTableComponents
                 (DeviceTableColumnType.Configured, new ConfiguredConcreteStrategySortService(), true),
                 (DeviceTableColumnType.AdviseDepth, new AdviseDepthConcreteStrategySortService(), true),
                 (DeviceTableColumnType.QueuePosition, new QueuePositionConcreteStrategySortService(), true),
-                (DeviceTableColumnType.CommunicationQuality, new CommunicationQualityConcreteStrategySortService(PortDevicesService), true),
+                (DeviceTableColumnType.CommunicationQuality, new CommunicationQualityConcreteStrategySortService(), true),
                 (DeviceTableColumnType.DeviceTimeDelta, new DeviceTimeDeltaConcreteStrategySortService(), true),
                 (DeviceTableColumnType.LastError, new LastErrorConcreteStrategySortService(), true),
                 (DeviceTableColumnType.LastCall, new LastCallConcreteStrategySortService(), true),

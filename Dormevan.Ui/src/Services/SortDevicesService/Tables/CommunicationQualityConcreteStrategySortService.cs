@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Dormevan.LPort.OpcServer.Interface;
 using Dormevan.Ui.Data.Enums;
-using Dormevan.Ui.Services.Interfaces;
 using Dormevan.Ui.ViewModels.OpcStateViewModels;
 
 namespace Dormevan.Ui.Services.SortDevicesService.Tables
@@ -14,13 +13,6 @@ namespace Dormevan.Ui.Services.SortDevicesService.Tables
     /// </summary>
     public class CommunicationQualityConcreteStrategySortService: ISortDevicesServiceStrategy
     {
-        private readonly IPortDevicesService _portDevicesService;
-
-        public CommunicationQualityConcreteStrategySortService(IPortDevicesService portDevicesService)
-        {
-            _portDevicesService = portDevicesService;
-        }
-
         public IEnumerable<ILPortDevice> SortPortDevices(IEnumerable<ILPortDevice> portDevices, SortOrder sortOrder)
         {
           
