@@ -17,9 +17,12 @@ public class Hash
     private const int Iterations = 350000;
     private HashAlgorithmName _hashAlgorithm = HashAlgorithmName.SHA512;
     
+    /// <summary>
+    /// Each password gets its own random salt; it is stored in front of the hash, hex-encoded.
+    /// </summary>
     public string HashPassword(string password)
     {
-        var salt = GenerateDefaultSalt();
+        var salt = RandomNumberGenerator.GetBytes(KeySize);
         
         var hash = Rfc2898DeriveBytes.Pbkdf2
         (
@@ -30,11 +33,19 @@ public class Hash
             KeySize
         );
 
-        return Convert.ToHexString(hash);
+        return Convert.ToHexString(salt) + Convert.ToHexString(hash);
     }
     
+    /// <summary>
+    /// A stored hash without its salt in front (written before salts were stored) is checked with the given salt.
+    /// </summary>
     public bool VerifyPassword(string password, string hash, byte[] salt)
     {
+        if (hash.Length > KeySize * 2)
+        {
+            salt = Convert.FromHexString(hash[..(KeySize * 2)]);
+            hash = hash[(KeySize * 2)..];
+        }
         var hashToCompare = Rfc2898DeriveBytes.Pbkdf2(password, salt, Iterations, _hashAlgorithm, KeySize);
         
         return hashToCompare.SequenceEqual(Convert.FromHexString(hash));

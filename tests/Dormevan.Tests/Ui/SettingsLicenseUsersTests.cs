@@ -106,6 +106,17 @@ public class SettingsLicenseUsersTests
 	}
 
 	[Fact]
+	public async Task TheSamePasswordIsStoredUnderDifferentSalts()
+	{
+		using var ctx = new UiContext();
+		var users = ctx.Get<IUserDataManagerService>();
+		await users.CreateUser(new UserDto { Name = "operator", Password = "admin", Role = "Guest" });
+		await users.CreateUser(new UserDto { Name = "operator2", Password = "admin", Role = "Guest" });
+		Assert.Equal(3, StoredUsers(ctx).Select(u => u.Element("Password").Value).Distinct().Count());
+		Assert.True((await ctx.Get<CookieIdentityService>().CanLogin(new CustomIdentityUser { UserName = "operator2", Password = "admin" })).IsCanIdentity);
+	}
+
+	[Fact]
 	public async Task FirstUserOfAnEmptyListGetsId1()
 	{
 		using var ctx = new UiContext();
