@@ -36,7 +36,8 @@ namespace Dormevan.IO.Lapb
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			return lapb.Read(buffer, offset, count, readTimeout);
+			// ReadTimeout = Timeout.Infinite (-1) waits without a limit.
+			return lapb.Read(buffer, offset, count, readTimeout == Timeout.InfiniteTimeSpan ? TimeSpan.MaxValue : readTimeout);
 		}
 
 		/// <summary>

@@ -50,6 +50,16 @@ public class LapbConnectionTests
     }
 
     [Fact]
+    public async Task InfiniteReadTimeoutWaitsForData()
+    {
+        var (lapbA, lapbB, _) = Connect(0, false, new LapbSettings());
+        lapbB.ReadTimeout = Timeout.Infinite;
+        lapbA.Write(new byte[] { 7 }, 0, 1);
+        Assert.Equal(new byte[] { 7 }, Read(lapbB, 1));
+        await Task.WhenAll(Task.Run(lapbA.Dispose), Task.Run(lapbB.Dispose));
+    }
+
+    [Fact]
     public void SilentPeerIsGivenUpAfterN2Retries()
     {
         var (a, b) = PipeEnd.Pair();
