@@ -123,10 +123,10 @@ namespace Dormevan.IO.Lapb
 				throw new TimeoutException("Превышено время получения данных по LAPB соединению");
 			}
 
-			if (disconnected)
+			if (disconnected && inputStream.Length == 0)
 			{
-				// A disconnect with an OK reason reads as end of stream (0); any other reason
-				// throws.
+				// Data received before the disconnect is read first. Then a disconnect with an OK
+				// reason reads as end of stream (0); any other reason throws.
 				if (disconnectReason == ResultCode.LAPB_OK)
 				{
 					return 0;

@@ -9,10 +9,10 @@ namespace Dormevan.IO.Lapb
 	/// </summary>
 	public class LapbConnectionManager : IDisposable
 	{
-		private Stream baseStream;
-		private bool useBitStuffing;
-		private BitStuffWriter bitStuffWriter;
-		private BitStuffReader bitStuffReader;
+		internal Stream baseStream;
+		internal bool useBitStuffing;
+		internal BitStuffWriter bitStuffWriter;
+		internal BitStuffReader bitStuffReader;
 
 		public LapbConnectionManager(ThreadSafeStreamHolder baseStreamHolder, bool useBitStuffing, int maxPacketSize)
 		{

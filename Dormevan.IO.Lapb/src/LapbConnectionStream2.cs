@@ -83,8 +83,12 @@ namespace Dormevan.IO.Lapb
 			private MemoryStream outputStream = new MemoryStream();
 			private object locker = new object();
 
-			public Lapb(int address, LapbSettings settings)
+			public Lapb(LapbConnectionManager lapbManager, int address, LapbSettings settings)
 			{
+				baseStream = lapbManager.baseStream;
+				useBitStuffing = lapbManager.useBitStuffing;
+				bitStuffWriter = lapbManager.bitStuffWriter;
+				bitStuffReader = lapbManager.bitStuffReader;
 				lapbWrapper = new FakeLapbWrapper(address, (int)settings.RetryTimeout.TotalMilliseconds, (int)settings.AckInterval.TotalMilliseconds, this);
 
 				try
@@ -145,8 +149,8 @@ namespace Dormevan.IO.Lapb
 
 				lock (locker)
 				{
-					// Once disconnected, returns 0 even if unread data is still pending.
-					if (disconnected)
+					// Data received before the disconnect is read first; then 0.
+					if (disconnected && inputStream.Length == 0)
 					{
 						return 0;
 					}
@@ -318,7 +322,7 @@ namespace Dormevan.IO.Lapb
 
 		internal LapbConnectionStream2(LapbConnectionManager lapbManager, int address, LapbSettings settings)
 		{
-			lapb = new Lapb(address, settings);
+			lapb = new Lapb(lapbManager, address, settings);
 		}
 
 		public override void Write(byte[] buffer, int offset, int count)
