@@ -139,6 +139,8 @@ namespace Dormevan.LPort.Trf
                         });
                         int configId = LPortTrfParser.ParseResponse(((BinaryTrfProtocol)protocol).GetTrfResponseData(this, new[] { setDeviceIdRequest }))[0].ConfigId;
                         deviceConfig = new DeviceConfiguration(deviceConfig.Templates, deviceConfig.Items, deviceConfig.ItemOrder, deviceConfig.DeviceId, configId, deviceConfig.TimeStamp);
+                        // Сохраняемая конфигурация несет уже новый ConfigId
+                        configData = LPortTrfParser.ParseResponse(configData).SelectMany(packet => { packet.ConfigId = configId; return LPortTrfParser.UnparsePacket(packet); }).ToArray();
                     }
             }
             catch (Exception ex)

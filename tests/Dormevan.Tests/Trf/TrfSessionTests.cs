@@ -21,6 +21,14 @@ public class TrfSessionTests
         public object GetService(Type type) => type == typeof(ILPortSosHandler) ? this : null;
     }
 
+    sealed class PersistStorage : IPersistStorage, IServiceProvider
+    {
+        readonly Dictionary<string, byte[]> stored = new();
+        public void Store(string key, byte[] data) => stored[key] = data;
+        public byte[] Retrieve(string key) => stored.GetValueOrDefault(key);
+        public object GetService(Type type) => type == typeof(IPersistStorage) ? this : null;
+    }
+
     static (DeviceHost Host, LPortChannelTrf Link) Open(IServiceProvider services = null)
     {
         Dormevan.Stubs.LPortDevice.Program.Quiet = true;
@@ -46,7 +54,8 @@ public class TrfSessionTests
     [Fact]
     public void ConfigRequestBuildsItemTreeAndGivesDeviceAConfigId()
     {
-        var (host, link) = Open();
+        var storage = new PersistStorage();
+        var (host, link) = Open(storage);
         using (link)
         {
             var items = All(link.GetResponse(new Request { ConfigRequest = new ConfigRequest() }).ConfigResponse.Items).ToList();
@@ -57,6 +66,8 @@ public class TrfSessionTests
             Assert.Equal("150", items.First(i => i.Id == "11.p.102").Value);
             Assert.NotEqual(0, host.Device.ConfigId);
             Assert.Equal(host.Device.ConfigId.ToString(), items.Single(i => i.Name == "CONFID").Value);
+            // read back from the store, as after a restart
+            Assert.Equal(host.Device.ConfigId, ((DynamicConfig)LPortTrfBridge.GetRuntimeConfig(null, storage, null)).DeviceConfig.ConfigId);
         }
     }
 
