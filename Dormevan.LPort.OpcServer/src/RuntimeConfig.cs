@@ -43,7 +43,8 @@ namespace Dormevan.LPort.OpcServer
 
         public bool IsItemValid(IItem item)
         {
-            return item is RuntimeItem && validItems.ContainsKey((RuntimeItem)item);
+            lock (configLocker)
+                return item is RuntimeItem && validItems.ContainsKey((RuntimeItem)item);
         }
 
         public IItem[] GetItemChildren(IItem item)

@@ -287,9 +287,12 @@ namespace Dormevan.Opc {
 				// Removing the cancelled subscription from the pending send and read tables keeps
 				// the worker from handling it again.
 				if (cancelledAdvising != null) {
-					sendQueue.Remove(cancelledAdvising);
-					answerWaitingQueue.Remove(cancelledAdvising);
-					lastReadTimes.Remove(cancelledAdvising);
+					lock (sendQueue)
+						sendQueue.Remove(cancelledAdvising);
+					lock (answerWaitingQueue) {
+						answerWaitingQueue.Remove(cancelledAdvising);
+						lastReadTimes.Remove(cancelledAdvising);
+					}
 				}
 			}
 
