@@ -387,6 +387,11 @@ public static class UAClient2
                 }
             };
 
+            var recs = new List<global::Dormevan.LPort.Protocol.HdaRecord>();
+
+            // A server that returns the range in parts gives a continuation point for the next part.
+            do
+            {
             session.HistoryRead(null,
                                 new ExtensionObject(details),
                                 TimestampsToReturn.Both,
@@ -394,8 +399,6 @@ public static class UAClient2
                                 nodesToRead,
                                 out HistoryReadResultCollection results,
                                 out DiagnosticInfoCollection diagnosticInfos);
-
-            var recs = new List<global::Dormevan.LPort.Protocol.HdaRecord>();
 
             // Results whose body is not HistoryData, such as failed reads with an empty body, are
             // skipped rather than treated as an error.
@@ -417,6 +420,9 @@ public static class UAClient2
                     recs.Add(hr);
                 }
             }
+            nodesToRead[0].ContinuationPoint = results[0].ContinuationPoint;
+            }
+            while (nodesToRead[0].ContinuationPoint is { Length: > 0 });
 
             TraceHlp2.AddMessage("===== Returning {0} HDA items =====", recs.Count);
 

@@ -4,7 +4,7 @@ namespace Opc.Ua;
 
 public class ReadValueId { public NodeId NodeId { get; set; } public uint AttributeId { get; set; } = Attributes.Value; public bool Processed { get; set; } }
 public class WriteValue { public NodeId NodeId { get; set; } public uint AttributeId { get; set; } = Attributes.Value; public DataValue Value { get; set; } public bool Processed { get; set; } }
-public class HistoryReadValueId { public NodeId NodeId { get; set; } public bool Processed { get; set; } }
+public class HistoryReadValueId { public NodeId NodeId { get; set; } public bool Processed { get; set; } public byte[] ContinuationPoint { get; set; } }
 public class HistoryReadValueIdCollection : List<HistoryReadValueId> { }
 
 public class HistoryReadDetails : IEncodeable { }
@@ -20,6 +20,7 @@ public class HistoryReadResult
 {
     public StatusCode StatusCode { get; set; }
     public ExtensionObject HistoryData { get; set; } = new ExtensionObject();
+    public byte[] ContinuationPoint { get; set; }
 }
 public class HistoryReadResultCollection : List<HistoryReadResult>
 {
