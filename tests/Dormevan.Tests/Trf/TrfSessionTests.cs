@@ -21,12 +21,9 @@ public class TrfSessionTests
         public object GetService(Type type) => type == typeof(ILPortSosHandler) ? this : null;
     }
 
-    sealed class PersistStorage : IPersistStorage, IServiceProvider
+    sealed class PersistStorage(IPersistStorage storage) : IServiceProvider
     {
-        readonly Dictionary<string, byte[]> stored = new();
-        public void Store(string key, byte[] data) => stored[key] = data;
-        public byte[] Retrieve(string key) => stored.GetValueOrDefault(key);
-        public object GetService(Type type) => type == typeof(IPersistStorage) ? this : null;
+        public object GetService(Type type) => type == typeof(IPersistStorage) ? storage : null;
     }
 
     static (DeviceHost Host, LPortChannelTrf Link) Open(IServiceProvider services = null)
@@ -54,8 +51,8 @@ public class TrfSessionTests
     [Fact]
     public void ConfigRequestBuildsItemTreeAndGivesDeviceAConfigId()
     {
-        var storage = new PersistStorage();
-        var (host, link) = Open(storage);
+        var storage = new Dormevan.LPort.OpcServer.DiskStorage(Path.Combine(AppContext.BaseDirectory, "{0}.bin"));
+        var (host, link) = Open(new PersistStorage(storage));
         using (link)
         {
             var items = All(link.GetResponse(new Request { ConfigRequest = new ConfigRequest() }).ConfigResponse.Items).ToList();
